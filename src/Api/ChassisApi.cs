@@ -7,7 +7,6 @@ using Chassis.Seating;
 using Chassis.Vehicles;
 using Chassis.Net;
 using Chassis.Interior;
-using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Vehicles;
 using MelonLoader.Utils;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using MelonLoader.Utils;
 using Newtonsoft.Json;
 using Il2CppScheduleOne.Vehicles;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;

@@ -6,7 +6,6 @@ using UnityEngine;
 using Chassis.Api;
 using Chassis.Seating;
 using Chassis.Net;
-using Il2CppFishNet.Object.Synchronizing;
 using Il2CppInterop.Runtime.Attributes;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;

@@ -9,7 +9,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.Tools;
 using Il2CppScheduleOne.Vehicles;
 using Il2CppScheduleOne.Vehicles.Sound;
 using UnityEngine;

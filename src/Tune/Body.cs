@@ -6,6 +6,8 @@
  * Rims are handled per wheel on the wheel model's first LOD: either the stock rims are recoloured, or
  * a rim part is built, fitted over the stock rim and swapped in, with the stock rim kept to restore.
  */
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Chassis.Api;

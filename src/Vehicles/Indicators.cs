@@ -217,6 +217,12 @@ namespace Chassis.Vehicles {
 
         // --- the keys -----------------------------------------------------
 
+        /// <summary>
+        /// Whether the driver can work this vehicle's indicators: only where its profile names
+        /// lamps. The keys and the key hint ask the same question, so the hint never shows a dead key.
+        /// </summary>
+        internal static bool CanSignal(LandVehicle lv, ChassisProfile profile) => profile?.Lamps != null;
+
         private static void Keys() {
             // The arrow keys switch the signal on, or off when it already shows that side.
             bool left = UnityEngine.Input.GetKeyDown(LeftKey);
@@ -231,7 +237,7 @@ namespace Chassis.Vehicles {
             if (lv.State != null && !lv.State.IsAcceptingInput) return;
             // Keys work only where the profile names lamps; vehicles using stock lamps still show
             // signals asked for some other way.
-            if (ChassisApi.For(lv)?.Lamps == null) {
+            if (!CanSignal(lv, ChassisApi.For(lv))) {
                 Core.Log.Msg("[Indicators] " + Registry.Name(lv) + " has no indicator lamps in its profile - the arrow key does nothing.");
                 return;
             }

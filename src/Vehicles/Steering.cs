@@ -1,5 +1,5 @@
 using HarmonyLib;
-using Il2CppScheduleOne.GameInput;
+using Il2CppScheduleOne;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
