@@ -66,7 +66,6 @@ namespace UnityEngine
             if (clip == null) return;
             oneShotUntil = Math.Max(oneShotUntil, Time.time + clip.length / Math.Max(Math.Abs(pitch), 1e-3f));
         }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         // Unity starts a source with playOnAwake when it becomes active.
         internal void Awakened() { if (playOnAwake && clip != null && enabled) Play(); }
     }

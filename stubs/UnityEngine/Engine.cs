@@ -1,4 +1,4 @@
-// Host-side engine loop for the UnityEngine stand-ins (not Unity API): object registry, frame stepping, scenes, messages.
+// Stand-in for Unity's player loop and Time (the engine is not available here): object registry, frame stepping, scenes, messages; Engine itself is host-side, not Unity API.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -22,7 +22,6 @@ public class Object : Il2CppSystem.Object
     internal bool destroyed;
 
     public Object() { id = ++nextId; Engine.Track(this); }
-    public Object(IntPtr pointer) : this() { }
 
     public virtual string name { get => objName; set => objName = value ?? ""; }
     public HideFlags hideFlags { get; set; }
@@ -66,7 +65,6 @@ public class Object : Il2CppSystem.Object
     }
 
     public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false, null);
     public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         => Cloner.Clone(original, parent, instantiateInWorldSpace, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -104,7 +102,6 @@ public sealed class GameObject : Object
     internal bool activeCached;
     internal bool dontDestroyOnLoad;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name)
     {
         this.name = name;
@@ -156,10 +153,7 @@ public sealed class GameObject : Object
     internal void RemoveComponent(Component c) { Engine.Deactivate(c, true); components.Remove(c); }
 
     public T GetComponent<T>() { foreach (var c in components) if (c is T t && !c.destroyed) return t; return default; }
-    public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => transform.Walk(includeInactive).SelectMany(g => g.components).OfType<T>().FirstOrDefault();
-    public Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive)
         => transform.Walk(includeInactive).SelectMany(g => g.components).OfType<T>().ToArray().Wrap();
     public T GetComponentInParent<T>()
@@ -202,7 +196,6 @@ public class Component : Object
     public override string name { get => go?.name ?? ""; set { if (go != null) go.name = value; } }
     public string tag { get => go.tag; set => go.tag = value; }
     public T GetComponent<T>() => go.GetComponent<T>();
-    public Component GetComponent(Type type) => go.GetComponent(type);
     public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
     public Il2CppArrayBase<T> GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
@@ -233,13 +226,11 @@ public class Behaviour : Component
 public class MonoBehaviour : Behaviour
 {
     public MonoBehaviour() { }
-    public MonoBehaviour(IntPtr pointer) : this() { }
 }
 
 public class ScriptableObject : Object
 {
     public ScriptableObject() { }
-    public ScriptableObject(IntPtr pointer) : this() { }
     public static ScriptableObject CreateInstance(Il2CppSystem.Type type) => (ScriptableObject)Activator.CreateInstance(type.ManagedType, true);
     public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
 
         public Il2CppReferenceArray<Material> sharedMaterials
         {
@@ -83,8 +82,13 @@ namespace UnityEngine
         Dictionary<string, string> tags = new();
         HashSet<string> disabledPasses = new();
         int queue = -1;
-        // Properties every lit shader in the game declares; anything set later counts too.
-        static readonly string[] declared = { "_Color", "_BaseColor", "_MainTex", "_BaseMap", "_EmissionColor" };
+        // What the two lit shaders declare (anything set later counts too); other shaders get the common colour/texture pair.
+        static readonly string[] urpLit = { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Metallic", "_Smoothness", "_MetallicGlossMap",
+            "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_EnvironmentReflections" };
+        static readonly string[] standard = { "_Color", "_MainTex", "_Glossiness", "_Metallic", "_MetallicGlossMap", "_EmissionColor",
+            "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cutoff" };
+        static readonly string[] other = { "_Color", "_MainTex" };
+        string[] Declared => shader?.name switch { "Universal Render Pipeline/Lit" => urpLit, "Standard" => standard, _ => other };
 
         public Material(Shader shader) { this.shader = shader; name = ""; }
         public Material(Material source)
@@ -101,10 +105,11 @@ namespace UnityEngine
         bool UsesBase => shader != null && shader.name.StartsWith("Universal Render Pipeline", StringComparison.Ordinal);
         public Color color { get => GetColor(UsesBase ? "_BaseColor" : "_Color"); set => SetColor(UsesBase ? "_BaseColor" : "_Color", value); }
 
-        public bool HasProperty(string name) => props.ContainsKey(name) || Array.IndexOf(declared, name) >= 0;
+        public bool HasProperty(string name) => props.ContainsKey(name) || Array.IndexOf(Declared, name) >= 0;
         T Get<T>(string n, T fallback) => props.TryGetValue(n, out var v) && v is T t ? t : fallback;
         public void SetColor(string name, Color value) => props[name] = value;
-        public Color GetColor(string name) => Get(name, name.Contains("Color") ? Color.white : default);
+        // Unset colours read as the shaders' defaults: black emission, white otherwise.
+        public Color GetColor(string name) => Get(name, name == "_EmissionColor" ? new Color(0, 0, 0, 1) : Color.white);
         public void SetFloat(string name, float value) => props[name] = value;
         public void SetTexture(string name, Texture value) => props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);

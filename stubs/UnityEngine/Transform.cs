@@ -23,7 +23,6 @@ public class Transform : Component, IEnumerable
     public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
     public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p == this || (p != null && p.IsChildOf(this))) return;
