@@ -39,6 +39,8 @@ static class Program
                     else { player.transform.position = v.transform.position + new Vector3(-2f, 0f, 0f); v.Interacted(); }
                     break;
                 case "exit": player.ExitVehicle(); break;
+                case "buy": UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Dialogue.DialogueHandler_VehicleSalesman>().ChoiceCallback(w[1] == "online" ? "BUY_ONLINE" : "BUY_CASH"); break; // buy cash|online: the salesman's pay choice
+                case "interact": Il2CppScheduleOne.Interaction.InteractableObject.HostInteract(player); break; // the interact key
                 case "press": Input.HostPress(Key(w[1])); break;
                 case "hold": Input.HostKeyDown(Key(w[1])); break;
                 case "release": Input.HostKeyUp(Key(w[1])); break;

@@ -38,10 +38,14 @@ namespace Chassis
             Net.ChassisNet.Apply(HarmonyInstance);
             Net.ChassisSync.Init();
             Tune.RepaintPatch.Apply(HarmonyInstance);
+            // The shipped profiles go in as registered ones, so a UserData/Chassis file of the
+            // same code still wins.
+            foreach (var p in Api.BuiltInProfiles.All()) Api.ChassisApi.Register(p);
 
             Interior.BaseInterior.LoadSetting();
             Instruments.Sources.LoadSetting();
             Vehicles.Steering.LoadSetting();
+            Vehicles.Bindings.Load();
 
             // When the API reports a change, gauges and switches drop what they remember so they
             // pick up the new settings on their next tick.
@@ -76,6 +80,8 @@ namespace Chassis
             Seating.FirstPersonView.Reset();
             Seating.Occupants.Reset();
             Rideables.Showroom.Reset();
+            Rideables.PropSwap.Reset();
+            Rideables.Push.Reset();
             Vehicles.Registry.Reset();
             Vehicles.Fleet.Reset();
             Vehicles.Indicators.Reset();
@@ -83,6 +89,7 @@ namespace Chassis
             Vehicles.Parts.Reset();
             Vehicles.AutoLights.Reset();
             Interior.BaseInterior.Reset();
+            Interior.ShellCut.Reset();
             Seating.NpcRiders.Reset();
             Seating.SeatedTargets.Reset();
             Instruments.Store.Reset();
@@ -104,6 +111,7 @@ namespace Chassis
             // menu or a loading scene.
             if (!_inWorld) return;
             Guard("parts", Vehicles.Parts.LateTick);
+            Guard("pusher pose", Rideables.Push.LateTick);
             Guard("grips", Seating.SeatRig.LateTick);
         }
 
@@ -120,6 +128,8 @@ namespace Chassis
             Guard("indicators", Vehicles.Indicators.Tick);
             Guard("auto lights", Vehicles.AutoLights.Tick);
             Guard("showroom", Rideables.Showroom.Tick);
+            Guard("prop swap", Rideables.PropSwap.Tick);
+            Guard("push", Rideables.Push.Tick);
             Guard("view", Seating.FirstPersonView.Tick);
             Guard("key hints", Vehicles.KeyHints.Tick);
             Guard("pedals", Instruments.Pedals.Tick);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Chassis.Api;
 using Il2CppScheduleOne;
 using Console = System.Console;
 using Il2CppScheduleOne.PlayerScripts;
@@ -32,12 +34,27 @@ public sealed class World : IDisposable
     {
         Console.SetOut(_out);
         Engine.Reset();
+        Fresh();
         Directory.CreateDirectory(UserData);
         MelonEnvironment.UserDataOverride = UserData;
         before?.Invoke(UserData);
         MelonLoaderHost.Start(typeof(Core).Assembly);
         Player = HostWorld.Load(Path.Combine(UserData, "Save"), codes);
         Step();
+    }
+
+    // The mod's state that outlives a world in one process, as a new process starts it: the profile
+    // registry (what a test registered or changed), the fitted stock profiles, the once-logged relay line.
+    static void Fresh()
+    {
+        const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
+        foreach (var (t, names) in new[] {
+            (typeof(ChassisApi), "_profiles _fromFile _fromCode _configure _configuredProfiles _loaded"),
+            (typeof(Interior.BaseInterior), "_fitted _fittedCodes"),
+            (typeof(Vehicles.Indicators), "_relayPhase _relayFailed _relayLogged _noCamera") })
+            foreach (var f in names.Split(' ').Select(n => t.GetField(n, S) ?? throw new MissingFieldException(t.Name, n)))
+                if (f.FieldType == typeof(bool)) f.SetValue(null, false);
+                else f.FieldType.GetMethod("Clear").Invoke(f.GetValue(null), null);
     }
 
     public LandVehicle Vehicle(int i = 0) => HostWorld.Vehicles[i];

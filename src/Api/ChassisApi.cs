@@ -385,7 +385,7 @@ public static class ChassisApi
     /// The key Chassis uses for the first-person view - what a HUD reads to label
     /// its own view hint.
     /// </summary>
-    public static KeyCode FirstPersonKey => KeyCode.V;
+    public static KeyCode FirstPersonKey => FirstPersonView.Key;
 
     /// <summary>
     /// Called while the first-person view goes on (true) and off (false), so a HUD a
@@ -1133,17 +1133,17 @@ public static class ChassisApi
 
     /// <summary>
     /// Fires when a vehicle's indicator side changes - -1 left, 0 off, 1
-    /// right, -2 the hazards pair.
+    /// right, 2 the hazards pair.
     /// </summary>
     public static event Action<LandVehicle, int> IndicatorChanged;
 
-    /// <summary>Set this vehicle's indicator - -1 for the left, 1 for the right, -2 the hazards pair, 0 off.</summary>
+    /// <summary>Set this vehicle's indicator - -1 for the left, 1 for the right, 2 the hazards pair, 0 off.</summary>
     /// <param name="vehicle">The car to signal on.</param>
-    /// <param name="side">-1 left, 0 off, 1 right, -2 the hazards pair.</param>
+    /// <param name="side">-1 left, 0 off, 1 right, 2 the hazards pair.</param>
     public static void SetIndicator(LandVehicle vehicle, int side) =>
         Indicators.Request(vehicle, side, false);
 
-    /// <summary>What a vehicle's indicator is set to right now - -1 left, 0 off, 1 right, -2 hazards.</summary>
+    /// <summary>What a vehicle's indicator is set to right now - -1 left, 0 off, 1 right, 2 hazards.</summary>
     /// <param name="vehicle">The car to read.</param>
     public static int Indicator(LandVehicle vehicle) => Indicators.SideOf(vehicle);
 

@@ -150,7 +150,7 @@ internal static class DebugConsolePatch
         if (lv == null) { Say("telemetry: no vehicle (sit in one, stand within 30 m, or give a net id)"); return; }
 
         // Reports the units the gauges are drawn in.
-        Say($"telemetry of {Registry.Name(lv)}, units {(Sources.Mph ? "mph" : "km/h")}{(ChassisApi.Get(lv.vehicleCode) == null ? ", no Chassis profile" : "")}");
+        Say($"telemetry of {Registry.Name(lv)}, units {(Sources.Mph ? "mph" : "km/h")}{(ChassisApi.For(lv) == null ? ", no Chassis profile" : "")}");
         foreach (Sources.Def def in Sources.All) {
             var r = Sources.Read(lv, def.Name);
             // Padding to 16 and 9 characters lines the columns up. A value of 12.34567 prints as

@@ -163,7 +163,10 @@ internal static class Gauges
                 if (!r.Valid) shown = "--";
                 else
                 {
-                    b.Shown = Follow(b, r.Value, dt);
+                    // The clock is HHMM, not a quantity: a value between 1259 and 1300 is no time,
+                    // so it is shown as it stands, never smoothed.
+                    b.Shown = string.Equals(b.P.Source, "clock", System.StringComparison.OrdinalIgnoreCase)
+                        ? r.Value : Follow(b, r.Value, dt);
                     shown = Format(b.P, b.Shown);
                 }
                 if (shown == b.LastText) break;

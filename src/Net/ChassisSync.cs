@@ -75,6 +75,18 @@ internal static class ChassisSync
                 Instruments.Controls.HostUse(I(m.Arg(0)), m.Arg(1), I(m.Arg(2)), Fl(m.Arg(3)));
                 break;
 
+            case "req.sit":
+                Rideables.PropSwap.HostSit(m.Arg(0), I(m.Arg(1)));
+                break;
+
+            case "req.push":
+                Rideables.Push.HostRequest(I(m.Arg(0)), I(m.Arg(1)), m.Arg(2) == "1");
+                break;
+
+            case "req.pushin":
+                Rideables.Push.HostInput(I(m.Arg(0)), new UnityEngine.Vector2(I(m.Arg(1)), I(m.Arg(2))));
+                break;
+
             case "req.sync":
                 Core.Log.Msg("[Net] " + m.Arg(0) + " asked for the current vehicle state.");
                 Vehicles.Fleet.Broadcast(true);
@@ -109,6 +121,13 @@ internal static class ChassisSync
             case "ctls": Instruments.Controls.OnStates(m.Arg(0)); break;
             case "tune": Tune.State.OnTune(I(m.Arg(0)), m.Arg(1), m.Arg(2)); break;
             case "tunes": Tune.State.OnTunes(I(m.Arg(0)), m.Arg(1)); break;
+            case "swap": Rideables.PropSwap.OnSwap(m.Arg(0), I(m.Arg(1)), I(m.Arg(2))); break;
+            case "unswap":
+                Rideables.PropSwap.Parse(m.Args, out UnityEngine.Vector3 pos, out float yaw);
+                Rideables.PropSwap.OnUnswap(m.Arg(0), pos, yaw);
+                break;
+            case "push": Rideables.Push.OnPush(I(m.Arg(0)), I(m.Arg(1))); break;
+            case "pushin": Rideables.Push.OnInput(I(m.Arg(0)), new UnityEngine.Vector2(I(m.Arg(1)), I(m.Arg(2)))); break;
             default: Core.Log.Warning("[Net] unknown state " + m + ", dropped."); break;
         }
     }

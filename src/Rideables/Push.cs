@@ -420,7 +420,10 @@ namespace Chassis.Rideables
         {
             // On the client that drives a wheelchair: the debug steer if one is running, and the
             // pusher's steer while the driver's own stick is centred.
-            private static void Postfix(LandVehicle __instance)
+            // The angle the chair ended last frame on, before the game's update moves it back.
+            private static void Prefix(LandVehicle __instance, out float __state) => __state = __instance.CurrentSteerAngle;
+
+            private static void Postfix(LandVehicle __instance, float __state)
             {
                 // This part runs for any vehicle the local player drives, not only wheelchairs.
                 if (Time.time < DebugUntil && DebugDrive.y != 0f && __instance.LocalPlayerIsDriver)
@@ -440,9 +443,11 @@ namespace Chassis.Rideables
                 // centred.
                 if (Mathf.Abs(GameInput.MotionAxis.x) > 0.001f) return;
                 // The steer eases toward the target at the game's steer rate, as the driver's own
-                // steer does.
-                __instance.CurrentSteerAngle = Mathf.MoveTowards(__instance.CurrentSteerAngle,
+                // steer does, from where it ended last frame.
+                __instance.CurrentSteerAngle = Mathf.MoveTowards(__state,
                     input.y * __instance.ActualMaxSteeringAngle, __instance.steerRate * Time.deltaTime);
+                // The game's next update steps from lastFrameSteerAngle, so it keeps this angle too.
+                __instance.lastFrameSteerAngle = __instance.CurrentSteerAngle;
             }
         }
 

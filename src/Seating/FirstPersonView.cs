@@ -15,7 +15,7 @@ namespace Chassis.Seating
     [HarmonyPatch(typeof(VehicleCamera), nameof(VehicleCamera.LateUpdate))]
     internal static class FirstPersonView
     {
-        internal const KeyCode Key = KeyCode.V;
+        internal static KeyCode Key => Vehicles.Bindings.FirstPerson.Key;
         private const float MaxYaw = 135f, MinPitch = -70f, MaxPitch = 60f;
         // The render camera's near clip plane while first person is on, at most.
         private const float NearClip = 0.03f;
@@ -38,7 +38,7 @@ namespace Chassis.Seating
                 { Set(false, "not seated"); return; }
             // Ignored while typing so the V key in chat does not toggle the view.
             if (rig == null || rig.IsPusher || Il2CppScheduleOne.GameInput.IsTyping) return;
-            if (Input.GetKeyDown(Key)) Set(!Active, "V pressed");
+            if (Vehicles.Bindings.FirstPerson.Down()) Set(!Active, Key + " pressed");
         }
 
         internal static void Reset()

@@ -136,11 +136,12 @@ internal static class Occupants
         if (_subscribed) return;
         _subscribed = true;
 
-        // Only rigs whose profile code matches the changed code are refreshed.
+        // Only rigs whose profile code matches the changed code, ignoring case as profile codes
+        // do, are refreshed.
         Api.ChassisApi.Changed += code =>
         {
             foreach (SeatRig r in _rigs.Values)
-                if (r.Code == code) r.Refresh();
+                if (string.Equals(r.Code, code, StringComparison.OrdinalIgnoreCase)) r.Refresh();
         };
     }
 
@@ -333,7 +334,7 @@ internal static class Occupants
             {
                 _sentDriveVehicle = net;
                 _sentDrive = sign;
-                Net.ChassisNet.ToHost("req.drive", new[] { net.ToString(), ((int)sign).ToString() });
+                Net.ChassisNet.ToHost("req.drive", new[] { net.ToString(), ((int)sign).ToString(System.Globalization.CultureInfo.InvariantCulture) });
             }
             return;
         }
@@ -394,7 +395,7 @@ internal static class Occupants
             if (Seat(p, lv, SeatOf(p, lv), false, "already seated when seen") == null)
             {
                 _adoptFailed.Add(key);
-                Core.Log.Warning("[Seat] remote " + SeatRig.Who(p) + " sits in " + Api.ChassisApi.CodeOf(lv)
+                Core.Log.Warning("[Seat] " + SeatRig.Who(p) + " sits in " + Api.ChassisApi.CodeOf(lv)
                                  + " net " + Net.Ids.Of(lv) + " but could not be seated - vanilla keeps the body hidden.");
             }
         }

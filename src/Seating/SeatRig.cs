@@ -629,10 +629,10 @@ internal sealed class SeatRig
                 if (tr.parent == _anchor || _armedOut)
                 {
                     _armedOut = false;
-                    // Without a saved parent, the local pose below is still written, but under the
-                    // current parent.
+                    // Without a saved parent it goes back to the scene root, where the local pose
+                    // below is the world pose it had, and off the anchor destroyed further down.
                     if (_avatarParent0 != null) tr.SetParent(_avatarParent0, false);
-                    else Core.Log.Warning($"[Seat] {Name}'s avatar had no parent before sitting; it stays under the vehicle until vanilla moves it.");
+                    else { tr.SetParent(null, false); Core.Log.Warning($"[Seat] {Name}'s avatar had no parent before sitting; it goes back to the scene root."); }
                     tr.localPosition = _avatarPos0; tr.localRotation = _avatarRot0; tr.localScale = _avatarScale0;
                 }
                 else

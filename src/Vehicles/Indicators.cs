@@ -16,9 +16,9 @@ namespace Chassis.Vehicles {
     /// driver hears a relay click inside the cabin.
     /// </summary>
     internal static class Indicators {
-        /// <summary>The arrow keys signal left and right.</summary>
-        internal const KeyCode LeftKey = KeyCode.LeftArrow;
-        internal const KeyCode RightKey = KeyCode.RightArrow;
+        /// <summary>The bound keys (the arrow keys by default) signal left and right.</summary>
+        internal static KeyCode LeftKey => Bindings.IndicatorLeft.Key;
+        internal static KeyCode RightKey => Bindings.IndicatorRight.Key;
 
         /// <summary>
         /// Signal values: -1 left, 1 right, 0 off, and this value for hazards.
@@ -225,8 +225,8 @@ namespace Chassis.Vehicles {
 
         private static void Keys() {
             // The arrow keys switch the signal on, or off when it already shows that side.
-            bool left = UnityEngine.Input.GetKeyDown(LeftKey);
-            bool right = UnityEngine.Input.GetKeyDown(RightKey);
+            bool left = Bindings.IndicatorLeft.Down();
+            bool right = Bindings.IndicatorRight.Down();
             if (!left && !right) return;
             if (Il2CppScheduleOne.GameInput.IsTyping) return;
 

@@ -60,7 +60,11 @@ internal static class Sounds
     }
 
     internal static bool Has(string name) =>
-        !string.IsNullOrEmpty(name) && _clips.TryGetValue(name, out AudioClip c) && c != null;
+        !string.IsNullOrEmpty(name) && (_clips.TryGetValue(name, out AudioClip c) && c != null || BuiltIn(name) != null);
+
+    /// <summary>A built-in name in its own spelling, or null: known before it is first made.</summary>
+    private static string BuiltIn(string name) => System.Array.Find(new[] { Horn, Chirp, Click, Tick, Tock },
+        b => string.Equals(b, name, System.StringComparison.OrdinalIgnoreCase));
 
     /* What a vehicle plays: the mission's clip under its name, or, when
        the name is unregistered, the built-in sound under the fallback
@@ -70,9 +74,11 @@ internal static class Sounds
         if (!string.IsNullOrEmpty(name))
         {
             if (_clips.TryGetValue(name, out AudioClip given) && given != null) return given;
+            // A built-in name not made yet is made below as itself.
+            if (BuiltIn(name) != null) fallback = BuiltIn(name);
             // HashSet.Add is false when the name is already there, so the warning is logged once
             // per name.
-            if (_missing.Add(name))
+            else if (_missing.Add(name))
                 Core.Log.Warning("[Sound] '" + name + "' is not registered, the built-in " + fallback + " plays instead.");
         }
         // A built-in is made once and then cached under its fallback name; a mission can also

@@ -27,6 +27,26 @@ namespace Il2CppScheduleOne.Interaction
 
         /// The use key went down while hovering; only a usable object starts the interaction.
         public void StartInteract() { if (interactionState == EInteractableState.Default) onInteractStart.Invoke(); }
+
+        /// Host side: the interact key. On foot it goes to the nearest object whose collider is on and
+        /// within its range of the eye: hovered (its prompt printed as the game shows it), then used.
+        public static void HostInteract(Il2CppScheduleOne.PlayerScripts.Player player)
+        {
+            GameInput.HostButtonDown(GameInput.ButtonCode.Interact);
+            if (player == null || player.CurrentVehicle != null) return;
+            Vector3 eye = player.transform.position + Vector3.up * 1.7f;
+            InteractableObject best = null;
+            foreach (InteractableObject io in FindObjectsOfType<InteractableObject>())
+            {
+                Collider c = io.GetComponent<Collider>();
+                float d = Vector3.Distance(eye, io.transform.position);
+                if (c != null && c.enabled && d <= io.MaxInteractionRange && (best == null || d < Vector3.Distance(eye, best.transform.position))) best = io;
+            }
+            if (best == null) { System.Console.WriteLine("[Game] nothing to interact with"); return; }
+            best.Hovered();
+            System.Console.WriteLine("[Game] prompt '" + best.message + "' (" + best.interactionState + ")");
+            best.StartInteract();
+        }
     }
 }
 
@@ -42,6 +62,9 @@ namespace Il2CppScheduleOne.UI
             var label = new GameObject("SelectedItemLabel");
             label.transform.SetParent(transform, false);
             selectedItemLabel = label.AddComponent<TextMeshProUGUI>();
+            // The HUD's text is drawn in the font the game ships, loaded with the HUD.
+            selectedItemLabel.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            selectedItemLabel.font.name = "LiberationSans SDF";
         }
     }
 }

@@ -32,6 +32,13 @@ public class SaveManager : Singleton<SaveManager>
         ApprovedBaseLevelPaths.Clear();
         File.WriteAllText(Path.Combine(saveFolderPath, "Game.json"), "{ \"SavedAt\": \"" + System.DateTime.UtcNow.ToString("o") + "\" }\n");
         ApprovedBaseLevelPaths.Add("Game.json");
+        // The owned vehicles by code and GUID, so loading this save brings the same cars back (HostWorld.Load).
+        var cars = new System.Text.StringBuilder();
+        if (Vehicles.VehicleManager.InstanceExists)
+            foreach (var v in Vehicles.VehicleManager.Instance.AllVehicles)
+                if (v != null && v.IsPlayerOwned) cars.Append(v.vehicleCode).Append('|').Append(v.GUID).Append('\n');
+        File.WriteAllText(Path.Combine(saveFolderPath, "Vehicles.txt"), cars.ToString());
+        ApprovedBaseLevelPaths.Add("Vehicles.txt");
         _finishing = saveFolderPath;
         System.Console.WriteLine("[Game] saving to " + saveFolderPath);
     }

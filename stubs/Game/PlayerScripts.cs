@@ -133,6 +133,9 @@ public class PlayerCamera : PlayerSingleton<PlayerCamera>
 {
     public Camera Camera;
 
+    // In play the mouse looks around: the cursor is locked and hidden (a menu or the phone frees it).
+    void Awake() { Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false; }
+
     void LateUpdate()
     {
         Player p = Player.Local;

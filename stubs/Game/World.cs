@@ -116,11 +116,14 @@ namespace Il2CppScheduleOne.Quests
     {
         public readonly System.Collections.Generic.Dictionary<string, EQuestState> States = new();
 
+        /// Host side (not game API): every payload the server sent out to the clients, in order.
+        public readonly System.Collections.Generic.List<string> Sent = new();
+
         /// Client to server: asks the server to set a quest's state.
         public void SendQuestState(string guid, EQuestState state) => RpcLogic___SendQuestState_2441224929(guid, state);
 
         /// Server to everyone (or one connection): a quest's state.
-        public void ReceiveQuestState(NetworkConnection conn, string guid, EQuestState state) => RpcLogic___ReceiveQuestState_3106457045(conn, guid, state);
+        public void ReceiveQuestState(NetworkConnection conn, string guid, EQuestState state) { Sent.Add(guid); RpcLogic___ReceiveQuestState_3106457045(conn, guid, state); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RpcLogic___SendQuestState_2441224929(string guid, EQuestState state) => ReceiveQuestState(null, guid, state);

@@ -147,6 +147,8 @@ public static class Physics
         if (collider1 == null || collider2 == null) return;
         if (ignore) ignored.Add(Key(collider1, collider2)); else ignored.Remove(Key(collider1, collider2));
     }
+    // Host-side (tests): whether a pair is set to ignore each other.
+    public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains(Key(collider1, collider2));
 
     // Transforms are read live here, so there is nothing to push to a physics scene.
     public static void SyncTransforms() { }

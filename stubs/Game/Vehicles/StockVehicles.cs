@@ -270,7 +270,7 @@ internal static class StockVehicles
         return lv;
     }
 
-    static Mesh BoxMesh(string name, Vector3 min, Vector3 max)
+    internal static Mesh BoxMesh(string name, Vector3 min, Vector3 max)
     {
         var b = new MeshBuilder();
         b.Box(0, min, max);

@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Chassis.Api;
+using Chassis.Interior;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Vehicles;
+using UnityEngine;
+using Xunit;
+
+namespace Chassis.Tests;
+
+public class InteriorTests
+{
+    // The profile registry lives as long as the process, as in the game, so profiles of earlier tests
+    // stay; this drops the given codes and has the files read again from this test's UserData.
+    static Action<string> Fresh(string file = null, params string[] codes) => userData =>
+    {
+        const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
+        foreach (var f in new[] { "_fromCode", "_profiles" })
+            foreach (var c in codes) ((Dictionary<string, ChassisProfile>)typeof(ChassisApi).GetField(f, S).GetValue(null)).Remove(c);
+        ((HashSet<string>)typeof(ChassisApi).GetField("_fromFile", S).GetValue(null)).Clear();
+        typeof(ChassisApi).GetField("_loaded", S).SetValue(null, false);
+        if (file == null) return;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(userData, file.Split('|')[0])));
+        File.WriteAllText(Path.Combine(userData, file.Split('|')[0]), file.Split('|')[1]);
+    };
+
+    static Material Slot(LandVehicle v, string renderer, int slot) =>
+        v.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == renderer).sharedMaterials[slot];
+
+    [Fact]
+    public void StockCarsAreMeasuredFittedAndRegistered()
+    {
+        using var w = new World(Fresh(null, "shitbox", "hounddog"), "shitbox", "hounddog");
+        var p = ChassisApi.Get("shitbox");
+        Assert.True(BaseInterior.IsFitted(p));
+        Assert.Contains("fitted shitbox: window band (-0.750, 1.000, -1.450) .. (0.750, 1.750, 0.600), cushion 0.49", w.Log);
+        Assert.Contains("cabin lid cut out", w.Log);
+        Assert.True(p.Interior.OpenLid);
+        Assert.False(ChassisApi.Get("hounddog").Interior.OpenLid);
+        Assert.Equal(4, p.Seats.Count);
+        Assert.Equal("wheel", p.Seats[0].Hands.Mode);
+        Assert.Equal(new[] { "wheel", "dash", "gauges", "seat", "seat", "bench" }, p.Interior.Parts.Select(x => x.Kind).Where(k => k is "wheel" or "dash" or "gauges" or "seat" or "bench"));
+        Assert.Equal(BaseInterior.WheelName, p.Steering.Path);
+        Assert.Equal(5, p.Gauges.Count);
+        Assert.Equal(4, p.Controls.Count);
+        Assert.Contains("underside y 0.30", w.Log);
+    }
+
+    [Fact]
+    public void FitToShellShortensTheDashAndSeatBacksStickingOut()
+    {
+        float Back() => ChassisApi.Get("shitbox").Interior.Parts.First(x => x.Kind == "bench").Size.y;
+        BaseInterior.FitToShell = false;
+        try
+        {
+            using var w = new World(Fresh(null, "shitbox"), "shitbox");
+            Assert.Equal(0.62f, Back(), 3);
+            Assert.Contains("shitbox shell test (1 mesh(es), 52 triangle(s)): fit off.", w.Log);
+            Assert.Contains("shitbox: 2 kit part(s) still reach out of the body.", w.Log);
+        }
+        finally { BaseInterior.FitToShell = true; }
+        using (var w = new World(Fresh(null, "shitbox"), "shitbox"))
+        {
+            Assert.Equal(0.58f, Back(), 3);
+            Assert.Equal(0.58f, ChassisApi.Get("shitbox").Interior.Parts.First(x => x.Kind == "dash").Position.z, 3);
+            Assert.Contains("bench at z -0.90 6 corner(s) outside, back 0.62 -> 0.58", w.Log);
+            Assert.DoesNotContain("still reach out of the body", w.Log);
+        }
+    }
+
+    [Fact]
+    public void AFileOfTheSameCodeWinsAndAFitThatCannotMeasureIsNotRetried()
+    {
+        const string json = "Chassis/shitbox.json|{\"Code\":\"shitbox\",\"Interior\":{\"Parts\":[{\"Kind\":\"bench\",\"Position\":[0,0.6,-0.5]}]}}";
+        using var w = new World(Fresh(json, "shitbox", "dinkler"), "shitbox");
+        Assert.False(BaseInterior.IsFitted(ChassisApi.Get("shitbox")));
+        Assert.DoesNotContain("fitted shitbox", w.Log);
+        Assert.Contains(": 2 kit renderer(s), 1 window slot(s) tinted, 1 shell(s) lined, underside y 0.30.", w.Log);
+
+        // A stock car whose window slot lost its glass keeps its cabin, with one warning.
+        var d = VehicleManager.Instance.SpawnAndReturnVehicle("dinkler", new Vector3(0f, 0f, 12f), Quaternion.identity, true);
+        var body = d.transform.Find("Body").GetComponent<MeshRenderer>();
+        body.sharedMaterials = new[] { body.sharedMaterials[0], body.sharedMaterials[0], body.sharedMaterials[2] };
+        w.Step(120);
+        Assert.Single(w.Log.Split('\n'), l => l.Contains("dinkler has no window material - it keeps the vanilla cabin."));
+        Assert.Null(ChassisApi.Get("dinkler"));
+        Assert.Null(d.transform.Find(BaseInterior.RootName));
+        Fresh(null, "shitbox")(null); // the file's profile leaves with this test
+    }
+
+    [Fact]
+    public void TheCabIsBuiltCutOpenGlazedLinedAndJoinsTheFirstLod()
+    {
+        using var w = new World(Fresh(null, "shitbox", "hounddog"), "shitbox", "hounddog");
+        w.Step(70); // the vehicle lists refresh once a second
+        var v = w.Vehicle(0);
+        var root = v.transform.Find(BaseInterior.RootName);
+        foreach (var part in new[] { BaseInterior.WheelName, BaseInterior.SpeedNeedle, BaseInterior.RpmNeedle, BaseInterior.LightSwitch,
+                                     BaseInterior.HazardSwitch, BaseInterior.IndicatorStalk })
+            Assert.NotNull(root.Find(part));
+        Assert.NotNull(root.Find(BaseInterior.WheelName + "/" + BaseInterior.HornButton));
+        Assert.EndsWith("_Chassis_open", v.transform.Find("Body").GetComponent<MeshFilter>().sharedMesh.name);
+        Assert.Equal("hounddog_body", w.Vehicle(1).transform.Find("Body").GetComponent<MeshFilter>().sharedMesh.name);
+        var tint = ChassisApi.Get("shitbox").Interior.Glass.Tint;
+        Assert.StartsWith("Chassis_glass_", Slot(v, "Body", 1).name);
+        Assert.Equal(tint, Slot(v, "Body", 1).GetColor("_BaseColor"));
+        Assert.Equal(tint.a * BaseInterior.GlassInside, Slot(v, "Chassis_Lining", 1).GetColor("_BaseColor").a, 3);
+        Assert.StartsWith("Chassis_lining_", Slot(v, "Chassis_Lining", 0).name);
+        var lod0 = v.GetComponentInChildren<LODGroup>(true).GetLODs()[0].renderers;
+        Assert.All(root.GetComponentsInChildren<MeshRenderer>(true), r => Assert.Contains(r, lod0));
+        Assert.Contains(v.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "Chassis_Lining"), lod0);
+        Assert.True(BaseInterior.Ready(v, ChassisApi.For(v)));
+        Assert.Matches(@"\[Gauges\] shitbox net \d+: 5 of 5 gauge\(s\) bound", w.Log);
+    }
+
+    [Fact]
+    public void GaugesAndSwitchesWaitForTheCab()
+    {
+        using var w = new World(Fresh(null, "dinkler"), "shitbox");
+        ChassisApi.Register(new ChassisProfile { Code = "dinkler", Frame = "Nowhere", Interior = new InteriorProfile(),
+            Gauges = { new GaugeProfile { Name = "speed", Path = "Body" } },
+            Controls = { new ControlProfile { Name = "lights", Path = "Body", Action = "lights" } } });
+        var d = VehicleManager.Instance.SpawnAndReturnVehicle("dinkler", new Vector3(0f, 0f, 12f), Quaternion.identity, true);
+        w.Step(120);
+        Assert.Contains("frame 'Nowhere' not found - no interior.", w.Log);
+        Assert.False(BaseInterior.Ready(d, ChassisApi.For(d)));
+        Assert.DoesNotContain("[Gauges] dinkler", w.Log);
+        Assert.DoesNotContain("[Controls] dinkler", w.Log);
+    }
+
+    [Fact]
+    public void WindowTintRetintsWithoutARebuildAndNullPutsTheStockGlassBack()
+    {
+        using var w = new World(Fresh(null, "shitbox"), "shitbox");
+        var v = w.Vehicle(0);
+        var root = v.transform.Find(BaseInterior.RootName);
+        var stock = ChassisApi.Get("shitbox").Interior.Glass.Tint;
+        Assert.True(ChassisApi.SetWindowTint(v, new Color(1f, 0f, 0f, 0.5f)));
+        w.Step(30);
+        Assert.Equal("FF000080", ChassisApi.GetTuning(v, "tint"));
+        Assert.Equal(new Color(1f, 0f, 0f, 128 / 255f), Slot(v, "Body", 1).GetColor("_BaseColor"));
+        Assert.Equal(128 / 255f * BaseInterior.GlassInside, Slot(v, "Chassis_Lining", 1).GetColor("_BaseColor").a, 3);
+        Assert.Same(root, v.transform.Find(BaseInterior.RootName));
+        Assert.DoesNotContain("rebuilding", w.Log);
+        ChassisApi.SetWindowTint(v, null);
+        w.Step(30);
+        Assert.Equal(stock, Slot(v, "Body", 1).GetColor("_BaseColor"));
+        Assert.Equal(stock.a * BaseInterior.GlassInside, Slot(v, "Chassis_Lining", 1).GetColor("_BaseColor").a, 3);
+    }
+
+    [Fact]
+    public void AModsInteriorIsBuiltAtOnceConfiguredOnceAndRemovedAgain()
+    {
+        using var w = new World(Fresh(null, "shitbox"), "shitbox");
+        var v = w.Vehicle(0);
+        int configured = 0;
+        var changed = new List<string>();
+        Action<string> onChanged = changed.Add;
+        ChassisApi.Changed += onChanged;
+        try
+        {
+            ChassisApi.SetInterior("shitbox", lv =>
+            {
+                var cab = new GameObject("ModCab");
+                cab.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+                cab.AddComponent<MeshRenderer>();
+                return cab;
+            }, p => configured++);
+            w.Step();
+            Assert.NotNull(v.transform.Find(BaseInterior.RootName + "/ModCab"));
+            Assert.Null(v.transform.Find(BaseInterior.RootName + "/" + BaseInterior.WheelName));
+            w.Step(60);
+            Assert.Equal(1, configured);
+            Assert.Contains("shitbox", changed);
+            Assert.True(ChassisApi.RemoveInterior("shitbox"));
+            w.Step();
+            Assert.NotNull(v.transform.Find(BaseInterior.RootName + "/" + BaseInterior.WheelName));
+            Assert.False(ChassisApi.RemoveInterior("shitbox"));
+
+            Assert.Throws<ArgumentException>(() => ChassisApi.SetInterior("", lv => null));
+            Assert.Throws<ArgumentNullException>(() => ChassisApi.SetInterior("shitbox", null));
+            ChassisApi.SetInterior("shitbox", lv => throw new InvalidOperationException("no cab"));
+            w.Step();
+            Assert.Contains("the interior factory for 'shitbox' failed on shitbox net", w.Log);
+            Assert.Empty(v.transform.Find(BaseInterior.RootName).GetComponentsInChildren<MeshRenderer>(true));
+        }
+        finally
+        {
+            ChassisApi.Changed -= onChanged;
+            ChassisApi.RemoveInterior("shitbox");
+            Fresh(null, "shitbox")(null); // the profile the mod's configure emptied leaves with this test
+        }
+    }
+
+    [Fact]
+    public void ThePreferenceOffLeavesTheStockCarsAlone()
+    {
+        Action<string> before = Fresh("MelonPreferences.cfg|[Chassis]\nBaseInterior = false\n", "shitbox");
+        using var w = new World(before, "shitbox");
+        w.Step(60);
+        Assert.Contains("base interior off (preference BaseInterior)", w.Log);
+        Assert.Null(ChassisApi.Get("shitbox"));
+        Assert.Null(w.Vehicle(0).transform.Find(BaseInterior.RootName));
+        Assert.Equal("window_opaque", Slot(w.Vehicle(0), "Body", 1).name);
+    }
+
+    [Fact]
+    public void LeavingTheWorldForgetsTheBuiltInteriorsAndTheCutMeshes()
+    {
+        using var w = new World(Fresh(null, "shitbox"), "shitbox");
+        var cut = w.Vehicle(0).transform.Find("Body").GetComponent<MeshFilter>().sharedMesh;
+        Assert.EndsWith("_Chassis_open", cut.name);
+        Engine.LoadScene("Menu");
+        Assert.Contains("0 car(s) built", BaseInterior.Describe());
+        HostWorld.Load(Path.Combine(w.UserData, "Save"), "shitbox");
+        w.Step(2);
+        var again = w.Vehicle(0).transform.Find("Body").GetComponent<MeshFilter>().sharedMesh;
+        Assert.EndsWith("_Chassis_open", again.name);
+        Assert.NotSame(cut, again);
+    }
+}
