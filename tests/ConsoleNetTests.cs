@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Chassis.Api;
 using Chassis.Debugging;
 using Chassis.Instruments;
@@ -137,8 +136,7 @@ public class ConsoleNetTests
     [Fact]
     public void RegisteredOnceAsAChassisCommandThatReachesTheDispatcher()
     {
-        // Registration runs once a process; each test world has a fresh console, so start it over.
-        using var w = new World(_ => typeof(ConsoleRegistration).GetField("_done", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false));
+        using var w = new World();
         w.Step(30);
         var mine = Enumerable.Range(0, GameConsole.Commands.Count).Select(i => GameConsole.Commands[i])
             .Where(c => c.CommandWord == "chassis").ToList();

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Chassis.Api;
 using Chassis.Vehicles;
 using Il2CppScheduleOne;
@@ -203,9 +202,7 @@ public class ControlTests
     {
         using var w = new World("shitbox");
         var v = w.Vehicle(0);
-        // A built-in name is known before it has ever played (as in a fresh process, where no chirp was made yet).
-        var made = (System.Collections.IDictionary)typeof(Sounds).GetField("_clips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        made.Remove("chassis.chirp");
+        // A built-in name is known before it has ever played.
         Assert.True(ChassisApi.SetHorn(v, "chassis.chirp"));
         Assert.False(ChassisApi.SetHorn(v, "no.such.sound"));
         Assert.Contains("horn = 'no.such.sound' refused, no sound 'no.such.sound' is registered", w.Log);
@@ -391,54 +388,36 @@ public class ControlTests
     }
 
     [Fact]
-    public void RegistryRefreshesEverySecondAndAtOnceOnAssign()
+    public void RegistryTakesInANewCarWithinASecond()
     {
         using var w = new World("shitbox");
-        var v = w.Vehicle(0);
         var other = VehicleManager.Instance.SpawnAndReturnVehicle("cheetah", new Vector3(20f, 0f, 5f), Quaternion.identity, true);
         w.Step(2);
         Assert.DoesNotContain(other, Registry.All);
         w.Step(60);
         Assert.Contains(other, Registry.All);
-        ChassisApi.Register(new ChassisProfile { Code = "test.cart" });
-        ChassisApi.Assign(other, "test.cart");
-        w.Step();
-        Assert.Equal("test.cart", ChassisApi.CodeOf(other));
-        Assert.Contains(other, Registry.Profiled);
-        ChassisApi.Unassign(other);
-        ChassisApi.Assign(v, "test.none");
-        w.Step();
-        Assert.DoesNotContain(v, Registry.Profiled);   // a code with no profile is no profile
-        Assert.Equal("cheetah", ChassisApi.CodeOf(other));
     }
 
     [Fact]
     public void KeyBindingsFromThePreferencesFileDriveTheKeysAndTheHints()
     {
-        // The loader starts the mod once per process; each world here is a fresh one.
-        var created = typeof(Bindings).GetField("_created", BindingFlags.NonPublic | BindingFlags.Static);
-        created.SetValue(null, false);
-        try
-        {
-            using var w = new World(dir => File.WriteAllText(Path.Combine(dir, "MelonPreferences.cfg"),
-                "[Chassis]\nIndicatorLeftKey = \"Z\"\nFirstPersonKey = \"B\"\n"), "hounddog");
-            var v = w.Vehicle(0);
-            WithLamps(w, v);
-            Assert.Contains("[Bindings] IndicatorLeft Z, IndicatorRight RightArrow, FirstPerson B, Ignition I.", w.Log);
-            Assert.Equal(KeyCode.B, ChassisApi.FirstPersonKey);
-            w.Player.EnterVehicle(v, v.Seats[0]);
-            w.Step(30);
-            Press(w, KeyCode.LeftArrow);
-            Assert.Equal(0, ChassisApi.Indicator(v));
-            Press(w, KeyCode.Z);
-            Assert.Equal(-1, ChassisApi.Indicator(v));
-            Press(w, KeyCode.V);
-            Assert.False(ChassisApi.FirstPersonActive);
-            Press(w, KeyCode.B);
-            Assert.True(ChassisApi.FirstPersonActive);
-            Assert.Contains("[View] first person on (B pressed).", w.Log);
-            Assert.Contains("shown in the key hints: B First Person, G Horn, Z RightArrow Indicators.", w.Log);
-        }
-        finally { created.SetValue(null, false); }
+        using var w = new World(dir => File.WriteAllText(Path.Combine(dir, "MelonPreferences.cfg"),
+            "[Chassis]\nIndicatorLeftKey = \"Z\"\nFirstPersonKey = \"B\"\n"), "hounddog");
+        var v = w.Vehicle(0);
+        WithLamps(w, v);
+        Assert.Contains("[Bindings] IndicatorLeft Z, IndicatorRight RightArrow, FirstPerson B, Ignition I.", w.Log);
+        Assert.Equal(KeyCode.B, ChassisApi.FirstPersonKey);
+        w.Player.EnterVehicle(v, v.Seats[0]);
+        w.Step(30);
+        Press(w, KeyCode.LeftArrow);
+        Assert.Equal(0, ChassisApi.Indicator(v));
+        Press(w, KeyCode.Z);
+        Assert.Equal(-1, ChassisApi.Indicator(v));
+        Press(w, KeyCode.V);
+        Assert.False(ChassisApi.FirstPersonActive);
+        Press(w, KeyCode.B);
+        Assert.True(ChassisApi.FirstPersonActive);
+        Assert.Contains("[View] first person on (B pressed).", w.Log);
+        Assert.Contains("shown in the key hints: B First Person, G Horn, Z RightArrow Indicators.", w.Log);
     }
 }

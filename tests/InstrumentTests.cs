@@ -33,23 +33,12 @@ public class InstrumentTests
     private static float Read(LandVehicle v, string source) => ChassisApi.ReadGauge(v, source).Value;
     private static Controls.Bound Switch(LandVehicle v, string name) => Controls.Of(v).First(b => b.P.Name == name);
 
-    // Gauges and switches added to the fitted stock profile for one test; that profile outlives the world.
-    private sealed class Extra : IDisposable
+    // Gauges and switches added to the fitted stock profile, as a mod would.
+    private static void Extra(LandVehicle v, params object[] parts)
     {
-        private readonly ChassisProfile _p;
-        private readonly List<GaugeProfile> _g;
-        private readonly List<ControlProfile> _c;
-
-        internal Extra(LandVehicle v, params object[] parts)
-        {
-            _p = ChassisApi.For(v);
-            _g = new List<GaugeProfile>(_p.Gauges);
-            _c = new List<ControlProfile>(_p.Controls);
-            foreach (var o in parts) { if (o is GaugeProfile g) _p.Gauges.Add(g); else _p.Controls.Add((ControlProfile)o); }
-            ChassisApi.NotifyChanged(_p.Code);
-        }
-
-        public void Dispose() { _p.Gauges.Clear(); _p.Gauges.AddRange(_g); _p.Controls.Clear(); _p.Controls.AddRange(_c); }
+        var p = ChassisApi.For(v);
+        foreach (var o in parts) { if (o is GaugeProfile g) p.Gauges.Add(g); else p.Controls.Add((ControlProfile)o); }
+        ChassisApi.NotifyChanged(p.Code);
     }
 
     // A client's request arriving at the host over the carrier RPC.
@@ -112,7 +101,7 @@ public class InstrumentTests
         var v = w.Vehicle(0);
         w.Vehicle(1).transform.position = new Vector3(0f, 0f, -80f);    // beyond the 30 m the gauges turn in
         w.Step(60);
-        using var extra = new Extra(v, new GaugeProfile { Name = "clock", Kind = "digits", Path = "Chassis_LampLights", Source = "clock" },
+        Extra(v, new GaugeProfile { Name = "clock", Kind = "digits", Path = "Chassis_LampLights", Source = "clock" },
             new GaugeProfile { Name = "fuel", Kind = "digits", Path = "Chassis_LampLeft", Source = "test.none" });
         w.Player.EnterVehicle(v, v.Seats[0]);
         v.Rb.velocity = v.transform.forward * (50f / 3.6f);     // 70 km/h shown of 130
@@ -252,7 +241,7 @@ public class InstrumentTests
         using var w = new World("shitbox");
         var v = w.Vehicle(0);
         w.Step(60);
-        using var extra = new Extra(v, new ControlProfile { Name = "trip", Kind = "button", Path = "Chassis_LampLights", Action = "trip_reset" },
+        Extra(v, new ControlProfile { Name = "trip", Kind = "button", Path = "Chassis_LampLights", Action = "trip_reset" },
             new ControlProfile { Name = "fog", Kind = "toggle", Path = "Chassis_LampLeft", Action = "test.fog" });
         var uses = new List<string>();
         var fog = new List<float>();
@@ -350,7 +339,7 @@ public class InstrumentTests
         using var w = new World("shitbox", "cheetah");
         var v = w.Vehicle(0);
         w.Step(60);
-        using var extra = new Extra(v, new ControlProfile { Name = "fog", Kind = "toggle", Path = "Chassis_LampLeft" });
+        Extra(v, new ControlProfile { Name = "fog", Kind = "toggle", Path = "Chassis_LampLeft" });
         w.Step(2);
         v.transform.position += new Vector3(0f, 0f, 10f);
         w.Step(2);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Chassis.Api;
 using Chassis.Interior;
 using Il2CppScheduleOne;
@@ -14,27 +13,13 @@ namespace Chassis.Tests;
 
 public class InteriorTests
 {
-    // The profile registry lives as long as the process, as in the game, so profiles of earlier tests
-    // stay; this drops the given codes and has the files read again from this test's UserData.
-    static Action<string> Fresh(string file = null, params string[] codes) => userData =>
-    {
-        const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
-        foreach (var f in new[] { "_fromCode", "_profiles" })
-            foreach (var c in codes) ((Dictionary<string, ChassisProfile>)typeof(ChassisApi).GetField(f, S).GetValue(null)).Remove(c);
-        ((HashSet<string>)typeof(ChassisApi).GetField("_fromFile", S).GetValue(null)).Clear();
-        typeof(ChassisApi).GetField("_loaded", S).SetValue(null, false);
-        if (file == null) return;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(userData, file.Split('|')[0])));
-        File.WriteAllText(Path.Combine(userData, file.Split('|')[0]), file.Split('|')[1]);
-    };
-
     static Material Slot(LandVehicle v, string renderer, int slot) =>
         v.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == renderer).sharedMaterials[slot];
 
     [Fact]
     public void StockCarsAreMeasuredFittedAndRegistered()
     {
-        using var w = new World(Fresh(null, "shitbox", "hounddog"), "shitbox", "hounddog");
+        using var w = new World("shitbox", "hounddog");
         var p = ChassisApi.Get("shitbox");
         Assert.True(BaseInterior.IsFitted(p));
         Assert.Contains("fitted shitbox: window band (-0.750, 1.000, -1.450) .. (0.750, 1.750, 0.600), cushion 0.49", w.Log);
@@ -57,13 +42,13 @@ public class InteriorTests
         BaseInterior.FitToShell = false;
         try
         {
-            using var w = new World(Fresh(null, "shitbox"), "shitbox");
+            using var w = new World("shitbox");
             Assert.Equal(0.62f, Back(), 3);
             Assert.Contains("shitbox shell test (1 mesh(es), 52 triangle(s)): fit off.", w.Log);
             Assert.Contains("shitbox: 2 kit part(s) still reach out of the body.", w.Log);
         }
         finally { BaseInterior.FitToShell = true; }
-        using (var w = new World(Fresh(null, "shitbox"), "shitbox"))
+        using (var w = new World("shitbox"))
         {
             Assert.Equal(0.58f, Back(), 3);
             Assert.Equal(0.58f, ChassisApi.Get("shitbox").Interior.Parts.First(x => x.Kind == "dash").Position.z, 3);
@@ -75,8 +60,11 @@ public class InteriorTests
     [Fact]
     public void AFileOfTheSameCodeWinsAndAFitThatCannotMeasureIsNotRetried()
     {
-        const string json = "Chassis/shitbox.json|{\"Code\":\"shitbox\",\"Interior\":{\"Parts\":[{\"Kind\":\"bench\",\"Position\":[0,0.6,-0.5]}]}}";
-        using var w = new World(Fresh(json, "shitbox", "dinkler"), "shitbox");
+        using var w = new World(ud =>
+        {
+            Directory.CreateDirectory(Path.Combine(ud, "Chassis"));
+            File.WriteAllText(Path.Combine(ud, "Chassis", "shitbox.json"), "{\"Code\":\"shitbox\",\"Interior\":{\"Parts\":[{\"Kind\":\"bench\",\"Position\":[0,0.6,-0.5]}]}}");
+        }, "shitbox");
         Assert.False(BaseInterior.IsFitted(ChassisApi.Get("shitbox")));
         Assert.DoesNotContain("fitted shitbox", w.Log);
         Assert.Contains(": 2 kit renderer(s), 1 window slot(s) tinted, 1 shell(s) lined, underside y 0.30.", w.Log);
@@ -89,13 +77,12 @@ public class InteriorTests
         Assert.Single(w.Log.Split('\n'), l => l.Contains("dinkler has no window material - it keeps the vanilla cabin."));
         Assert.Null(ChassisApi.Get("dinkler"));
         Assert.Null(d.transform.Find(BaseInterior.RootName));
-        Fresh(null, "shitbox")(null); // the file's profile leaves with this test
     }
 
     [Fact]
     public void TheCabIsBuiltCutOpenGlazedLinedAndJoinsTheFirstLod()
     {
-        using var w = new World(Fresh(null, "shitbox", "hounddog"), "shitbox", "hounddog");
+        using var w = new World("shitbox", "hounddog");
         w.Step(70); // the vehicle lists refresh once a second
         var v = w.Vehicle(0);
         var root = v.transform.Find(BaseInterior.RootName);
@@ -120,7 +107,7 @@ public class InteriorTests
     [Fact]
     public void GaugesAndSwitchesWaitForTheCab()
     {
-        using var w = new World(Fresh(null, "dinkler"), "shitbox");
+        using var w = new World("shitbox");
         ChassisApi.Register(new ChassisProfile { Code = "dinkler", Frame = "Nowhere", Interior = new InteriorProfile(),
             Gauges = { new GaugeProfile { Name = "speed", Path = "Body" } },
             Controls = { new ControlProfile { Name = "lights", Path = "Body", Action = "lights" } } });
@@ -135,7 +122,7 @@ public class InteriorTests
     [Fact]
     public void WindowTintRetintsWithoutARebuildAndNullPutsTheStockGlassBack()
     {
-        using var w = new World(Fresh(null, "shitbox"), "shitbox");
+        using var w = new World("shitbox");
         var v = w.Vehicle(0);
         var root = v.transform.Find(BaseInterior.RootName);
         var stock = ChassisApi.Get("shitbox").Interior.Glass.Tint;
@@ -155,7 +142,7 @@ public class InteriorTests
     [Fact]
     public void AModsInteriorIsBuiltAtOnceConfiguredOnceAndRemovedAgain()
     {
-        using var w = new World(Fresh(null, "shitbox"), "shitbox");
+        using var w = new World("shitbox");
         var v = w.Vehicle(0);
         int configured = 0;
         var changed = new List<string>();
@@ -192,15 +179,13 @@ public class InteriorTests
         {
             ChassisApi.Changed -= onChanged;
             ChassisApi.RemoveInterior("shitbox");
-            Fresh(null, "shitbox")(null); // the profile the mod's configure emptied leaves with this test
         }
     }
 
     [Fact]
     public void ThePreferenceOffLeavesTheStockCarsAlone()
     {
-        Action<string> before = Fresh("MelonPreferences.cfg|[Chassis]\nBaseInterior = false\n", "shitbox");
-        using var w = new World(before, "shitbox");
+        using var w = new World(d => File.WriteAllText(Path.Combine(d, "MelonPreferences.cfg"), "[Chassis]\nBaseInterior = false\n"), "shitbox");
         w.Step(60);
         Assert.Contains("base interior off (preference BaseInterior)", w.Log);
         Assert.Null(ChassisApi.Get("shitbox"));
@@ -211,7 +196,7 @@ public class InteriorTests
     [Fact]
     public void LeavingTheWorldForgetsTheBuiltInteriorsAndTheCutMeshes()
     {
-        using var w = new World(Fresh(null, "shitbox"), "shitbox");
+        using var w = new World("shitbox");
         var cut = w.Vehicle(0).transform.Find("Body").GetComponent<MeshFilter>().sharedMesh;
         Assert.EndsWith("_Chassis_open", cut.name);
         Engine.LoadScene("Menu");

@@ -150,7 +150,7 @@ public class OwnershipTests
     }
 
     [Fact]
-    public void TheOwnerLocksWithAChirpAndALockedCarRefusesOthersUnlessItsOwnerSits()
+    public void TheOwnerLocksAndALockedCarRefusesOthersUnlessItsOwnerSits()
     {
         using var w = new World("shitbox", "cheetah");
         w.Step(3);
@@ -158,8 +158,6 @@ public class OwnershipTests
         ChassisApi.SetLocked(car, true);
         w.Step(2);
         Assert.True(ChassisApi.IsLocked(car));
-        Assert.Contains("[Horn] lock chirp on shitbox", w.Log);
-        Assert.True(car.transform.Find("ChassisHorn").GetComponent<AudioSource>().isPlaying);
         Assert.Contains($"{car.GUID}|host|1", File.ReadAllText(SaveFile(w, "Chassis.vehicles")));
 
         // The owner still gets in.

@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using Chassis.Api;
 using Chassis.Vehicles;
 using Newtonsoft.Json.Linq;
@@ -12,24 +10,10 @@ using Xunit;
 namespace Chassis.Tests;
 
 /// Vehicle profiles: files in UserData/Chassis, registration, assignment and seat fitting.
-public class ProfileTests : IDisposable
+public class ProfileTests
 {
-    // ChassisApi loads the profiles once a process; every test world stands for a fresh game start,
-    // and the next test (of any class) gets one too.
-    static void Fresh()
-    {
-        const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
-        typeof(ChassisApi).GetField("_loaded", S).SetValue(null, false);
-        ((IDictionary)typeof(ChassisApi).GetField("_profiles", S).GetValue(null)).Clear();
-        ((IDictionary)typeof(ChassisApi).GetField("_fromCode", S).GetValue(null)).Clear();
-        ((HashSet<string>)typeof(ChassisApi).GetField("_fromFile", S).GetValue(null)).Clear();
-    }
-
-    public void Dispose() => Fresh();
-
     static Action<string> Files(params (string name, string json)[] files) => userData =>
     {
-        Fresh();
         Directory.CreateDirectory(Path.Combine(userData, "Chassis"));
         foreach (var (name, json) in files) File.WriteAllText(Path.Combine(userData, "Chassis", name), json);
     };
@@ -63,7 +47,7 @@ public class ProfileTests : IDisposable
     [Fact]
     public void RegisterSaveEditAndReloadRaiseChanged()
     {
-        using var w = new World(Files());
+        using var w = new World();
         var changed = new List<string>();
         Action<string> seen = changed.Add;
         ChassisApi.Changed += seen;
@@ -97,7 +81,7 @@ public class ProfileTests : IDisposable
     [Fact]
     public void AnAssignedCarUsesAnotherProfileUntilUnassigned()
     {
-        using var w = new World(Files(), "shitbox");
+        using var w = new World("shitbox");
         w.Step(90);
         var v = w.Vehicle(0);
         try
@@ -126,7 +110,7 @@ public class ProfileTests : IDisposable
     [Fact]
     public void FitSeatFromTheCarsSeatOrFromAPoint()
     {
-        using var w = new World(Files(), "shitbox");
+        using var w = new World("shitbox");
         var v = w.Vehicle(0);
         var at = v.transform.InverseTransformPoint(v.Seats[1].transform.position);
 

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Chassis.Api;
 using Chassis.Net;
 using Chassis.Rideables;
@@ -28,19 +26,6 @@ public class RideableTests
     static LandVehicle Chair() => Object.FindObjectsOfType<LandVehicle>().FirstOrDefault(WheelchairType.Is);
     static Rigidbody Prop() => Object.FindObjectsOfType<Rigidbody>().First(r => r.name == "Wheelchair");
     static Transform Named(Component c, string name) => c.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
-
-    // The profile tables start over, so this world's files are read at its start.
-    static Action<string> Fresh(string json) => userData =>
-    {
-        const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
-        foreach (var f in new[] { "_fromCode", "_profiles" })
-            ((Dictionary<string, ChassisProfile>)typeof(ChassisApi).GetField(f, S).GetValue(null)).Remove(Code);
-        ((HashSet<string>)typeof(ChassisApi).GetField("_fromFile", S).GetValue(null)).Clear();
-        typeof(ChassisApi).GetField("_loaded", S).SetValue(null, false);
-        if (json == null) return;
-        Directory.CreateDirectory(Path.Combine(userData, "Chassis"));
-        File.WriteAllText(Path.Combine(userData, "Chassis", Code + ".json"), json);
-    };
 
     [Fact]
     public void TheHullIsAShrunkShitboxOnTheSpawnListAndWearsThePropsLook()
@@ -82,7 +67,7 @@ public class RideableTests
     [Fact]
     public void TheShippedProfileIsRegisteredAtStartAndAFileOfTheSameCodeWins()
     {
-        using (var w = new World(Fresh(null)))
+        using (var w = new World())
         {
             SeatProfile seat = ChassisApi.Get(Code).Seats[0];
             Assert.Equal("Sitting", seat.Pose);
@@ -93,7 +78,11 @@ public class RideableTests
             Assert.True(ChassisApi.PoseAsPusher(guest, chair));
             Assert.Equal(chair, ChassisApi.PushedBy(guest));
         }
-        using (var w = new World(Fresh("{ \"Code\": \"chassis_wheelchair\", \"Seats\": [ { \"Index\": 0, \"Pose\": \"Lying\" } ] }")))
+        using (var w = new World(ud =>
+        {
+            Directory.CreateDirectory(Path.Combine(ud, "Chassis"));
+            File.WriteAllText(Path.Combine(ud, "Chassis", Code + ".json"), "{ \"Code\": \"chassis_wheelchair\", \"Seats\": [ { \"Index\": 0, \"Pose\": \"Lying\" } ] }");
+        }))
         {
             Assert.Equal("Lying", ChassisApi.Get(Code).Seats[0].Pose);
             Assert.Contains("'chassis_wheelchair' registered by a mod, but UserData/Chassis/chassis_wheelchair.json overrides it", w.Log);
@@ -102,8 +91,6 @@ public class RideableTests
             Assert.False(ChassisApi.PoseAsPusher(w.Player, chair));
             Assert.Contains("chassis_wheelchair has no push profile", w.Log);
         }
-        Fresh(null)(null);   // the file's profile is not kept for the next world
-
     }
 
     [Fact]

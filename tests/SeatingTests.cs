@@ -27,8 +27,7 @@ public class SeatingTests
     static Transform Bone(Il2CppScheduleOne.AvatarFramework.Avatar a, string name) =>
         a.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
-    /// A copy of the vehicle's fitted profile under a code of its own, given to that vehicle only,
-    /// so no other test's cars see it.
+    /// A copy of the vehicle's fitted profile under a code of its own, given to that vehicle only.
     static ChassisProfile Own(LandVehicle v, string code, Action<ChassisProfile> edit)
     {
         var p = ChassisApi.For(v).Clone();

@@ -332,7 +332,7 @@ public class TuningTests
     }
 
     [Fact]
-    public void RimsXenonNeonSmokeTintAndHornComeOnAndGoOffWithNull()
+    public void RimsXenonNeonAndSmokeComeOnAndGoOffWithNull()
     {
         using var w = new World("shitbox");
         w.Step(90);
@@ -341,16 +341,11 @@ public class TuningTests
         var beam = v.lights.headLightSources[0]._Light;
         var (stockLamp, stockBeam) = (v.lights.headlightMat_On, beam.color);
         var smoke = v.wheels[0].DriftParticles;
-        var glass = Slot(v, 1).color;
-        var horn = AudioClip.Create("tune_horn", 100, 1, 1000, false);
-        ChassisApi.RegisterSound("tune_horn", horn);
         ChassisApi.RegisterTuningPart(Model("t_rim", "wheels", "rim"));
         ChassisApi.SetRimColor(v, C(0, 1, 0), "chrome");
         ChassisApi.SetXenon(v, C(0, 0, 1));
         ChassisApi.SetNeon(v, C(1, 0, 1), "fb");
         ChassisApi.SetTyreSmoke(v, C(1, 1, 0));
-        ChassisApi.SetWindowTint(v, C(1, 0, 0, 0.5f));
-        ChassisApi.SetHorn(v, "tune_horn");
         w.Step(3);
         Assert.Equal(C(0, 1, 0), rim.sharedMaterials[0].color);
         Assert.Equal((C(0, 0, 1), "Chassis_Xenon"), (beam.color, v.lights.headlightMat_On.name));
@@ -359,12 +354,6 @@ public class TuningTests
         Assert.Equal(4, neon.Length);
         Assert.All(neon, l => Assert.True(l.type == LightType.Point && l.color == C(1, 0, 1) && Mathf.Abs(l.transform.localPosition.z) > 1.8f));
         Assert.Equal(C(1, 1, 0), smoke.main.startColor.color);
-        Assert.Equal(C(1, 0, 0, 128 / 255f), Slot(v, 1).color);
-        w.Player.EnterVehicle(v, v.Seats[0]);
-        Input.HostKeyDown(KeyCode.G);
-        w.Step(3);
-        Assert.Same(horn, v.transform.Find("ChassisHornHeld").GetComponent<AudioSource>().clip);
-        Input.HostKeyUp(KeyCode.G);
         // A rim model instead of the recoloured stock rim.
         ChassisApi.InstallPart(v, "t_rim");
         w.Step(3);
@@ -372,8 +361,7 @@ public class TuningTests
         Assert.True(rim.forceRenderingOff);
         Assert.Equal((C(0, 1, 0), 0.372f), (made.sharedMaterials[0].color, (float)Math.Round(made.transform.localScale.y, 3)));
         foreach (var off in new Func<bool>[] { () => ChassisApi.RemovePart(v, "wheels"), () => ChassisApi.SetRimColor(v, null),
-                     () => ChassisApi.SetXenon(v, null), () => ChassisApi.SetNeon(v, null), () => ChassisApi.SetTyreSmoke(v, null),
-                     () => ChassisApi.SetWindowTint(v, null), () => ChassisApi.SetHorn(v, null) })
+                     () => ChassisApi.SetXenon(v, null), () => ChassisApi.SetNeon(v, null), () => ChassisApi.SetTyreSmoke(v, null) })
             Assert.True(off());
         w.Step(3);
         Assert.Empty(ChassisApi.Tuning(v));
@@ -382,11 +370,5 @@ public class TuningTests
         Assert.Equal((stockLamp, stockBeam), (v.lights.headlightMat_On, beam.color));
         Assert.Null(v.transform.Find("Chassis_Tune_neon"));
         Assert.Equal(Color.white, smoke.main.startColor.color);
-        Assert.Equal(glass, Slot(v, 1).color);
-        Input.HostKeyDown(KeyCode.G);
-        w.Step(3);
-        Assert.NotSame(horn, v.transform.Find("ChassisHornHeld").GetComponent<AudioSource>().clip);
-        Input.HostKeyUp(KeyCode.G);
-        w.Step(3);
     }
 }

@@ -44,14 +44,17 @@ public sealed class World : IDisposable
     }
 
     // The mod's state that outlives a world in one process, as a new process starts it: the profile
-    // registry (what a test registered or changed), the fitted stock profiles, the once-logged relay line.
+    // registry (what a test registered or changed), the fitted stock profiles, the once-logged relay line,
+    // the console registration (each engine has a new console), the key bindings and the sound clips.
     static void Fresh()
     {
         const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
         foreach (var (t, names) in new[] {
             (typeof(ChassisApi), "_profiles _fromFile _fromCode _configure _configuredProfiles _loaded"),
             (typeof(Interior.BaseInterior), "_fitted _fittedCodes"),
-            (typeof(Vehicles.Indicators), "_relayPhase _relayFailed _relayLogged _noCamera") })
+            (typeof(Vehicles.Indicators), "_relayPhase _relayFailed _relayLogged _noCamera"),
+            (typeof(Debugging.ConsoleRegistration), "_done"), (typeof(Vehicles.Bindings), "_created"),
+            (typeof(Vehicles.Sounds), "_clips _missing") })
             foreach (var f in names.Split(' ').Select(n => t.GetField(n, S) ?? throw new MissingFieldException(t.Name, n)))
                 if (f.FieldType == typeof(bool)) f.SetValue(null, false);
                 else f.FieldType.GetMethod("Clear").Invoke(f.GetValue(null), null);

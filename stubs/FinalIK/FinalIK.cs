@@ -85,7 +85,7 @@ namespace Il2CppRootMotion.FinalIK
     /// An arm or a leg: a trigonometric chain whose bend plane a modifier can pick.
     public class IKSolverLimb : IKSolverTrigonometric
     {
-        public enum BendModifier { Animation, Target, Parent, Arm, Goal }
+        public enum BendModifier { Animation, Goal = 4 }
 
         public BendModifier bendModifier = BendModifier.Animation;
         public float bendModifierWeight = 1f;

@@ -38,8 +38,6 @@ namespace Il2CppFishNet
         public static ServerManager ServerManager => NetworkManager.ServerManager;
         public static ClientManager ClientManager => NetworkManager.ClientManager;
         public static bool IsServer => ServerManager.Started;
-        public static bool IsClient => ClientManager.Started;
-        public static bool IsHost => IsServer && IsClient;
     }
 }
 
@@ -59,7 +57,6 @@ namespace Il2CppFishNet.Managing.Client
     {
         /// The host's own client, id 0.
         public NetworkConnection Connection { get; } = new NetworkConnection(0, true);
-        public bool Started { get; private set; } = true;
     }
 }
 
@@ -81,9 +78,6 @@ namespace Il2CppFishNet.Managing.Server
             if (local != null && !Clients.ContainsKey(local.ClientId)) Clients[local.ClientId] = local;
         }
 
-        /// Stopping the server leaves this machine a plain client (the client path of the mod).
-        public bool StopConnection(bool sendDisconnectMessage) { bool was = Started; Started = false; return was; }
-        public bool StartConnection() { bool was = Started; Started = true; return !was; }
 
         /// Host side (not FishNet API): another machine joins; its connection owns the objects spawned for it.
         public NetworkConnection HostAddClient()

@@ -72,7 +72,6 @@ namespace Il2CppFishNet.Object
             }
         }
 
-        public NetworkConnection Owner { get { NetworkObject n = NetworkObject; return n != null ? n.Owner : null; } }
         public bool IsOwner { get { NetworkObject n = NetworkObject; return n != null && n.IsOwner; } }
     }
 }

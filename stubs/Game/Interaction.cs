@@ -11,7 +11,7 @@ namespace Il2CppScheduleOne.Interaction
     /// Something the player can look at and use: the prompt text and state, and the hover/use events.
     public class InteractableObject : MonoBehaviour
     {
-        public enum EInteractableState { Default, Invalid, Disabled, Label }
+        public enum EInteractableState { Default, Invalid, Disabled }
 
         public string message = "Interact";
         public EInteractableState interactionState = EInteractableState.Default;
@@ -86,7 +86,7 @@ namespace Il2CppScheduleOne.Core.Localization
 
 namespace Il2CppScheduleOne.UI.Input
 {
-    public enum EInputPromptPosition { Left, Right }
+    public enum EInputPromptPosition { Left }
 
     /// One panel of key hints: its id, side and lines.
     public class InputPromptsData : ScriptableObject

@@ -74,7 +74,7 @@ namespace Il2CppScheduleOne.Weather
 
 namespace Il2CppScheduleOne.Core.Audio
 {
-    public enum EAudioType { Ambient, Music, SFX, UI, Voice }
+    public enum EAudioType { SFX = 2 }
 }
 
 namespace Il2CppScheduleOne.Audio
@@ -108,7 +108,7 @@ namespace Il2CppScheduleOne.Money
 
 namespace Il2CppScheduleOne.Quests
 {
-    public enum EQuestState { Inactive, Active, Completed, Failed, Expired, Cancelled }
+    public enum EQuestState { Inactive, Active }
 
     /// Quest states, synced by two RPCs. On the lone host each RPC runs its logic method at once,
     /// as the network layer does for the server's own calls.

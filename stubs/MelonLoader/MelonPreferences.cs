@@ -27,10 +27,6 @@ namespace MelonLoader
             return c;
         }
 
-        public static MelonPreferences_Entry<T> GetEntry<T>(string category_identifier, string entry_identifier)
-            => _categories.FirstOrDefault(x => x.Identifier == category_identifier)?.Entries
-                .FirstOrDefault(e => e.Identifier == entry_identifier) as MelonPreferences_Entry<T>;
-
         /// Writes every category and entry (and any value the file held for keys no entry has claimed).
         public static void Save()
         {

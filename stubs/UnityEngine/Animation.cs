@@ -6,7 +6,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
 
-public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+public enum WrapMode { Default = 0, ClampForever = 8 }
 
 public struct Keyframe
 {
@@ -27,7 +27,6 @@ public class AnimationCurve : Il2CppSystem.Object, Cloner.ICloneOnInstantiate
 
     public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
     public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
-    public int length => list.Count;
 
     public Il2CppStructArray<Keyframe> keys
     {

@@ -30,33 +30,31 @@ public enum KeyCode
 
 public static class Input
 {
-    static readonly HashSet<KeyCode> held = new(), down = new(), up = new(), pressOnce = new(), releaseNext = new();
+    static readonly HashSet<KeyCode> held = new(), down = new(), pressOnce = new(), releaseNext = new();
 
     public static bool GetKey(KeyCode key) => held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => up.Contains(key);
 
     /// Host: the key goes down this frame and stays held.
     public static void HostKeyDown(KeyCode key) { if (held.Add(key)) down.Add(key); }
     /// Host: the key comes up this frame.
-    public static void HostKeyUp(KeyCode key) { if (held.Remove(key)) up.Add(key); }
+    public static void HostKeyUp(KeyCode key) => held.Remove(key);
     /// Host: down this frame, released at the end of the next frame step.
     public static void HostPress(KeyCode key) { HostKeyDown(key); pressOnce.Add(key); }
 
     internal static void EndFrame()
     {
         down.Clear();
-        up.Clear();
-        foreach (var k in releaseNext) if (held.Remove(k)) up.Add(k);
+        foreach (var k in releaseNext) held.Remove(k);
         releaseNext.Clear();
         releaseNext.UnionWith(pressOnce);
         pressOnce.Clear();
     }
 
-    internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); pressOnce.Clear(); releaseNext.Clear(); }
+    internal static void Reset() { held.Clear(); down.Clear(); pressOnce.Clear(); releaseNext.Clear(); }
 }
 
-public enum CursorLockMode { None, Locked, Confined }
+public enum CursorLockMode { None, Locked }
 
 public static class Cursor
 {

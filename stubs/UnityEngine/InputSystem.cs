@@ -6,7 +6,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public class InputControl : Il2CppSystem.Object
     {
@@ -64,7 +64,7 @@ namespace UnityEngine.InputSystem
     public struct InputBinding
     {
         public string path { get; set; }
-        [Flags] public enum DisplayStringOptions { DontUseShortDisplayNames = 1, DontOmitDevice = 2, DontIncludeInteractions = 4, IgnoreBindingOverrides = 8 }
+        [Flags] public enum DisplayStringOptions { DontIncludeInteractions = 4 }
     }
 
     public sealed class InputAction : Il2CppSystem.Object
@@ -141,8 +141,6 @@ namespace UnityEngine.InputSystem
             list.Add(a);
             return a;
         }
-        public void Enable() { foreach (var a in list) a.Enable(); }
-        public void Disable() { foreach (var a in list) a.Disable(); }
     }
 
     public class InputActionAsset : ScriptableObject
@@ -189,7 +187,6 @@ namespace UnityEngine.InputSystem.Utilities
         readonly T[] items;
         public ReadOnlyArray(T[] array) { items = array ?? Array.Empty<T>(); }
         public int Count => items?.Length ?? 0;
-        public T this[int index] => items[index];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(items ?? Array.Empty<T>())).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

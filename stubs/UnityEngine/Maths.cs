@@ -12,7 +12,6 @@ public struct Vector2
     public static Vector2 zero => new(0, 0);
     public float magnitude => MathF.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
-    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? new Vector2(x / m, y / m) : zero; } }
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
@@ -65,12 +64,6 @@ public struct Vector3
         return d < 1e-15f ? zero : n * (Dot(v, n) / d);
     }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) => v - Project(v, planeNormal);
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        float d = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (d < 1e-15f) return 0f;
-        return MathF.Acos(Math.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
-    }
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -253,8 +246,6 @@ public struct Matrix4x4
 {
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-    public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-
     public float this[int row, int column] { get => this[row + column * 4]; set => this[row + column * 4] = value; }
     public float this[int index]
     {
@@ -377,7 +368,6 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1, 1);
     public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-    public static Color clear => new(0, 0, 0, 0);
     public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
     public static Color Lerp(Color a, Color b, float t)
     {

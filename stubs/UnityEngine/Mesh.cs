@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -185,13 +185,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        // Unity's `mesh` instantiates a private copy on first access.
-        Mesh own;
-        public Mesh mesh
-        {
-            get { if (sharedMesh != null && !ReferenceEquals(own, sharedMesh)) { own = Object.Instantiate(sharedMesh); sharedMesh = own; } return sharedMesh; }
-            set => sharedMesh = own = value;
-        }
     }
 
     /// Placeholder geometry for CreatePrimitive.
@@ -222,8 +215,8 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord3 = 7 }
+    public enum VertexAttributeFormat { Float32 }
 
     public struct VertexAttributeDescriptor
     {

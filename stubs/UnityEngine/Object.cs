@@ -10,8 +10,7 @@ namespace UnityEngine;
 [Flags]
 public enum HideFlags
 {
-    None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-    DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+    None = 0, DontUnloadUnusedAsset = 32
 }
 
 public class Object : Il2CppSystem.Object
@@ -93,7 +92,7 @@ internal static class ArrayWrap
     internal static Il2CppArrayBase<T> Wrap<T>(this T[] a) => new Arr<T>(a);
 }
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Cube = 3 }
 
 public sealed class GameObject : Object
 {

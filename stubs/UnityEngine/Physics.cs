@@ -6,8 +6,8 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
 
-public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum RigidbodyInterpolation { None }
+public enum QueryTriggerInteraction { Ignore = 1 }
 
 public class Rigidbody : Component
 {
@@ -62,13 +62,6 @@ public class BoxCollider : Collider
     public Vector3 center { get; set; }
     public Vector3 size { get; set; } = Vector3.one;
     internal override Bounds LocalBox => new(center, size);
-}
-
-public class SphereCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-    internal override Bounds LocalBox => new(center, Vector3.one * radius * 2f);
 }
 
 public class CapsuleCollider : Collider
@@ -130,7 +123,6 @@ public struct RaycastHit
     public float distance { get; set; }
     // Unity keeps the collider as an instance id, which keeps the struct blittable.
     public Collider collider => Engine.ById(colliderId) as Collider;
-    public Transform transform => collider?.transform;
 }
 
 public static class Physics

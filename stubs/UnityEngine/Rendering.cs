@@ -27,12 +27,7 @@ namespace UnityEngine
             get => shared.Length > 0 ? shared[0] : null;
             set { if (shared.Length == 0) shared = new Material[1]; else shared = (Material[])shared.Clone(); shared[0] = value; instanced = false; }
         }
-        // Like Unity, the first access to `material(s)` gives this renderer its own copies.
-        public Il2CppReferenceArray<Material> materials
-        {
-            get { Instance(); return (Material[])shared.Clone(); }
-            set { sharedMaterials = value; instanced = true; }
-        }
+        // Like Unity, the first access to `material` gives this renderer its own copies.
         public Material material
         {
             get { Instance(); return sharedMaterial; }
@@ -67,13 +62,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Mesh BoundsMesh => sharedMesh;
-    }
-
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
 
     public class Material : Object
     {
@@ -156,13 +145,12 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
         public TextureFormat format { get; }
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width; this.height = height; format = textureFormat;
@@ -203,16 +191,15 @@ namespace UnityEngine
     public class LODGroup : Component
     {
         LOD[] lods = Array.Empty<LOD>();
-        public bool enabled { get; set; } = true;
         // Unity hands out copies: changes count only once given back through SetLODs.
         public Il2CppReferenceArray<LOD> GetLODs() => lods.Select(Copy).ToArray();
         public void SetLODs(Il2CppReferenceArray<LOD> scriptingLODs) => lods = ((LOD[])scriptingLODs).Select(Copy).ToArray();
         static LOD Copy(LOD l) => new(l.screenRelativeTransitionHeight, l.renderers == null ? null : (Renderer[])((Renderer[])l.renderers).Clone());
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None }
+    public enum LightRenderMode { ForcePixel = 1 }
 
     public class Light : Behaviour
     {
@@ -222,7 +209,6 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
         public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
     }
 
     public class ReflectionProbe : Behaviour
@@ -243,7 +229,6 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float intensity { get; set; } = 1f;
         /// Starts a render; with no GPU it counts as done from the next frame on.
         public int RenderProbe() { int id = ++nextRender; renders[id] = Time.frameCount; return id; }
         public bool IsFinishedRendering(int renderId) => !renders.TryGetValue(renderId, out var f) || Time.frameCount > f;
@@ -286,12 +271,12 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum ReflectionProbeMode { Baked, Realtime, Custom }
-    public enum ReflectionProbeRefreshMode { OnAwake, EveryFrame, ViaScripting }
-    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce, IndividualFaces, NoTimeSlicing }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly = 3 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeMode { Baked, Realtime }
+    public enum ReflectionProbeRefreshMode { ViaScripting = 2 }
+    public enum ReflectionProbeTimeSlicingMode { IndividualFaces = 1 }
     public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
+    public enum BlendMode { Zero, One, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off, Front }
 }
