@@ -163,9 +163,17 @@ public class InteriorTests
             w.Step(60);
             Assert.Equal(1, configured);
             Assert.Contains("shitbox", changed);
+            Assert.Empty(ChassisApi.Get("shitbox").Gauges);
+            changed.Clear();
             Assert.True(ChassisApi.RemoveInterior("shitbox"));
             w.Step();
             Assert.NotNull(v.transform.Find(BaseInterior.RootName + "/" + BaseInterior.WheelName));
+            var stock = ChassisApi.Get("shitbox");
+            Assert.True(BaseInterior.IsFitted(stock));
+            Assert.NotEmpty(stock.Gauges);
+            Assert.NotEmpty(stock.Controls);
+            Assert.Equal(BaseInterior.WheelName, stock.Steering?.Path);
+            Assert.Contains("shitbox", changed);
             Assert.False(ChassisApi.RemoveInterior("shitbox"));
 
             Assert.Throws<ArgumentException>(() => ChassisApi.SetInterior("", lv => null));

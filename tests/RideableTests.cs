@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Chassis.Api;
@@ -186,30 +187,40 @@ public class RideableTests
     [Fact]
     public void APushersStickDrivesTheChairAndTheHostRulesWhoPushes()
     {
-        using var w = new World();
-        Player guest = Player.Create("Guest", "guest", false), other = Player.Create("Other", "other", false);
-        string g = Ids.Of(guest).ToString(), o = Ids.Of(other).ToString();
-        InteractableObject.HostInteract(w.Player);   // the local player sits
-        w.Step(3);
-        LandVehicle chair = Chair();
-        string id = Ids.Of(chair).ToString();
+        CultureInfo was = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("sv-SE"); // its minus sign is U+2212
+        try
+        {
+            using var w = new World();
+            Player guest = Player.Create("Guest", "guest", false), other = Player.Create("Other", "other", false);
+            string g = Ids.Of(guest).ToString(), o = Ids.Of(other).ToString();
+            InteractableObject.HostInteract(w.Player);   // the local player sits
+            w.Step(3);
+            LandVehicle chair = Chair();
+            string id = Ids.Of(chair).ToString();
 
-        FromClient("req.push", id, g, "1");
-        FromClient("req.push", id, o, "1");
-        Assert.Contains("already has pusher " + g + ", push from player " + o + " dropped", w.Log);
-        FromClient("req.push", id, o, "0");
-        Assert.Contains("player " + o + " is not pushing net " + id + ", release ignored", w.Log);
-        FromClient("req.pushin", id, "1", "-1");
-        w.Step(10);
-        Assert.Equal(1f, chair.currentThrottle);
-        Assert.True(chair.CurrentSteerAngle < -5f);
+            FromClient("req.push", id, g, "1");
+            FromClient("req.push", id, o, "1");
+            Assert.Contains("already has pusher " + g + ", push from player " + o + " dropped", w.Log);
+            FromClient("req.push", id, o, "0");
+            Assert.Contains("player " + o + " is not pushing net " + id + ", release ignored", w.Log);
+            FromClient("req.pushin", id, "1", "-1");
+            w.Step(10);
+            Assert.Equal(1f, chair.currentThrottle);
+            Assert.True(chair.CurrentSteerAngle < -5f);
+            FromClient("req.pushin", id, "-1", "0");
+            w.Step(10);
+            Assert.Equal(-1f, chair.currentThrottle);
+            Assert.DoesNotContain("[Net] handling", w.Log);
 
-        w.Player.ExitVehicle();
-        w.Step(2);
-        Assert.Contains("[Push] host: pusher " + g + " lets go of net " + id + " (nobody sits).", w.Log);
-        Assert.False(Push.HasPusher(int.Parse(id)));
-        FromClient("req.push", id, g, "1");
-        Assert.Contains("[Push] host: net " + id + " is empty, push from player " + g + " dropped.", w.Log);
+            w.Player.ExitVehicle();
+            w.Step(2);
+            Assert.Contains("[Push] host: pusher " + g + " lets go of net " + id + " (nobody sits).", w.Log);
+            Assert.False(Push.HasPusher(int.Parse(id)));
+            FromClient("req.push", id, g, "1");
+            Assert.Contains("[Push] host: net " + id + " is empty, push from player " + g + " dropped.", w.Log);
+        }
+        finally { CultureInfo.CurrentCulture = was; }
     }
 
     [Fact]

@@ -181,6 +181,13 @@ public class TuningTests
         Assert.Equal("t_wing", ChassisApi.InstalledPart(v, "wing"));
         Assert.Equal(42f, v.maxSteeringAngle, 3);
         Assert.Equal("torque x1.1, steer x1.2, pitch x1.03", ChassisApi.TuningStatsOf(v).ToString());
+        // A tuned car given another code with Assign gets that code's parts built.
+        Assert.True(ChassisApi.InstallPart(other, "engine_1"));
+        w.Step(2);
+        ChassisApi.Assign(other, "shitbox");
+        Assert.True(ChassisApi.InstallPart(other, "t_wing"));
+        w.Step(2);
+        Assert.NotNull(other.transform.Find("Chassis_Tune_wing"));
         // The same id registered again replaces the part, and every car carrying it follows.
         wing.Stats = new TuningStats { Steer = 1.5f };
         ChassisApi.RegisterTuningPart(wing);

@@ -463,8 +463,10 @@ public static class ChassisApi
         bool had = BaseInterior.RemoveFactory(code);
         // A null code becomes "", because Dictionary.Remove throws on a null key.
         lock (_configure) _configure.Remove(code ?? string.Empty);
-        // Nothing is rebuilt when no interior was set, so a stray call does not disturb cars.
-        if (had) BaseInterior.Rebuild(code);
+        // Nothing is rebuilt when no interior was set, so a stray call does not disturb cars. A
+        // fitted stock code is fitted again, since the configure emptied its gauges and controls.
+        if (had && BaseInterior.IsFitted(Get(code))) BaseInterior.Refit(code);
+        else if (had) BaseInterior.Rebuild(code);
         return had;
     }
 

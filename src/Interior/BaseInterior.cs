@@ -131,9 +131,10 @@ namespace Chassis.Interior
 
         /// <summary>
         /// Fits every loaded vanilla car again, once per code, and rebuilds its interior. A car with a
-        /// profile of its own is kept. Returns how many codes were fitted.
+        /// profile of its own is kept. With <paramref name="only"/>, just that code. Returns how many
+        /// codes were fitted.
         /// </summary>
-        internal static int Refit()
+        internal static int Refit(string only = null)
         {
             int count = 0;
             // Several cars can share a code, and each code is fitted once per call. The set
@@ -147,7 +148,7 @@ namespace Chassis.Interior
                 }
                 var code = ChassisApi.CodeOf(lv);
                 // seen.Add runs only for vanilla codes, so a non-vanilla code never fills the set.
-                if (!VanillaCodes.Contains(code) || !seen.Add(code))
+                if (!VanillaCodes.Contains(code) || (only != null && !string.Equals(code, only, StringComparison.OrdinalIgnoreCase)) || !seen.Add(code))
                 {
                     continue;
                 }
@@ -167,9 +168,10 @@ namespace Chassis.Interior
                 }
                 // Clearing the failure mark lets a code that failed before be tried again.
                 _fitFailed.Remove(code);
-                FitVanilla(lv);
-                // The interior already built belongs to the previous fit.
+                // The interior already built belongs to the previous fit, and it is torn down
+                // first so the fit measures the stock body, not the built cab's tinted glass.
                 Rebuild(code);
+                FitVanilla(lv);
                 count++;
             }
             return count;

@@ -184,7 +184,7 @@ namespace Chassis.Rideables
         // A pusher's quantised input, relayed to every client.
         internal static void HostInput(int vehicle, Vector2 input)
             => ChassisNet.ToAll("pushin", new[] { vehicle.ToString(),
-                ((int)input.x).ToString(), ((int)input.y).ToString() });
+                ((int)input.x).ToString(System.Globalization.CultureInfo.InvariantCulture), ((int)input.y).ToString(System.Globalization.CultureInfo.InvariantCulture) });
 
         // A pusher whose chair is gone or empty, or who left the game, is released.
         private static void HostTick()
@@ -310,7 +310,7 @@ namespace Chassis.Rideables
             {
                 _sentInput = input;
                 ChassisNet.ToHost("req.pushin", new[] { _localVehicle.ToString(),
-                    ((int)input.x).ToString(), ((int)input.y).ToString() });
+                    ((int)input.x).ToString(System.Globalization.CultureInfo.InvariantCulture), ((int)input.y).ToString(System.Globalization.CultureInfo.InvariantCulture) });
             }
         }
 

@@ -77,6 +77,11 @@ internal static class Apply
             // A changed network id means the shown state now comes from another key, so Seen is
             // cleared to force a full re-apply.
             if (c.Id != id) { c.Id = id; c.Seen = -1; }              // the vehicle joined or left a session
+            // A code given by ChassisApi.Assign brings its own parts and paint targets, so the car
+            // is re-applied from scratch on them.
+            string code = ChassisApi.CodeOf(v);
+            if (!string.Equals(c.Code, code, System.StringComparison.OrdinalIgnoreCase))
+            { c.Code = code; c.PartsKey = ""; Paint.Retarget(c); }
             // Seen holds the last applied state version; -1 never matches, so it always triggers
             // All.
             if (c.Seen != version) { c.Seen = version; All(c); }

@@ -81,7 +81,7 @@ namespace Chassis.Tune
 
         // The next paint pass repaints on the new slot set - the stale ones go back first (the same
         // hand-back Restore uses), the same for the send state and the shown value.
-        private static void Retarget(Apply.Car c)
+        internal static void Retarget(Apply.Car c)
         {
             if (c == null) return;
             foreach (Slot x in c.PaintSlots) Release(x);
