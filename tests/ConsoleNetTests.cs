@@ -149,7 +149,7 @@ public class ConsoleNetTests
             mine[0].Execute(new L2 { "zones" });
             Assert.True(Cockpit.ShowZones);
             w.Step();
-            mine[0].Execute(new L2 { "chassis", "zones", "off" });
+            mine[0].Execute(new L2 { "zones", "off" });
             Assert.False(Cockpit.ShowZones);
             Assert.Contains("[Console] [Chassis] hit zones on", w.Log.Substring(at));
         }

@@ -1,6 +1,7 @@
 using System;
-using System.Reflection;
 using Chassis.Net;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
 using Xunit;
 
@@ -55,16 +56,19 @@ public class CoreTests
     }
 
     [Fact]
-    public void GuardLogsAFailureOnceAndCountsItsRepeatsUntilTheNextLine()
+    public void AFailingModuleIsLoggedOnceAndItsRepeatsCountedUntilTheNextLine()
     {
-        using var w = new World();
-        var guard = typeof(Core).GetMethod("Guard", BindingFlags.NonPublic | BindingFlags.Static);
-        Action boom = () => throw new InvalidOperationException("boom");
-        for (int i = 0; i < 4; i++) { guard.Invoke(null, new object[] { "test module", boom }); w.Step(); }
-        w.Step(400); // past the 5 s window
-        guard.Invoke(null, new object[] { "test module", boom });
-        string[] lines = w.Log.Split('\n');
-        Assert.Equal(2, Array.FindAll(lines, l => l.Contains("[Core] test module failed this frame")).Length);
-        Assert.Contains("test module failed this frame (and 3 more time(s) in the last 5 s)", w.Log);
+        using var w = new World("shitbox");
+        w.Step(30);
+        // The vehicle list gone: the registry fails on each refresh, once a second, for 7 s.
+        var manager = NetworkSingleton<VehicleManager>.Instance;
+        var list = manager.AllVehicles;
+        manager.AllVehicles = null;
+        w.Step(60 * 7);
+        manager.AllVehicles = list;
+        string[] lines = Array.FindAll(w.Log.Split('\n'), l => l.Contains("[Core] vehicles failed this frame"));
+        Assert.Equal(2, lines.Length);
+        Assert.Contains("[Core] vehicles failed this frame: System.NullReferenceException", lines[0]);
+        Assert.Contains("[Core] vehicles failed this frame (and 4 more time(s) in the last 5 s)", lines[1]);
     }
 }

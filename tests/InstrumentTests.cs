@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Chassis.Api;
 using Chassis.Instruments;
 using Chassis.Net;
@@ -205,7 +204,9 @@ public class InstrumentTests
         Look("lights");
         Assert.Equal("lights", Cockpit.Hovered?.P.Name);
         Assert.Contains(Switch(v, "lights").Outline, o => o.activeSelf);
-        var label = (TextMeshProUGUI)typeof(Cockpit).GetField("_label", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        // The name shown under the dot: the active text on the cockpit's own canvas.
+        var label = UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>()
+            .Single(t => t.transform.parent != null && t.transform.parent.name == "Chassis_CockpitDot");
         Assert.Equal("Lights", label.text);
         Click();
         Assert.True(v.lights.HeadlightsOn);

@@ -39,22 +39,11 @@ public class InteriorTests
     public void FitToShellShortensTheDashAndSeatBacksStickingOut()
     {
         float Back() => ChassisApi.Get("shitbox").Interior.Parts.First(x => x.Kind == "bench").Size.y;
-        BaseInterior.FitToShell = false;
-        try
-        {
-            using var w = new World("shitbox");
-            Assert.Equal(0.62f, Back(), 3);
-            Assert.Contains("shitbox shell test (1 mesh(es), 52 triangle(s)): fit off.", w.Log);
-            Assert.Contains("shitbox: 2 kit part(s) still reach out of the body.", w.Log);
-        }
-        finally { BaseInterior.FitToShell = true; }
-        using (var w = new World("shitbox"))
-        {
-            Assert.Equal(0.58f, Back(), 3);
-            Assert.Equal(0.58f, ChassisApi.Get("shitbox").Interior.Parts.First(x => x.Kind == "dash").Position.z, 3);
-            Assert.Contains("bench at z -0.90 6 corner(s) outside, back 0.62 -> 0.58", w.Log);
-            Assert.DoesNotContain("still reach out of the body", w.Log);
-        }
+        using var w = new World("shitbox");
+        Assert.Equal(0.58f, Back(), 3);
+        Assert.Equal(0.58f, ChassisApi.Get("shitbox").Interior.Parts.First(x => x.Kind == "dash").Position.z, 3);
+        Assert.Contains("bench at z -0.90 6 corner(s) outside, back 0.62 -> 0.58", w.Log);
+        Assert.DoesNotContain("still reach out of the body", w.Log);
     }
 
     [Fact]

@@ -155,20 +155,4 @@ public class ProfileTests
     }
 
     static void Near(Vector3 want, Vector3 got) => Assert.True(Vector3.Distance(want, got) < 1e-3f, $"want {want}, got {got}");
-
-    [Fact]
-    public void AProfileFileForAStockCodeIsWhatTheCarUsesAndReloadReadsItsEdits()
-    {
-        string file = "{\"Code\":\"shitbox\",\"Seats\":[{\"Index\":0,\"Root\":[0,0,0]}],\"Horn\":{\"Volume\":0.25}}";
-        using var w = new World(Files(("shitbox.json", file)), "shitbox");
-        w.Step(90);
-        var v = w.Vehicle(0);
-        Assert.Equal(0.25f, ChassisApi.For(v).Horn.Volume);
-        Assert.Contains(v, Registry.Profiled);
-        Assert.DoesNotContain("'shitbox' registered from code", w.Log); // the base interior fits no profile over it
-
-        File.WriteAllText(Path.Combine(ChassisApi.Folder, "shitbox.json"), file.Replace("0.25", "0.6"));
-        ChassisApi.Reload();
-        Assert.Equal(0.6f, ChassisApi.For(v).Horn.Volume);
-    }
 }

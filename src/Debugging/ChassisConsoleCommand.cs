@@ -27,18 +27,16 @@ internal sealed class ChassisConsoleCommand : Il2CppScheduleOne.Console.ConsoleC
 
     internal void Configure(string word, string description, string usage)
     {
-        _word = word ?? "";
-        _description = description ?? "";
-        _usage = usage ?? "";
+        _word = word;
+        _description = description;
+        _usage = usage;
     }
 
-    // The console may pass the words with or without the command word first; the dispatcher
-    // wants it first.
+    // The console hands over the words after the command word; the dispatcher wants it first.
     public override void Execute(Il2CppSystem.Collections.Generic.List<string> args)
     {
         string line = _word;
-        for (int i = 0; args != null && i < args.Count; i++)
-            if (i > 0 || !string.Equals(args[i], _word, StringComparison.OrdinalIgnoreCase)) line += " " + args[i];
+        for (int i = 0; i < args.Count; i++) line += " " + args[i];
         DebugConsolePatch.TryHandle(line);
     }
 }

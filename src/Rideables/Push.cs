@@ -418,11 +418,11 @@ namespace Chassis.Rideables
         [HarmonyPatch(typeof(LandVehicle), nameof(LandVehicle.UpdateSteerAngle))]
         private static class SteerPatch
         {
-            // On the client that drives a wheelchair: the debug steer if one is running, and the
-            // pusher's steer while the driver's own stick is centred.
             // The angle the chair ended last frame on, before the game's update moves it back.
             private static void Prefix(LandVehicle __instance, out float __state) => __state = __instance.CurrentSteerAngle;
 
+            // On the client that drives a wheelchair: the debug steer if one is running, and the
+            // pusher's steer while the driver's own stick is centred.
             private static void Postfix(LandVehicle __instance, float __state)
             {
                 // This part runs for any vehicle the local player drives, not only wheelchairs.

@@ -8,10 +8,9 @@ namespace Il2CppRootMotion
     /// The bones of a humanoid body, as the game assigns them.
     public class BipedReferences : Il2CppSystem.Object, Cloner.ICloneOnInstantiate
     {
-        public Transform root, pelvis, head;
+        public Transform root, head;
         public Transform leftThigh, leftCalf, leftFoot, rightThigh, rightCalf, rightFoot;
         public Transform leftUpperArm, leftForearm, leftHand, rightUpperArm, rightForearm, rightHand;
-        public Transform[] spine = new Transform[0];
 
         object Cloner.ICloneOnInstantiate.CloneForInstantiate(Func<object, object> copy) => FinalIK.Copies.Of(MemberwiseClone(), copy);
     }
@@ -38,14 +37,13 @@ namespace Il2CppRootMotion.FinalIK
         public IKSolverAim aim = new IKSolverAim();
         public Constraints pelvis = new Constraints();
 
-        /// Puts each limb's three bones and the pelvis on the body's references.
+        /// Puts each limb's three bones on the body's references.
         public void AssignReferences(BipedReferences references)
         {
             leftHand.SetChain(references.leftUpperArm, references.leftForearm, references.leftHand, references.root);
             rightHand.SetChain(references.rightUpperArm, references.rightForearm, references.rightHand, references.root);
             leftFoot.SetChain(references.leftThigh, references.leftCalf, references.leftFoot, references.root);
             rightFoot.SetChain(references.rightThigh, references.rightCalf, references.rightFoot, references.root);
-            pelvis.transform = references.pelvis;
         }
 
         object Cloner.ICloneOnInstantiate.CloneForInstantiate(Func<object, object> copy) => Copies.Of(MemberwiseClone(), copy);
@@ -99,7 +97,6 @@ namespace Il2CppRootMotion.FinalIK
     /// Position and rotation constraints on one bone (the pelvis).
     public class Constraints : Il2CppSystem.Object, Cloner.ICloneOnInstantiate
     {
-        public Transform transform;
         public float positionWeight, rotationWeight;
         object Cloner.ICloneOnInstantiate.CloneForInstantiate(Func<object, object> copy) => Copies.Of(MemberwiseClone(), copy);
     }

@@ -98,13 +98,11 @@ namespace Il2CppFishNet.Managing.Server
             nob.Spawned(ownerConnection);
         }
 
-        /// Despawns for every machine: destroyed, or only deactivated when it goes back to the pool.
+        /// Despawns for every machine: destroyed (the mod passes no despawn type, so the default).
         public void Despawn(GameObject go, Il2CppSystem.Nullable<DespawnType> despawnType = null)
         {
             if (go == null) return;
-            DespawnType how = despawnType != null && despawnType.HasValue ? despawnType.Value : DespawnType.Destroy;
-            if (how == DespawnType.Pool) go.SetActive(false);
-            else UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(go);
         }
     }
 }

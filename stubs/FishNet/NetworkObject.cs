@@ -19,7 +19,7 @@ namespace Il2CppFishNet.Object
 {
     using Il2CppFishNet.Connection;
 
-    public enum DespawnType : byte { Destroy = 0, Pool = 1 }
+    public enum DespawnType : byte { Destroy = 0 }
 
     /// The network identity of a root object: an ObjectId every machine agrees on, a prefab id, an owner.
     public class NetworkObject : MonoBehaviour

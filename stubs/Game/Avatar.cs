@@ -104,7 +104,7 @@ namespace Il2CppScheduleOne.AvatarFramework
             var ik = ikGo.AddComponent<AvatarIKController>();
             ik.BodyIK = ikGo.AddComponent<BipedIK>();
             BipedReferences r = ik.BodyIK.references;
-            r.root = root.transform; r.pelvis = hips; r.spine = new[] { spine, chest }; r.head = head;
+            r.root = root.transform; r.head = head;
             r.leftUpperArm = limbs["LeftUpper"]; r.leftForearm = limbs["LeftFore"]; r.leftHand = limbs["LeftHand"];
             r.rightUpperArm = limbs["RightUpper"]; r.rightForearm = limbs["RightFore"]; r.rightHand = limbs["RightHand"];
             r.leftThigh = limbs["LeftThigh"]; r.leftCalf = limbs["LeftCalf"]; r.leftFoot = limbs["LeftFoot"];

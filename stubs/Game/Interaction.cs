@@ -144,7 +144,6 @@ namespace Il2CppScheduleOne.UI.Input
             if (data == null || string.IsNullOrEmpty(data.Id) || HasActivePrompt(data.Id)) return;
             var module = new GameObject("Prompts_" + data.Id).AddComponent<InputPromptsModuleUI>();
             module.transform.SetParent(_inputPromptsUI.transform, false);
-            module.Position = position;
             foreach (InputPromptsDescriptorData d in data.Descriptors)
             {
                 var line = new GameObject("Line_" + d.DisplayName).AddComponent<InputPromptUI>();
@@ -154,7 +153,6 @@ namespace Il2CppScheduleOne.UI.Input
                 {
                     var pic = new GameObject("Key").AddComponent<InputPromptImage>();
                     pic.transform.SetParent(line.transform, false);
-                    pic.Action = a;
                     var label = new GameObject("Label");
                     label.transform.SetParent(pic.transform, false);
                     pic.Label = label.AddComponent<TextMeshProUGUI>();
@@ -183,7 +181,6 @@ namespace Il2CppScheduleOne.UI.Input
 
     public class InputPromptsModuleUI : MonoBehaviour
     {
-        public EInputPromptPosition Position;
         public Il2CppSystem.Collections.Generic.List<InputPromptUI> _activePrompts = new();
     }
 
@@ -195,7 +192,6 @@ namespace Il2CppScheduleOne.UI.Input
 
     public class InputPromptImage : MonoBehaviour
     {
-        public InputActionReference Action;
         public TextMeshProUGUI Label;
     }
 }

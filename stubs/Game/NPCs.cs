@@ -80,7 +80,7 @@ namespace Il2CppScheduleOne.NPCs
         public const float MaxHealth = 100f;
         public const float KnockOutSeconds = 30f;
         public float Health = MaxHealth;
-        public bool IsDead, IsKnockedOut, Invincible;
+        public bool IsDead, IsKnockedOut;
         float _wakeAt;
 
         NPC Npc => GetComponentInParent<NPC>();
@@ -88,7 +88,7 @@ namespace Il2CppScheduleOne.NPCs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamage(float damage, bool isLethal = true)
         {
-            if (IsDead || Invincible) return;
+            if (IsDead) return;
             Health = Mathf.Max(0f, Health - damage);
             if (Health > 0f) return;
             if (isLethal) Die(); else if (!IsKnockedOut) KnockOut();
@@ -97,7 +97,7 @@ namespace Il2CppScheduleOne.NPCs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Die()
         {
-            if (Invincible || IsDead) return;
+            if (IsDead) return;
             IsDead = true; IsKnockedOut = false; Health = 0f;
             NPC npc = Npc;
             DeadBehaviour dead = npc != null ? npc.GetComponent<DeadBehaviour>() : null;
@@ -108,7 +108,7 @@ namespace Il2CppScheduleOne.NPCs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void KnockOut()
         {
-            if (Invincible || IsDead) return;
+            if (IsDead) return;
             IsKnockedOut = true;
             _wakeAt = Time.time + KnockOutSeconds;
             NPC npc = Npc;
@@ -144,7 +144,6 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
     {
         public const float SecondsBeforeMedicalCentre = 10f;
         public bool Active;
-        public bool InMedicalCentre { get; private set; }
         float _activeFor;
 
         void Update() { if (Active) OnActiveTick(); }
@@ -161,7 +160,6 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         {
             NPC npc = GetComponentInParent<NPC>();
             Active = false;
-            InMedicalCentre = true;
             if (npc != null && npc.IsInVehicle) npc.ExitVehicle();
             if (npc != null && npc.Avatar != null) npc.Avatar.gameObject.SetActive(false);
         }

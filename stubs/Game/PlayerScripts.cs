@@ -134,7 +134,7 @@ public class PlayerCamera : PlayerSingleton<PlayerCamera>
     public Camera Camera;
 
     // In play the mouse looks around: the cursor is locked and hidden (a menu or the phone frees it).
-    void Awake() { Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false; }
+    void Awake() { Cursor.lockState = CursorLockMode.Locked; }
 
     void LateUpdate()
     {

@@ -60,14 +60,13 @@ namespace Il2CppScheduleOne.Weather
 {
     using Il2CppScheduleOne.Core.Weather;
 
-    /// The weather: one profile over the whole map while a weather volume is active (the host sets the rain).
+    /// The weather: one weather volume over the whole map, always active, with one profile (the host sets the rain).
     public class EnvironmentManager : NetworkSingleton<EnvironmentManager>
     {
         public readonly WeatherProfile Current = new();
-        public bool WeatherActive = true;
 
-        public bool HasActiveWeatherVolumes() => WeatherActive;
-        public WeatherProfile GetWeatherProfileFromPosition(Vector3 position) => WeatherActive ? Current : null;
+        public bool HasActiveWeatherVolumes() => true;
+        public WeatherProfile GetWeatherProfileFromPosition(Vector3 position) => Current;
         public void SetRain(float rainy) => Current.Conditions.Rainy = rainy;
     }
 }
@@ -82,17 +81,15 @@ namespace Il2CppScheduleOne.Audio
     using Il2CppScheduleOne.Core.Audio;
     using UnityEngine.Audio;
 
-    /// The volume sliders (0-1 per type, times the master) and the game's mixer group.
+    /// The volume sliders (0-1 per type, the master at full) and the game's mixer group.
     public class AudioManager : Singleton<AudioManager>
     {
-        public float MasterVolume = 1f;
         public readonly System.Collections.Generic.Dictionary<EAudioType, float> Volumes = new();
         public AudioMixerGroup MainGameMixer = new AudioMixerGroup();
 
         public float GetVolume(EAudioType type, bool scaled)
         {
-            float v = Volumes.TryGetValue(type, out float set) ? set : 1f;
-            return scaled ? v * MasterVolume : v;
+            return Volumes.TryGetValue(type, out float set) ? set : 1f;
         }
     }
 }

@@ -38,8 +38,6 @@ namespace Il2CppSystem
 
     public class Nullable<T> : Object where T : struct
     {
-        public bool HasValue { get; private set; }
-        public T Value { get; private set; }
         public Nullable() { }
     }
 }

@@ -9,20 +9,14 @@ namespace MelonLoader
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
 
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
-        { SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink; }
+        public MelonInfoAttribute(Type type, string name, string version, string author)
+        { SystemType = type; Name = name; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public string Developer { get; }
-        public string Name { get; }
-        public MelonGameAttribute(string developer = null, string name = null) { Developer = developer; Name = name; }
     }
 
     /// A mod: the loader sets its logger and Harmony instance, then calls these as the game runs.

@@ -18,11 +18,11 @@ namespace MelonLoader
         static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
         /// An existing category of that name, or a new one.
-        public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
+        public static MelonPreferences_Category CreateCategory(string identifier)
         {
             MelonPreferences_Category c = _categories.FirstOrDefault(x => x.Identifier == identifier);
             if (c != null) return c;
-            c = new MelonPreferences_Category(identifier, display_name ?? identifier);
+            c = new MelonPreferences_Category(identifier);
             _categories.Add(c);
             return c;
         }
@@ -89,17 +89,16 @@ namespace MelonLoader
     public class MelonPreferences_Category
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
         internal readonly List<MelonPreferences_Entry> Entries = new();
 
-        internal MelonPreferences_Category(string identifier, string displayName) { Identifier = identifier; DisplayName = displayName; }
+        internal MelonPreferences_Category(string identifier) { Identifier = identifier; }
 
         /// An existing entry of that name, or a new one holding the file's value if the file has a valid one, else the default.
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             MelonPreferences_Entry e = Entries.FirstOrDefault(x => x.Identifier == identifier);
             if (e != null) return (MelonPreferences_Entry<T>)e;
-            var entry = new MelonPreferences_Entry<T>(identifier, default_value, display_name ?? identifier, description);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value, description);
             Entries.Add(entry);
             string raw = MelonPreferences.Stored(Identifier, identifier);
             if (raw == null) MelonPreferences.Save(); // the file shows the new entry with its default, for the user to edit
@@ -112,11 +111,10 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
         public string Description { get; }
 
-        protected MelonPreferences_Entry(string identifier, string displayName, string description)
-        { Identifier = identifier; DisplayName = displayName; Description = description; }
+        protected MelonPreferences_Entry(string identifier, string description)
+        { Identifier = identifier; Description = description; }
 
         internal abstract string Encode();
         internal abstract bool Decode(string raw);
@@ -125,10 +123,9 @@ namespace MelonLoader
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
-        internal MelonPreferences_Entry(string identifier, T defaultValue, string displayName, string description)
-            : base(identifier, displayName, description) { DefaultValue = defaultValue; Value = defaultValue; }
+        internal MelonPreferences_Entry(string identifier, T defaultValue, string description)
+            : base(identifier, description) { Value = defaultValue; }
 
         // Strings and enum names are quoted, as TOML writes them; bools and numbers are bare, invariant.
         internal override string Encode()

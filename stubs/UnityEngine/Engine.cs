@@ -81,7 +81,6 @@ public static class Engine
         Time.Reset();
         Input.Reset();
         Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
         Physics.Reset();
         RenderSettings.Reset();
     }
@@ -146,7 +145,6 @@ public static class Time
     public static float time { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledTime { get; private set; }
-    public static float fixedTime { get; private set; }
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; private set; }
     static float frameDelta;
@@ -161,11 +159,11 @@ public static class Time
     // Inside FixedUpdate, Unity reports the fixed step as deltaTime and the fixed clock as time.
     static float frameTime;
     internal static float nextFixed;
-    internal static void BeginFixed() { frameTime = time; fixedTime = time = nextFixed; deltaTime = fixedDeltaTime; }
+    internal static void BeginFixed() { frameTime = time; time = nextFixed; deltaTime = fixedDeltaTime; }
     internal static void EndFixed() { nextFixed += fixedDeltaTime; time = frameTime; deltaTime = frameDelta; }
     internal static void Reset()
     {
-        time = deltaTime = unscaledTime = fixedTime = nextFixed = 0f;
+        time = deltaTime = unscaledTime = nextFixed = 0f;
         fixedDeltaTime = 0.02f; frameCount = 0;
     }
 }

@@ -59,5 +59,4 @@ public enum CursorLockMode { None, Locked }
 public static class Cursor
 {
     public static CursorLockMode lockState { get; set; }
-    public static bool visible { get; set; } = true;
 }

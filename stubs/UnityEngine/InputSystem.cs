@@ -71,12 +71,11 @@ namespace UnityEngine.InputSystem
     {
         readonly List<InputBinding> bindings = new();
         public string name { get; }
-        public InputActionType type { get; }
         public bool enabled { get; private set; }
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
-            this.name = name; this.type = type;
+            this.name = name;
             if (!string.IsNullOrEmpty(binding)) { Parse(binding); bindings.Add(new InputBinding { path = binding }); }
         }
 
@@ -157,12 +156,10 @@ namespace UnityEngine.InputSystem
 
     public class InputActionReference : ScriptableObject
     {
-        public InputAction action { get; private set; }
         public static InputActionReference Create(InputAction action)
         {
             if (action == null) return null;
             var r = CreateInstance<InputActionReference>();
-            r.action = action;
             r.name = action.name;
             return r;
         }

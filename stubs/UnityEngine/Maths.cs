@@ -12,16 +12,10 @@ public struct Vector2
     public static Vector2 zero => new(0, 0);
     public float magnitude => MathF.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
     public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
     public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
@@ -86,8 +80,6 @@ public struct Vector3Int : IEquatable<Vector3Int>
     public bool Equals(Vector3Int o) => x == o.x && y == o.y && z == o.z;
     public override bool Equals(object o) => o is Vector3Int v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public static bool operator ==(Vector3Int a, Vector3Int b) => a.Equals(b);
-    public static bool operator !=(Vector3Int a, Vector3Int b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y}, {z})";
 }
 
@@ -375,15 +367,9 @@ public struct Color
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(float d, Color c) => c * d;
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator /(Color c, float d) => new(c.r / d, c.g / d, c.b / d, c.a / d);
     public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
     public static bool operator !=(Color x, Color y) => !(x == y);
     public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
     public override bool Equals(object o) => o is Color c && this == c;
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);

@@ -112,7 +112,7 @@ namespace UnityEngine
         }
 
         public Il2CppStructArray<VertexAttributeDescriptor> GetVertexAttributes()
-            => Layout().Select(a => new VertexAttributeDescriptor(a.attr, VertexAttributeFormat.Float32, a.dim, 0)).ToArray();
+            => Layout().Select(a => new VertexAttributeDescriptor(a.attr, VertexAttributeFormat.Float32, a.dim)).ToArray();
         public bool HasVertexAttribute(VertexAttribute attr) => Layout().Any(a => a.attr == attr);
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => VertexAttributeFormat.Float32;
         public int GetVertexAttributeOffset(VertexAttribute attr)
@@ -148,7 +148,7 @@ namespace UnityEngine
             }
             var bytes = new byte[f.Length * 4];
             Buffer.BlockCopy(f, 0, bytes, 0, bytes.Length);
-            return new GraphicsBuffer(bytes, verts.Length, step * 4);
+            return new GraphicsBuffer(bytes, verts.Length);
         }
 
         // Indices are stored relative to each submesh's base vertex, as on the GPU.
@@ -158,7 +158,7 @@ namespace UnityEngine
             byte[] bytes;
             if (indexFormat == IndexFormat.UInt32) { bytes = new byte[all.Length * 4]; Buffer.BlockCopy(all, 0, bytes, 0, bytes.Length); }
             else { var u = all.Select(i => (ushort)i).ToArray(); bytes = new byte[u.Length * 2]; Buffer.BlockCopy(u, 0, bytes, 0, bytes.Length); }
-            return new GraphicsBuffer(bytes, all.Length, indexFormat == IndexFormat.UInt32 ? 4 : 2);
+            return new GraphicsBuffer(bytes, all.Length);
         }
     }
 
@@ -166,8 +166,7 @@ namespace UnityEngine
     {
         byte[] data;
         public int count { get; }
-        public int stride { get; }
-        internal GraphicsBuffer(byte[] data, int count, int stride) { this.data = data; this.count = count; this.stride = stride; }
+        internal GraphicsBuffer(byte[] data, int count) { this.data = data; this.count = count; }
         public void Release() => data = null;
 
         /// Copies `count` elements of `elementSize` bytes from the buffer into the interop array.
@@ -223,9 +222,8 @@ namespace UnityEngine.Rendering
         public VertexAttribute attribute { get; set; }
         public VertexAttributeFormat format { get; set; }
         public int dimension { get; set; }
-        public int stream { get; set; }
-        public VertexAttributeDescriptor(VertexAttribute attribute, VertexAttributeFormat format, int dimension, int stream)
-        { this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream; }
+        public VertexAttributeDescriptor(VertexAttribute attribute, VertexAttributeFormat format, int dimension)
+        { this.attribute = attribute; this.format = format; this.dimension = dimension; }
     }
 
     public struct SubMeshDescriptor

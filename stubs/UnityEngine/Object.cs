@@ -33,7 +33,6 @@ public class Object : Il2CppSystem.Object
         return an || bn ? an && bn : ReferenceEquals(a, b);
     }
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !IsNull(o);
     public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
     public override int GetHashCode() => id;
     public override string ToString() => $"{name} ({GetType().FullName})";

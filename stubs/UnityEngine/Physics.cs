@@ -119,7 +119,6 @@ public struct RaycastHit
 {
     internal int colliderId;
     public Vector3 point { get; set; }
-    public Vector3 normal { get; set; }
     public float distance { get; set; }
     // Unity keeps the collider as an instance id, which keeps the struct blittable.
     public Collider collider => Engine.ById(colliderId) as Collider;
@@ -156,30 +155,27 @@ public static class Physics
         foreach (var c in Engine.Live<Collider>(false))
         {
             if (!c.enabled || c is WheelCollider || (c.isTrigger && !triggers) || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-            if (RayBox(origin, dir, c.bounds, out float d, out Vector3 n) && d <= maxDistance)
-                hits.Add(new RaycastHit { colliderId = c.GetInstanceID(), distance = d, point = origin + dir * d, normal = n });
+            if (RayBox(origin, dir, c.bounds, out float d) && d <= maxDistance)
+                hits.Add(new RaycastHit { colliderId = c.GetInstanceID(), distance = d, point = origin + dir * d });
         }
         return hits.ToArray();
     }
 
     // Slab test; a ray starting inside the box hits at distance 0.
-    static bool RayBox(Vector3 o, Vector3 d, Bounds b, out float dist, out Vector3 normal)
+    static bool RayBox(Vector3 o, Vector3 d, Bounds b, out float dist)
     {
-        float tmin = 0f, tmax = float.PositiveInfinity; int axis = -1; float sign = 0f;
+        float tmin = 0f, tmax = float.PositiveInfinity;
         var mn = b.min; var mx = b.max;
         for (int i = 0; i < 3; i++)
         {
-            if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < mn[i] || o[i] > mx[i]) { dist = 0; normal = default; return false; } continue; }
+            if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < mn[i] || o[i] > mx[i]) { dist = 0; return false; } continue; }
             float t1 = (mn[i] - o[i]) / d[i], t2 = (mx[i] - o[i]) / d[i];
-            float s = -1f;
-            if (t1 > t2) { (t1, t2) = (t2, t1); s = 1f; }
-            if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
+            if (t1 > t2) (t1, t2) = (t2, t1);
+            if (t1 > tmin) tmin = t1;
             tmax = Math.Min(tmax, t2);
-            if (tmin > tmax) { dist = 0; normal = default; return false; }
+            if (tmin > tmax) { dist = 0; return false; }
         }
         dist = tmin;
-        normal = Vector3.zero;
-        if (axis >= 0) normal[axis] = sign; else normal = -d;
         return true;
     }
 
@@ -193,10 +189,6 @@ public static class Physics
 
 public struct LayerMask
 {
-    public int value { get; set; }
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new() { value = v };
-
     // Unity's built-in layers; the game's own are named by the host.
     static readonly string[] names = new string[32];
     static LayerMask()

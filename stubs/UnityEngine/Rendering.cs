@@ -150,10 +150,9 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
-        public TextureFormat format { get; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat;
+            this.width = width; this.height = height;
             pixels = new Color[width * height];
             name = "";
         }
@@ -164,16 +163,13 @@ namespace UnityEngine
 
     public struct Rect
     {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(float x, float y, float width, float height) { }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new() { texture = texture, rect = rect, name = texture?.name ?? "" };
+            => new() { name = texture?.name ?? "" };
     }
 
     // Unity's LOD is a struct holding an array; the interop layer makes such structs reference types.
@@ -183,7 +179,6 @@ namespace UnityEngine
             => new LOD(screenRelativeTransitionHeight, (Il2CppReferenceArray<Renderer>)copy(renderers));
         public float screenRelativeTransitionHeight;
         public Il2CppReferenceArray<Renderer> renderers;
-        public LOD() { }
         public LOD(float screenRelativeTransitionHeight, Il2CppReferenceArray<Renderer> renderers)
         { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
