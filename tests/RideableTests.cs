@@ -212,6 +212,11 @@ public class RideableTests
             w.Step(10);
             Assert.Equal(-1f, chair.currentThrottle);
             Assert.DoesNotContain("[Net] handling", w.Log);
+            FromClient("req.push", id, g, "0");      // input still in flight after the release drives nothing
+            FromClient("req.pushin", id, "1", "0");
+            w.Step(10);
+            Assert.Equal(0f, chair.currentThrottle);
+            FromClient("req.push", id, g, "1");
 
             w.Player.ExitVehicle();
             w.Step(2);

@@ -10,6 +10,7 @@ using Il2CppScheduleOne.AvatarFramework.Animation;
 using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Quests;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
 using Xunit;
@@ -146,6 +147,21 @@ public class SeatingTests
         }
         Assert.True(seen.Count > 10);
         Assert.Contains("drive 1.00", Occupants.Of(p).Describe());
+
+        // with the grip arc turned the other way, either way the rims roll the hand stays on its arc
+        rig = Occupants.Of(p);
+        rig.Profile.Hands.GripEnd = rig.Profile.Hands.GripStart + new Vector3(0f, 0.1f, -0.1f);
+        foreach (float way in new[] { 1f, -1f })
+        {
+            GameInput.MotionAxis = new Vector2(0f, way);
+            for (int i = 0; i < 60; i++)
+            {
+                w.Vehicle(1).Rb.velocity = new Vector3(0f, 0f, 2f * way);
+                w.Step();
+                float stroke = float.Parse(rig.Describe().Split(" strokeR ")[1].Split(' ')[0].TrimEnd('r'), CultureInfo.InvariantCulture);
+                Assert.InRange(stroke, 0f, 1f);
+            }
+        }
         GameInput.MotionAxis = Vector2.zero;
 
         // a pose that throws hands the body back to vanilla
@@ -220,6 +236,15 @@ public class SeatingTests
             Assert.Equal(0f, ChassisApi.LocalDriverThrottle);
             Assert.Equal(0f, Occupants.Of(guest).DriveInput);
             Assert.DoesNotContain("[Net] handling", w.Log);
+
+            // a local passenger strokes with the remote driver and reports no drive of its own
+            p.ExitVehicle(); guest.ExitVehicle();
+            guest.EnterVehicle(w.Vehicle(1), w.Vehicle(1).Seats[0]);
+            p.EnterVehicle(w.Vehicle(1), w.Vehicle(1).Seats[1]);
+            QuestManager.Instance.SendQuestState("CHSS|req.drive|" + Net.Ids.Of(w.Vehicle(1)) + "|1", EQuestState.Inactive);
+            w.Step(5);
+            Assert.Equal(1f, Occupants.Of(p).DriveInput);
+            Assert.Equal(1f, Occupants.Of(guest).DriveInput);
         }
         finally { CultureInfo.CurrentCulture = was; GameInput.MotionAxis = Vector2.zero; }
     }
@@ -364,6 +389,14 @@ public class SeatingTests
         Assert.DoesNotContain(bob.Avatar.GetComponentsInChildren<Collider>(true), c => c.enabled);
         Assert.StartsWith("ChassisSeatAnchor_", bob.Avatar.transform.parent.name);
 
+        // a shot that never reached its postfix leaves the body armed; it stays in its seat meanwhile
+        Vector3 seated = bob.Avatar.transform.position;
+        SeatRig armed = NpcRiders.All.Single(r => r.Npc == bob);
+        armed.ArmHitbox(true);
+        w.Step(5);
+        Near(seated, bob.Avatar.transform.position);
+        armed.ArmHitbox(false);
+
         // kept: dead in the seat, no ragdoll, not taken to the medical centre
         ChassisApi.RegisterOccupantDown("test.keep", d => d.Dead);
         bob.Health.Die();
@@ -396,6 +429,17 @@ public class SeatingTests
         w.Step(60);
         Assert.False(carl.Avatar.Ragdolled);
         Assert.DoesNotContain("Carl is still in cheetah net " + Net.Ids.Of(w.Vehicle(1)) + " with no behaviour", w.Log);
+
+        // kept while knocked out, then dead with nobody keeping it: it falls out all the same
+        NPC dan = NPC.Create("Dan", Vector3.zero);
+        dan.EnterVehicle(w.Vehicle(1));
+        w.Step(40);
+        ChassisApi.RegisterOccupantDown("test.ko", d => !d.Dead);
+        dan.Health.KnockOut();
+        ChassisApi.RemoveOccupantDown("test.ko");
+        dan.Health.Die();
+        w.Step(60);
+        Assert.False(dan.IsInVehicle);
     }
 
     [Fact]

@@ -130,7 +130,8 @@ public static class ChassisApi
         EnsureLoaded();
         // Every loaded code is announced, because any profile may have been replaced by a new
         // object.
-        foreach (var code in _profiles.Keys) Raise(code);
+        // Read from a copy, as a handler may register a profile while the codes are announced.
+        foreach (var code in new List<string>(_profiles.Keys)) Raise(code);
         return _profiles.Count;
     }
 

@@ -576,6 +576,9 @@ namespace Chassis.Instruments
         /// Clears the aim and hides the dot, the name and the reach rings.
         internal static void Reset()
         {
+            if (_hover != null)
+                foreach (var o in _hover.Outline)
+                    if (o != null) o.SetActive(false);
             _hover = null; _aimFrame = -10; _dashOf = null; _dash = null;
             if (_dot != null) _dot.SetActive(false);
             if (_label != null) _label.gameObject.SetActive(false);

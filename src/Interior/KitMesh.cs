@@ -320,9 +320,9 @@ internal sealed class KitMesh
         // Three spokes from the hub to the rim: two slightly drooped to the sides and one straight down.
         float spoke = radius - 0.06f;
         m.Box(new Vector3(-(0.06f + radius) * 0.5f, -0.012f, 0.02f), new Vector3(spoke, 0.045f, 0.016f),
-              Quaternion.Euler(0, 0, -8f), new Vector3(-0.06f, 0, 0));
+              Quaternion.Euler(0, 0, 8f), new Vector3(-0.06f, 0, 0));
         m.Box(new Vector3((0.06f + radius) * 0.5f, -0.012f, 0.02f), new Vector3(spoke, 0.045f, 0.016f),
-              Quaternion.Euler(0, 0, 8f), new Vector3(0.06f, 0, 0));
+              Quaternion.Euler(0, 0, -8f), new Vector3(0.06f, 0, 0));
         m.Box(new Vector3(0, -(0.06f + radius) * 0.5f, 0.02f), new Vector3(0.05f, spoke, 0.016f));
         // The column, back to its boss.
         m.Column(0.025f, 0.045f, column);

@@ -229,7 +229,12 @@ namespace Chassis.Interior
             return result;
         }
 
-        internal static void Reset() { _cut.Clear(); }
+        internal static void Reset()
+        {
+            // The copies are kept from the unused-asset sweep, so only this frees them.
+            foreach (Mesh m in _cut.Values) if (m != null) Object.Destroy(m);
+            _cut.Clear();
+        }
 
         /// <summary>
         /// The triangles that reach above a given height, so a point can be tested for having

@@ -181,10 +181,14 @@ namespace Chassis.Rideables
             }
         }
 
-        // A pusher's quantised input, relayed to every client.
+        // A pusher's quantised input, relayed to every client. Input for a chair nobody pushes
+        // (sent before a release took effect) is dropped.
         internal static void HostInput(int vehicle, Vector2 input)
-            => ChassisNet.ToAll("pushin", new[] { vehicle.ToString(),
+        {
+            if (!_pushers.ContainsKey(vehicle)) return;
+            ChassisNet.ToAll("pushin", new[] { vehicle.ToString(),
                 ((int)input.x).ToString(System.Globalization.CultureInfo.InvariantCulture), ((int)input.y).ToString(System.Globalization.CultureInfo.InvariantCulture) });
+        }
 
         // A pusher whose chair is gone or empty, or who left the game, is released.
         private static void HostTick()
@@ -243,6 +247,8 @@ namespace Chassis.Rideables
         // On every client, the input the host relayed for a chair.
         internal static void OnInput(int vehicle, Vector2 input)
         {
+            // Input that arrives after its pusher let go would outlive the release.
+            if (!_pushers.ContainsKey(vehicle)) return;
             // prev is zero when there is no entry, so a first input of zero is not logged.
             _input.TryGetValue(vehicle, out Vector2 prev);
             _input[vehicle] = input;

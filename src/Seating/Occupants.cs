@@ -284,8 +284,7 @@ internal static class Occupants
 
         if (!rig.Alive)
         {
-            _rigs.Remove(p.GetInstanceID());
-            rig.Detach("vehicle or body gone");
+            Leave(p, "vehicle or body gone");
             return;
         }
 
@@ -321,9 +320,9 @@ internal static class Occupants
         LandVehicle lv = rig.Vehicle.GetComponent<LandVehicle>();
         int net = Net.Ids.Of(lv);
 
-        if (rig.Player.IsLocalPlayer)
+        if (rig.Player.IsLocalPlayer && lv != null && lv.LocalPlayerIsDriver)
         {
-            rig.DriveInput = lv != null && lv.LocalPlayerIsDriver ? LocalDrive : 0f;
+            rig.DriveInput = LocalDrive;
 
             // Readings within 0.05 of zero count as coasting, so noise near the centre does not
             // send a message every frame. For example, 0.03 gives 0, and -0.4 gives -1.

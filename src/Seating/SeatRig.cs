@@ -317,6 +317,8 @@ internal sealed class SeatRig
     {
         var t = _avatar.transform;
         // Once the glide is done, the avatar sits exactly on the anchor.
+        // An armed body is out under its own parent, so it is held on the anchor in world space.
+        if (_glideT >= 1f && _armedOut) { t.position = _anchor.position; t.rotation = _anchor.rotation; return; }
         if (_glideT >= 1f) { t.localPosition = Vector3.zero; t.localRotation = Quaternion.identity; return; }
         float e = Mathf.SmoothStep(0f, 1f, _glideT);
         // During the glide, the world pose is blended in frame space from the captured entry pose
@@ -933,13 +935,13 @@ internal sealed class SeatRig
             }
             // The stroke advances by the rim's turn as a share of the grip arc, with the sign
             // flipped so a rim spinning forward moves the hand from start to end. For example,
-            // with an arc of -60 deg and a spin step of -6 deg, Fraction grows by 0.1.
+            // with an arc of -60 deg and a spin step of 6 deg, Fraction grows by 0.1.
             Fraction += -SpinDelta / arc;
             // At the end of the arc the hand swings back to the start. When the rim turns
             // backwards past the start, the hand swings to the end instead, so reversing also
             // strokes.
             if (Fraction >= 1f) Swing(1f, 0f, h);
-            else if (Fraction <= 0f && SpinDelta < 0f) Swing(0f, 1f, h);
+            else if (Fraction <= 0f && SpinDelta / arc > 0f) Swing(0f, 1f, h);
             return Fraction;
         }
 

@@ -185,7 +185,9 @@ internal static class SeatedTargets
 
         if (keeper == null)
         {
-            // A repeat decision for the same NPC restarts its grace: a due time of now + 0.5 s.
+            // A repeat decision for the same NPC restarts its grace: a due time of now + 0.5 s. An
+            // earlier keep no longer holds its exit back.
+            _kept.Remove(npc.GetInstanceID());
             _eject[npc.GetInstanceID()] = (npc, Time.time + EjectSeconds);
             Core.Log.Msg("[Targets] " + who + " " + what + " in seat " + info.Seat + " of "
                 + Vehicles.Registry.Name(lv) + ": falls out as in vanilla (" + _handlers.Count + " handler(s) asked).");

@@ -319,6 +319,8 @@ internal static class Body
 		}
 
 		bool painted = Values.Paint(colour, out Color tint, out string finish);
+		// An unreadable rim colour leaves the stock rims as restored above.
+		if (rim == null && !painted) return;
 		// Without a readable rim colour the finish falls back to classic.
 		Values.Finish(painted ? finish : "classic", out float metal, out float gloss);
 
@@ -491,7 +493,13 @@ internal static class Body
 			try
 			{
 				foreach (KeyValuePair<Renderer, Material[]> kv in swap.Recoloured)
-					if (kv.Key != null) kv.Key.sharedMaterials = kv.Value;
+					if (kv.Key != null)
+					{
+						// The recoloured copies are this car's own; they go with the recolour.
+						foreach (Material m in kv.Key.sharedMaterials)
+							if (m != null && m.name == "Chassis_Rim") UnityEngine.Object.Destroy(m);
+						kv.Key.sharedMaterials = kv.Value;
+					}
 				foreach (Renderer r in swap.Rims)
 					if (r != null) r.forceRenderingOff = false;
 				if (swap.Made != null)

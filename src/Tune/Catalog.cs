@@ -94,9 +94,11 @@ internal static class Catalog
         // Reading the event into a local is not needed here because nothing on this path
         // unsubscribes between the check and the call.
         if (Changed == null) return;
-        // One listener throwing must not take the registration calling it down with it.
-        try { Changed(id); }
-        catch (Exception e) { Log.Error("[Tuning] a part change handler failed for '" + id + "': " + e); }
+        // One listener throwing must not take the registration calling it down with it, nor keep
+        // the listeners after it from hearing of the change.
+        foreach (Action<string> handler in Changed.GetInvocationList())
+            try { handler(id); }
+            catch (Exception e) { Log.Error("[Tuning] a part change handler failed for '" + id + "': " + e); }
     }
 
     private static void EnsureBuiltIn()

@@ -66,6 +66,8 @@ internal static class Glow
         if (c.XenonStock == null)
             c.XenonStock = lights.headlightMat_On;
 
+        // A value that does not parse as a colour puts the stock headlights back, the same as no value.
+        if (value != null && !Values.Rgb(value, out _)) value = null;
         Material surface;
         if (value == null)
         {
@@ -109,6 +111,9 @@ internal static class Glow
         }
         // The "on" material is swapped so the game uses it next time it switches the lamps on; lit
         // meshes are updated now because they would keep the old one until then.
+        // An earlier tint's clone is this car's own, so it goes when another surface takes its place.
+        if (lights.headlightMat_On != null && lights.headlightMat_On != surface && lights.headlightMat_On.name == "Chassis_Xenon")
+            UnityEngine.Object.Destroy(lights.headlightMat_On);
         lights.headlightMat_On = surface;
         if (lights.HeadlightsOn && lights.headLightMeshes != null)
             foreach (var mesh in lights.headLightMeshes)

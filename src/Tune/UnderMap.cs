@@ -41,7 +41,7 @@ namespace Chassis.Tune
         {
             Bounds area = body;
             // Only x and z are widened; height is not part of the grid.
-            area.Expand(new Vector3(0.1f, 0f, 0.1f));
+            area.Expand(new Vector3(0.2f, 0f, 0.2f));
             var map = new UnderMap(area);
             // The body's centre height is the cut-off between underside and everything above it.
             float floor = body.center.y;
