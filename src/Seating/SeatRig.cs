@@ -316,8 +316,8 @@ internal sealed class SeatRig
     void ApplyGlide()
     {
         var t = _avatar.transform;
-        // Once the glide is done, the avatar sits exactly on the anchor.
-        // An armed body is out under its own parent, so it is held on the anchor in world space.
+        // Once the glide is done, the avatar sits exactly on the anchor; an armed body, out under
+        // its own parent, is held on it in world space.
         if (_glideT >= 1f && _armedOut) { t.position = _anchor.position; t.rotation = _anchor.rotation; return; }
         if (_glideT >= 1f) { t.localPosition = Vector3.zero; t.localRotation = Quaternion.identity; return; }
         float e = Mathf.SmoothStep(0f, 1f, _glideT);

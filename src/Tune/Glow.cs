@@ -109,11 +109,11 @@ internal static class Glow
             foreach (var src in c.XenonLights)
                 if (src.Key != null) src.Key.color = colour;
         }
-        // The "on" material is swapped so the game uses it next time it switches the lamps on; lit
-        // meshes are updated now because they would keep the old one until then.
         // An earlier tint's clone is this car's own, so it goes when another surface takes its place.
         if (lights.headlightMat_On != null && lights.headlightMat_On != surface && lights.headlightMat_On.name == "Chassis_Xenon")
             UnityEngine.Object.Destroy(lights.headlightMat_On);
+        // The "on" material is swapped so the game uses it next time it switches the lamps on; lit
+        // meshes are updated now because they would keep the old one until then.
         lights.headlightMat_On = surface;
         if (lights.HeadlightsOn && lights.headLightMeshes != null)
             foreach (var mesh in lights.headLightMeshes)
