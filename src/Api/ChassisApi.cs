@@ -261,10 +261,10 @@ public static class ChassisApi
         var fwd = vehicleT.forward;
         var right = vehicleT.right;
         // The car's forward, in the frame's local axes.
-        var frameU = frame.InverseTransformDirection(fwd);
+        var frameFwd = frame.InverseTransformDirection(fwd);
         // This is the heading of the car's forward in the frame's x-z plane: 0 degrees along the
         // frame's +z, 90 along +x. A pitch of the car alone does not change it.
-        float yaw = Mathf.Atan2(frameU.x, frameU.z) * Mathf.Rad2Deg;
+        float yaw = Mathf.Atan2(frameFwd.x, frameFwd.z) * Mathf.Rad2Deg;
 
         // Every point below is computed in world space and then stored relative to the frame.
         Vector3 R(Vector3 world) => frame.InverseTransformPoint(world);
