@@ -7,6 +7,7 @@ using Chassis.Seating;
 using Chassis.Vehicles;
 using Chassis.Net;
 using Chassis.Interior;
+using WelteNia.Compat;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Vehicles;
 using MelonLoader.Utils;
@@ -657,12 +658,12 @@ public static class ChassisApi
     /// </summary>
     internal static void RaiseWatch(int which, LandVehicle v, bool on)
     {
-        var handler = which switch { 0 => HeadlightsChanged, 1 => BrakeChanged, 2 => ReverseChanged, _ => DriverChanged };
+        var handler = which switch { DrivingWatch.Lights => HeadlightsChanged, DrivingWatch.Brake => BrakeChanged, DrivingWatch.Reverse => ReverseChanged, _ => DriverChanged };
         if (handler == null) return;
         try { handler.Invoke(v, on); }
         catch (Exception e)
         {
-            Core.Log.Error($"[Instruments] a {(which == 0 ? nameof(HeadlightsChanged) : which == 1 ? nameof(BrakeChanged) : which == 2 ? nameof(ReverseChanged) : nameof(DriverChanged))} handler failed: {e}");
+            Core.Log.Error($"[Instruments] a {(which == DrivingWatch.Lights ? nameof(HeadlightsChanged) : which == DrivingWatch.Brake ? nameof(BrakeChanged) : which == DrivingWatch.Reverse ? nameof(ReverseChanged) : nameof(DriverChanged))} handler failed: {e}");
         }
     }
 
