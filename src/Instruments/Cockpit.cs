@@ -51,7 +51,7 @@ namespace Chassis.Instruments
             var best = (Controls.Bound)null;
             // Starts at the reach, so anything farther is never picked and each closer hit narrows
             // the search. A tie keeps the earlier control.
-            var bestD = 0.9f;       // the reach
+            var bestD = Controls.Reach;
             foreach (var b in Controls.Of(lv))
             {
                 var d = Controls.Hit(b, origin, dir);
@@ -536,7 +536,7 @@ namespace Chassis.Instruments
                 {
                     _reach = new GameObject("Chassis_Reach");
                     // The ring radius matches the 0.9 m reach in Aim.
-                    var ring = new KitMesh().Ring(0.9f, 0.002f, 48, 4).Build("Chassis_Reach");
+                    var ring = new KitMesh().Ring(Controls.Reach, 0.002f, 48, 4).Build("Chassis_Reach");
                     foreach (var q in new[] { Quaternion.identity, Quaternion.Euler(90f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f) })
                     {
                         var child = new GameObject("Ring");
@@ -569,7 +569,7 @@ namespace Chassis.Instruments
             if (!on && _reach != null) _reach.SetActive(false);
             Core.Log.Msg("[Cockpit] hit zones " + (on ? "shown" : "hidden") + ".");
             return on
-                ? "hit zones on: green boxes are what the view must hit, the yellow rings are the reach (" + 0.9f.ToString("0.0") + " m from the eyes). Sit in a car and press V."
+                ? "hit zones on: green boxes are what the view must hit, the yellow rings are the reach (" + Controls.Reach.ToString("0.0") + " m from the eyes). Sit in a car and press V."
                 : "hit zones off";
         }
 
