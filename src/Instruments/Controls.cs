@@ -617,7 +617,7 @@ namespace Chassis.Instruments
             foreach (LandVehicle lv in Registry.Profiled)
             {
                 if (lv == null) continue;
-                if (cam != null && (lv.transform.position - at).sqrMagnitude > 30f * 30f) continue;
+                if (cam != null && (lv.transform.position - at).sqrMagnitude > Range * Range) continue;
                 foreach (Bound b in Of(lv))
                 {
                     if (b.T == null) continue;
