@@ -435,9 +435,9 @@ namespace Chassis.Instruments
                     break;
 
                 case "hazard":
-                    bool wanted = click ? side != 2 : value > 0.5f;
-                    if (!wanted && side != 2) break;                // four ways off — nothing to do
-                    Blink(veh, wanted ? 2 : 0);
+                    bool wanted = click ? side != Indicators.Hazard : value > 0.5f;
+                    if (!wanted && side != Indicators.Hazard) break; // four ways off — nothing to do
+                    Blink(veh, wanted ? Indicators.Hazard : 0);
                     break;
 
                 case "indicator":

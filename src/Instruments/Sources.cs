@@ -70,7 +70,7 @@ namespace Chassis.Instruments
             // reads 0.
             Add("indicator", "-1 left, 0 off, 1 right; 0 while the hazard lights flash",
                 v => Ok(Mathf.Abs(Indicators.SideOf(v)) == 1 ? Indicators.SideOf(v) : 0f));
-            Add("hazard", "0 or 1", v => Ok(Indicators.SideOf(v) == 2 ? 1f : 0f));
+            Add("hazard", "0 or 1", v => Ok(Indicators.SideOf(v) == Indicators.Hazard ? 1f : 0f));
             // With hazards on, both sides are lit. Either side shows only while Indicators.Phase
             // is on.
             Add("indicator_left", "0 or 1, lit in the flash", v => Ok(Lit(v, -1) ? 1f : 0f));
@@ -113,7 +113,7 @@ namespace Chassis.Instruments
         private static bool Lit(LandVehicle v, int side)
         {
             var s = Indicators.SideOf(v);
-            return Indicators.Phase && (s == side || s == 2);
+            return Indicators.Phase && (s == side || s == Indicators.Hazard);
         }
 
         // Someone at the wheel: DriverPlayer is a player driving it,
