@@ -79,10 +79,10 @@ namespace Chassis.Instruments
         {
             // Only while seated in first person and aimed this frame or the last.
             var r = FirstPersonView.Active ? Occupants.Of(Player.Local) : null;
-            var din = r != null && r.Vehicle != null ? r.Vehicle.GetComponent<LandVehicle>() : null;
+            var lv = r != null && r.Vehicle != null ? r.Vehicle.GetComponent<LandVehicle>() : null;
             // Aim stamps _aimFrame; a gap of more than one frame means the aim stopped running, so
             // hover and rings are dropped rather than left stale.
-            if (din == null || Time.frameCount - _aimFrame > 1)
+            if (lv == null || Time.frameCount - _aimFrame > 1)
             {
                 Hover(null, false);
                 Reach(null);
