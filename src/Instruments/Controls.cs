@@ -446,10 +446,10 @@ namespace Chassis.Instruments
 
                 case "indicator_left":
                 case "indicator_right":
-                    int s2 = c.Action.EndsWith("left", StringComparison.OrdinalIgnoreCase) ? -1 : 1;
-                    bool to = click ? side != s2 : value > 0.5f;
-                    if (!to && side != s2) break;                   // off, and this side is not blinking: nothing to do
-                    Blink(veh, to ? s2 : 0);
+                    int ownSide = c.Action.EndsWith("left", StringComparison.OrdinalIgnoreCase) ? -1 : 1;
+                    bool to = click ? side != ownSide : value > 0.5f;
+                    if (!to && side != ownSide) break;              // off, and this side is not blinking: nothing to do
+                    Blink(veh, to ? ownSide : 0);
                     break;
 
                 case "horn":
@@ -537,11 +537,11 @@ namespace Chassis.Instruments
                 if (kv.Value.Controls.Count == 0) continue;
                 if (parcel.Length > 0) parcel.Append(';');
                 parcel.Append(kv.Key.ToString(CultureInfo.InvariantCulture)).Append(':');
-                bool first2 = true;
+                bool first = true;
                 foreach (KeyValuePair<string, float> c in kv.Value.Controls)
                 {
-                    if (!first2) parcel.Append(',');
-                    first2 = false;
+                    if (!first) parcel.Append(',');
+                    first = false;
                     parcel.Append(c.Key).Append('=').Append(c.Value.ToString("R", CultureInfo.InvariantCulture));
                 }
             }
