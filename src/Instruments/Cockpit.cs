@@ -48,7 +48,7 @@ namespace Chassis.Instruments
             var origin = view.position;
             var dir = view.forward;
 
-            var best = (Controls.Bound)null;
+            Controls.Bound best = null;
             // Starts at the reach, so anything farther is never picked and each closer hit narrows
             // the search. A tie keeps the earlier control.
             var bestD = Controls.Reach;
