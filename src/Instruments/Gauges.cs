@@ -487,8 +487,7 @@ internal static class Pedals
         // counts as no change.
         float t = Mathf.Round(v.currentThrottle / Quantum) * Quantum;
         bool h = v.HandbrakeApplied;
-        bool same = v == _sentFor && t == _sentThrottle && h == _sentHandbrake;
-        if (same) return;
+        if (v == _sentFor && t == _sentThrottle && h == _sentHandbrake) return;
         // A blocked change is not queued; since _sent* still differ, it is retried each tick and
         // goes out once the interval has passed.
         if (Time.unscaledTime - _lastSend < SendEvery) return;  // a key rolled straight off is still sent
