@@ -77,8 +77,8 @@ internal sealed class KitMesh
         Vector3 P(float x, float y, float z) => pivot + rot * (centre + new Vector3(x * h.x, y * h.y, z * h.z) - pivot);
         var (a, b, c, d) = (P(-1, -1, -1), P(1, -1, -1), P(-1, 1, -1), P(1, 1, -1));
         var (e, f, g, k) = (P(-1, -1, 1), P(1, -1, 1), P(-1, 1, 1), P(1, 1, 1));
-        // The six faces are -Z, +Z... wait, their corner orders are chosen so every face points
-        // outward under the reversed winding in Quad.
+        // The six faces' corner orders are chosen so every face points outward under the
+        // reversed winding in Quad.
         Quad(e, g, k, f); Quad(b, d, c, a); Quad(c, d, k, g);
         Quad(a, e, f, b); Quad(f, k, d, b); Quad(a, c, g, e);
         return this;
@@ -103,8 +103,8 @@ internal sealed class KitMesh
             for (int k = 0; k < sides; k++)
             {
                 float i0 = k * Mathf.PI * 2f / sides, i1 = (k + 1) * Mathf.PI * 2f / sides;
-                // Each quad gets its own four vertices. With the defaults this is 24*6 quads, or
-                // 576 vertices, for the wheel rim.
+                // Each quad gets its own four vertices. As the wheel calls it this is 24*6 quads,
+                // or 576 vertices, for the rim.
                 Quad(point(a0, i0), point(a0, i1), point(a1, i1), point(a1, i0));
             }
         }
@@ -145,7 +145,7 @@ internal sealed class KitMesh
         m.RecalculateNormals();
         m.RecalculateBounds();
         // The cabin scene changes, and this mesh must survive that change.
-        m.hideFlags |= HideFlags.DontUnloadUnusedAsset;   // the cabin is a changing scene; this must survive it
+        m.hideFlags |= HideFlags.DontUnloadUnusedAsset;
         return m;
     }
 
