@@ -236,9 +236,9 @@ internal sealed class KitMesh
         m.Accent(true);
         // The dial radius is limited by both height and width. This keeps the two faces, at
         // ±0.22w, from overlapping.
-        float open = Mathf.Min(h * 0.36f, w * 0.18f);
+        float dialRadius = Mathf.Min(h * 0.36f, w * 0.18f);
         foreach (float cx in new[] { -w * 0.22f, w * 0.22f })
-            m.Disc(cx, -h * 0.55f, -0.012f, open, 12);
+            m.Disc(cx, -h * 0.55f, -0.012f, dialRadius, 12);
         // Accent is turned off before the ticks, so they are drawn in the body material on top of
         // the accent faces.
         m.Accent(false);
@@ -248,7 +248,7 @@ internal sealed class KitMesh
             var c = new Vector3(cx, -h * 0.55f, -0.013f);
             // This gives seven ticks, at -135, -90, -45, 0, 45, 90 and 135 degrees.
             for (int deg = -135; deg <= 135; deg += 45)
-                m.Box(c + new Vector3(0, open * 0.82f, 0), new Vector3(0.0018f, open * 0.24f, 0.001f), Quaternion.Euler(0, 0, -deg), c);
+                m.Box(c + new Vector3(0, dialRadius * 0.82f, 0), new Vector3(0.0018f, dialRadius * 0.24f, 0.001f), Quaternion.Euler(0, 0, -deg), c);
         }
         return m.Build(name);
     }
@@ -284,14 +284,14 @@ internal sealed class KitMesh
     internal static Mesh Button(Vector3 size, string name)
     {
         // Travel is held to at least 0.004, so the barrel always has some depth.
-        float width = size.x, travel = Mathf.Max(size.z, 0.004f);
+        float radius = size.x, travel = Mathf.Max(size.z, 0.004f);
         var m = new KitMesh();
-        m.Column(width, -travel, 0f, 12);
+        m.Column(radius, -travel, 0f, 12);
         // This cap is at the back end (z = 0) and is flipped to face +Z, away from the front cap
         // at -travel.
-        m.Disc(0f, 0f, 0f, width, 12, facesForward: true);
+        m.Disc(0f, 0f, 0f, radius, 12, facesForward: true);
         m.Accent(true);
-        m.Disc(0f, 0f, -travel, width, 12);
+        m.Disc(0f, 0f, -travel, radius, 12);
         return m.Build(name);
     }
 
