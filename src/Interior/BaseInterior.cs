@@ -932,13 +932,13 @@ namespace Chassis.Interior
                 Position = gauges + new Vector3(0.066f, -0.055f, -0.017f), Size = needle, Color = lit });
 
             var bulb = new Color(0.1f, 0.1f, 0.1f);
-            var bulb2 = new Vector3(0.011f, 0.007f, 0.004f);
+            var bulbSize = new Vector3(0.011f, 0.007f, 0.004f);
             p.Add(new KitPart { Kind = "lamp", Name = "Chassis_LampLeft",
-                Position = gauges + new Vector3(-0.013f, -0.03f, -0.014f), Size = bulb2, Color = bulb });
+                Position = gauges + new Vector3(-0.013f, -0.03f, -0.014f), Size = bulbSize, Color = bulb });
             p.Add(new KitPart { Kind = "lamp", Name = "Chassis_LampRight",
-                Position = gauges + new Vector3(0.013f, -0.03f, -0.014f), Size = bulb2, Color = bulb });
+                Position = gauges + new Vector3(0.013f, -0.03f, -0.014f), Size = bulbSize, Color = bulb });
             p.Add(new KitPart { Kind = "lamp", Name = "Chassis_LampLights",
-                Position = gauges + new Vector3(0f, -0.08f, -0.014f), Size = bulb2, Color = bulb });
+                Position = gauges + new Vector3(0f, -0.08f, -0.014f), Size = bulbSize, Color = bulb });
             p.Add(new KitPart { Kind = "rocker", Name = LightSwitch,
                 Position = new Vector3(wheel.x - 0.25f, gauges.y - 0.05f, gauges.z - 0.008f),
                 Size = new Vector3(0.022f, 0.034f, 0.014f), Color = new Color(0.13f, 0.13f, 0.14f) });
@@ -1014,7 +1014,7 @@ namespace Chassis.Interior
 
                 string how;
                 float floor = float.NaN;
-                float seatPitch = 0f;
+                float seatsRaised = 0f;
                 if (_factories.TryGetValue(profile.Code, out var factory))
                 {
                     how = "mod interior";
@@ -1051,7 +1051,7 @@ namespace Chassis.Interior
                 {
                     how = "kit";
                     var seq = 0;
-                    var built2 = new List<KeyValuePair<KitPart, Transform>>();
+                    var pieces = new List<KeyValuePair<KitPart, Transform>>();
                     floor = Underside(lv, frame, Lod0(lod));
                     foreach (var part in cfg.Parts)
                     {
@@ -1060,7 +1060,7 @@ namespace Chassis.Interior
                         // the log; MeshOf does the raising itself.
                         if (!float.IsNaN(floor) && (kind == "seat" || kind == "bench"))
                         {
-                            seatPitch = Mathf.Max(seatPitch, floor + SeatAboveUnderside - part.Position.y);
+                            seatsRaised = Mathf.Max(seatsRaised, floor + SeatAboveUnderside - part.Position.y);
                         }
                     }
                     foreach (var part in cfg.Parts)
@@ -1071,10 +1071,10 @@ namespace Chassis.Interior
                             continue;
                         }
                         kits.Add(r);
-                        built2.Add(new KeyValuePair<KitPart, Transform>(part, r.transform));
+                        pieces.Add(new KeyValuePair<KitPart, Transform>(part, r.transform));
                     }
                     // A part that names a parent hangs below that part of the kit.
-                    foreach (var kp in built2)
+                    foreach (var kp in pieces)
                     {
                         if (string.IsNullOrEmpty(kp.Key.Parent))
                         {
@@ -1121,7 +1121,7 @@ namespace Chassis.Interior
                              + glazed + " window slot(s) tinted, " + lined + " shell(s) lined"
                              + (cfg.OpenLid ? ", " + lids + " opened" : "")
                              + (float.IsNaN(floor) ? "" : ", underside y " + floor.ToString("F2"))
-                             + (seatPitch > 0f ? ", seats raised " + seatPitch.ToString("F2") + " m into the body" : "") + ".");
+                             + (seatsRaised > 0f ? ", seats raised " + seatsRaised.ToString("F2") + " m into the body" : "") + ".");
             }
             catch (Exception e)
             {
@@ -1218,7 +1218,7 @@ namespace Chassis.Interior
             {
                 case "seat":
                 case "bench":
-                    float ped = 0.12f, topHeight = 0.32f;
+                    float ped = 0.12f, floorDrop = 0.32f;
                     if (!float.IsNaN(underside))
                     {
                         // A seat is raised to at least 5 cm above the underside. The pedestal then
@@ -1226,9 +1226,9 @@ namespace Chassis.Interior
                         // the cushion is capped at 32 cm.
                         at.y = Mathf.Max(at.y, underside + SeatAboveUnderside);
                         ped = Mathf.Clamp(at.y - underside - 0.01f, 0.04f, 0.12f);
-                        topHeight = Mathf.Clamp(at.y - underside - 0.08f, 0f, 0.32f);
+                        floorDrop = Mathf.Clamp(at.y - underside - 0.08f, 0f, 0.32f);
                     }
-                    mesh = KitMesh.Seat(part.Size, topHeight, "Chassis_" + kind, ped);
+                    mesh = KitMesh.Seat(part.Size, floorDrop, "Chassis_" + kind, ped);
                     break;
                 case "dash":
                     mesh = KitMesh.Dash(part.Size, "Chassis_dash");
@@ -1720,8 +1720,8 @@ namespace Chassis.Interior
         {
             // The cache key includes the tint and the side, so each tint has one outer and one
             // inner material.
-            string hue = "glass_" + tint + (inside ? "_in" : "");
-            if (_materials.TryGetValue(hue, out var m) && m != null)
+            string key = "glass_" + tint + (inside ? "_in" : "");
+            if (_materials.TryGetValue(key, out var m) && m != null)
             {
                 return m;
             }
@@ -1729,13 +1729,13 @@ namespace Chassis.Interior
             if (stock != null)
             {
                 // Each tint gets its own copy of the game's glass.
-                m = new Material(stock) { name = "Chassis_" + hue };
+                m = new Material(stock) { name = "Chassis_" + key };
                 m.hideFlags |= HideFlags.DontUnloadUnusedAsset;
-                _materials[hue] = m;
+                _materials[key] = m;
             }
             else
             {
-                m = Lit(hue, tint);
+                m = Lit(key, tint);
                 m.SetFloat("_Surface", 1f);
                 m.SetFloat("_Blend", 0f);
                 m.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
