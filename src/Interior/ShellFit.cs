@@ -28,7 +28,7 @@ internal sealed class ShellFit
             foreach (var wh in lv.wheels) if (wh != null) wheels.Add(wh.transform);
         var tris = new System.Collections.Generic.List<Vector3>();
         var skipped = new System.Collections.Generic.List<string>();
-        int mesh = 0;
+        int meshes = 0;
         foreach (var mr in lv.GetComponentsInChildren<MeshRenderer>(true))
         {
             // Skips the mod's own parts, which would otherwise become part of the shell the
@@ -39,26 +39,26 @@ internal sealed class ShellFit
             foreach (var w in wheels) if (mr.transform.IsChildOf(w)) { onWheel = true; break; }
             if (onWheel) continue;
             var mf = mr.GetComponent<MeshFilter>();
-            var mesh0 = mf != null ? mf.sharedMesh : null;
-            if (mesh0 == null) continue;
+            var mesh = mf != null ? mf.sharedMesh : null;
+            if (mesh == null) continue;
             var mats = mr.sharedMaterials;
-            bool[] wind = new bool[mats.Length];
-            for (int si = 0; si < mats.Length; si++) wind[si] = isWindow(mats[si]);
-            Mesh cut = Body.Uncut(mf) ?? mesh0;
+            bool[] window = new bool[mats.Length];
+            for (int si = 0; si < mats.Length; si++) window[si] = isWindow(mats[si]);
+            Mesh uncut = Body.Uncut(mf) ?? mesh;
             // Maps mesh-local points into the vehicle root's frame, so the shell stays valid
             // wherever the vehicle stands in the world.
             var toRoot = root.worldToLocalMatrix * mr.transform.localToWorldMatrix;
-            var mine = ShellCut.Triangles(cut, toRoot, lidBand, wind, out string why);
-            if (mine == null) { skipped.Add(cut.name + " (" + why + ")"); continue; }
+            var mine = ShellCut.Triangles(uncut, toRoot, lidBand, window, out string why);
+            if (mine == null) { skipped.Add(uncut.name + " (" + why + ")"); continue; }
             tris.AddRange(mine);
-            mesh++;
+            meshes++;
         }
         if (skipped.Count > 0)
             Core.Log.Warning("[Interior] the shell test skips " + string.Join(", ", skipped) + ".");
         // With no triangles every point would give zero hits and count as inside, so the caller
         // gets null instead.
         if (tris.Count == 0) { report = "no readable body mesh"; return null; }
-        report = mesh + " mesh(es), " + (tris.Count / 3) + " triangle(s)";
+        report = meshes + " mesh(es), " + (tris.Count / 3) + " triangle(s)";
         return new ShellFit(tris, centre);
     }
     internal int Outside(Mesh mesh, Vector3 at, Quaternion rot)
