@@ -1,5 +1,3 @@
-// ShellCut.cs
-
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
@@ -124,10 +122,10 @@ namespace Chassis.Interior
                     foreach (Bounds box in boxes)
                         if (box.Contains(mid)) return true;
                     return false;
-                }, "_Chassis_cut", out int removed, out float area2, out report);
+                }, "_Chassis_cut", out int removed, out float area, out report);
                 if (result != null)
                 {
-                    report = removed + " triangle(s), " + area2.ToString("F2") + " m2 cut";
+                    report = removed + " triangle(s), " + area.ToString("F2") + " m2 cut";
                 }
                 else if (report == null)
                 {
@@ -149,7 +147,7 @@ namespace Chassis.Interior
         /// whether its mesh can be read or not. With a band, flat faces at belt height that have
         /// something above them are left out. <paramref name="report"/> explains a null.
         /// </summary>
-        internal static List<Vector3> Triangles(Mesh src, Matrix4x4 toRoot, System.Nullable<Bounds> band,
+        internal static List<Vector3> Triangles(Mesh src, Matrix4x4 toRoot, Bounds? band,
             bool[] window, out string report)
         {
             var tris = new List<Vector3>();
@@ -394,9 +392,8 @@ namespace Chassis.Interior
             GraphicsBuffer ib = src.GetIndexBuffer();
             if (ib == null) { report = "no GPU index buffer"; return null; }
             bool idx32 = src.indexFormat == IndexFormat.UInt32;
-            int idxCount = ib.count;
             int[] idx;
-            try { idx = Compat.Interop.ReadIndices(ib, idxCount, idx32); } finally { ib.Release(); }
+            try { idx = Compat.Interop.ReadIndices(ib, ib.count, idx32); } finally { ib.Release(); }
 
             int step = stride / 4;
             var positions = new Vector3[count];
