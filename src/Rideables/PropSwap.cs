@@ -223,8 +223,8 @@ internal static class PropSwap
             Hide(prop);
         }
 
-        var player2 = Player.Local;
-        if (player2 != null && Ids.Of(player2) == player)
+        var local = Player.Local;
+        if (local != null && Ids.Of(local) == player)
         {
             // Entering waits for PendingEnter, because the vehicle may not exist here yet when
             // swap arrives. After 5 s it is abandoned. Only the local asker sets this, and a newer
