@@ -65,9 +65,9 @@ internal static class NpcRiders
         // Only what is around the player.
         foreach (LandVehicle v in Registry.Profiled)
         {
-            // The same 60 as SeatRange; seating within 60 and releasing past 70 leaves a 10 unit
+            // Seating within SeatRange and releasing past LeaveRange leaves a 10 unit
             // band where a rig is kept but no new one is made.
-            if (v == null || (v.transform.position - eye).sqrMagnitude > 60f * 60f) continue;
+            if (v == null || (v.transform.position - eye).sqrMagnitude > SeatRange * SeatRange) continue;
             // A vehicle that reports no occupant list is skipped.
             if (v.OccupantNPCs is not { } riders) continue;
 
