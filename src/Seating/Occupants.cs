@@ -227,9 +227,9 @@ internal static class Occupants
                 // a change to the same vehicle is ignored.
                 if (__instance.IsOwner || oldVeh == newVeh) return;
 
-                SeatRig mine = Occupants.Of(__instance);
+                SeatRig rig = Occupants.Of(__instance);
                 // A pusher's rig is not tied to the vehicle the player is in, so it is kept.
-                if (mine != null && !mine.IsPusher) Leave(__instance, "remote vehicle changed");
+                if (rig != null && !rig.IsPusher) Leave(__instance, "remote vehicle changed");
             }
             catch (System.Exception e)
             {
