@@ -460,7 +460,7 @@ internal sealed class SeatRig
         if (!_ikOn) return;
         var s = _ik.BodyIK.solvers;
         var h = _seat.Hands;
-        var railGrip = false;
+        var rimGrip = false;
 
         // An unconscious NPC takes the slump instead of the hands. The flag resets on the next
         // conscious frame, so each fall is logged once.
@@ -480,14 +480,14 @@ internal sealed class SeatRig
             }
             else if (h.Mode == "wheel")
                 if (PlaceRimGrips(h))
-                    railGrip = true;
+                    rimGrip = true;
                 else
                     Mirror(_gripL, _gripR, h.GripStart, WheelCentre());
             else
                 Mirror(_gripL, _gripR, h.GripStart);
 
             // Plain grips turn with the seat, the two hands mirrored about its axis.
-            if (!railGrip)
+            if (!rimGrip)
             {
                 var yawq = _frame.rotation * Quaternion.Euler(0f, _seat.Yaw, 0f);
                 _gripR.rotation = yawq * Quaternion.Euler(0f, 0f, 90);
@@ -514,18 +514,18 @@ internal sealed class SeatRig
             s.leftHand.IKPositionWeight = 1f; s.rightHand.IKPositionWeight = 1f;
             // A rim grip always uses full rotation weight, so the fingers wrap as computed. Other
             // grips use the profile's weight.
-            float rotation = railGrip ? 1f : h.RotationWeight;
+            float rotation = rimGrip ? 1f : h.RotationWeight;
             s.leftHand.IKRotationWeight = rotation; s.rightHand.IKRotationWeight = rotation;
         }
 
-        if (railGrip != _rimGrip)
+        if (rimGrip != _rimGrip)
         {
-            Core.Log.Msg($"[Seat] {Name}" + (railGrip
+            Core.Log.Msg($"[Seat] {Name}" + (rimGrip
                 ? $" holds the rim of {Code}'s wheel (radius {h.RimRadius:F3} m, at {h.GripAngle:F0} deg)."
                 : h != null && h.Mode == "wheel" && h.RimRadius > 0
                     ? $" lets go of the rim (no wheel, no hand bones or slumped), hands on the plain grip."
                     : " lets go of the rim."));
-            _rimGrip = railGrip;
+            _rimGrip = rimGrip;
         }
 
         var f = _seat.Feet;
