@@ -502,11 +502,11 @@ internal sealed class SeatRig
 
             // The lean weight follows the stroke fraction. The fraction stays 0 outside "rim"
             // mode, so only LeanStartWeight applies there.
-            float closed = Mathf.Lerp(h.LeanStartWeight, h.LeanEndWeight, fraction);
-            if (closed > 0f)
+            float lean = Mathf.Lerp(h.LeanStartWeight, h.LeanEndWeight, fraction);
+            if (lean > 0f)
             {
                 _ik.BodyIK.SetSpinePosition(_frame.TransformPoint(Vector3.Lerp(h.LeanStart, h.LeanEnd, fraction)));
-                s.spine.IKPositionWeight = closed;
+                s.spine.IKPositionWeight = lean;
             }
             else
                 s.spine.IKPositionWeight = 0f;
