@@ -583,13 +583,13 @@ internal sealed class SeatRig
     /// Turns both grips about the steering wheel's axle by its current turn, clamped to the profile's limit.
     void TurnWithWheel(Api.HandProfile hands)
     {
-        if (!Vehicles.Parts.Wheel(_lv, out var rim, out var axle, out var rate))
+        if (!Vehicles.Parts.Wheel(_lv, out var wheel, out var axle, out var angle))
             return;
-        float turn = Mathf.Clamp(rate, -hands.FollowMax, +hands.FollowMax);
+        float turn = Mathf.Clamp(angle, -hands.FollowMax, +hands.FollowMax);
         // Turns under 0.01 deg are skipped, which leaves the last reported turn in _wheelFollow.
         if (Mathf.Abs(turn) < 0.01f) return;
         var turnRotation = Quaternion.AngleAxis(turn, axle);
-        var pivot = rim.position;
+        var pivot = wheel.position;
         foreach (var grip in new[] { _gripL, _gripR })
         {
             grip.position = pivot + turnRotation * (grip.position - pivot);
