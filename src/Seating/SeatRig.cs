@@ -693,17 +693,17 @@ internal sealed class SeatRig
         bones.TryGetValue("Index1", out var index);
         bones.TryGetValue("Thumb1", out var thumb);
         bones.TryGetValue("Pinky1", out var pinky);
-        var tip = bones.TryGetValue("Middle1", out var middle) ? middle : index;
+        var fingerBase = bones.TryGetValue("Middle1", out var middle) ? middle : index;
         // Reading the hand needs a middle or index bone for the finger direction, and either a
         // pinky (paired with the index) or a thumb for the knuckle line. Otherwise the palm side
         // cannot be found.
-        if (tip == null || (pinky == null && thumb == null) || (pinky != null && index == null))
+        if (fingerBase == null || (pinky == null && thumb == null) || (pinky != null && index == null))
         {
             Core.Log.Warning($"[Seat] {Name}'s {which} hand has no finger and thumb bones to read it from ({bones.Count} finger bones) - that hand keeps the plain wheel grip.");
             return null;
         }
 
-        var fingers = tip.position - bone.position;
+        var fingers = fingerBase.position - bone.position;
         // Without a pinky the knuckle line is taken from the thumb, rolled into place.
         var knuckles = pinky != null
             ? index.position - pinky.position
