@@ -206,12 +206,12 @@ internal sealed class SeatRig
         }
         else
         {
-            int on0 = 0;
+            int restored = 0;
             // Destroyed colliders are skipped and the list is cleared, so a second call turns
             // nothing on.
-            foreach (var c in _bodyCollidersOff) if (c != null) { c.enabled = true; on0++; }
+            foreach (var c in _bodyCollidersOff) if (c != null) { c.enabled = true; restored++; }
             _bodyCollidersOff.Clear();
-            Core.Log.Msg($"[Seat] {Name}'s body: {on0} collider(s) back on.");
+            Core.Log.Msg($"[Seat] {Name}'s body: {restored} collider(s) back on.");
         }
     }
 
