@@ -562,7 +562,7 @@ internal sealed class SeatRig
         // Along the shorter arc from start to end.
         float angle = (start + Mathf.DeltaAngle(start, end) * swing) * Mathf.Deg2Rad;
         float radius = Mathf.Lerp(radiusStart, radiusEnd, swing);
-        float side0 = Mathf.Lerp(h.GripStart.x, h.GripEnd.x, swing);
+        float sideways = Mathf.Lerp(h.GripStart.x, h.GripEnd.x, swing);
 
         // A recovering hand arcs out and away from the rim on its way back.
         float back = stroke.Recovering > 0f
@@ -576,7 +576,7 @@ internal sealed class SeatRig
         // The profile's y and z give the grip around the rim's centre, and x the sideways offset,
         // which side mirrors for the left hand. Without a rim the grip is built around the frame
         // origin.
-        var gripLocal = rimLocal + new Vector3(side0 * side + back * side, Mathf.Sin(angle) * (radius + back), Mathf.Cos(angle) * (radius + back));
+        var gripLocal = rimLocal + new Vector3(sideways * side + back * side, Mathf.Sin(angle) * (radius + back), Mathf.Cos(angle) * (radius + back));
         grip.position = _frame.TransformPoint(gripLocal);
     }
 
