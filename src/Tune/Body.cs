@@ -26,16 +26,16 @@ internal static class Body
 
 	internal static void ApplyParts(Apply.Car c, Dictionary<string, string> s, int epoch)
 	{
-		List<TuningPart> futures = new();
+		List<TuningPart> modelParts = new();
 		foreach (TuningPart p in Apply.Parts(c, s))
 			if (p.Build != null && !IsWheels(p))
-				futures.Add(p);
+				modelParts.Add(p);
 
 		// The key covers the epoch, both paints, the rim colour and every part id in order; when
 		// it matches the last applied key nothing is rebuilt.
 		StringBuilder key = new StringBuilder().Append(epoch).Append('|').Append(Get(s, "paint"))
 			.Append('|').Append(Get(s, "paint2")).Append('|').Append(Get(s, "rims"));
-		foreach (TuningPart p in futures) key.Append('|').Append(p.Id);
+		foreach (TuningPart p in modelParts) key.Append('|').Append(p.Id);
 		if (key.ToString() == c.PartsKey) return;
 		c.PartsKey = key.ToString();
 
@@ -52,7 +52,7 @@ internal static class Body
 
 		// Every built part's Cut boxes, read together as one body.
 		List<Bounds> boxes = new();
-		foreach (TuningPart p in futures)
+		foreach (TuningPart p in modelParts)
 		{
 			// A part fits only the cars it has a fit for.
 			PartFit fit = p.FitFor(c.Code);
