@@ -366,7 +366,7 @@ internal static class Body
 					}
 					// The original materials are kept per renderer so RestoreWheels can put them
 					// back.
-					swap.Recoloured.Add(new KeyValuePair<Renderer, Material[]>(r, (Material[])old));
+					swap.Recoloured.Add(new KeyValuePair<Renderer, Material[]>(r, old));
 					r.sharedMaterials = mats;
 				}
 				c.Wheels.Add(swap);
