@@ -334,30 +334,30 @@ internal static class Glow
         {
             if (along)
             {
-                var keep = side == 'r';
-                var y0 = map.EdgeX(s, keep);
-                if (float.IsNaN(y0)) return null;
+                var rightSide = side == 'r';
+                var edgeX = map.EdgeX(s, rightSide);
+                if (float.IsNaN(edgeX)) return null;
                 // Tucked in from the edge toward the centre: the right edge is pulled toward
                 // negative x, the left toward positive.
-                var x = keep ? y0 - EdgeTuck : y0 + EdgeTuck;
-                var under = map.Lowest(y0, keep ? y0 - EdgeBand : y0 + EdgeBand, s - Bend, s + Bend);
+                var x = rightSide ? edgeX - EdgeTuck : edgeX + EdgeTuck;
+                var under = map.Lowest(edgeX, rightSide ? edgeX - EdgeBand : edgeX + EdgeBand, s - Bend, s + Bend);
                 return float.IsNaN(under) ? (Vector3?)null : new Vector3(x, under, s);
             }
-            var back = side == 'f';
-            var x0 = map.EdgeZ(s, back);
-            if (float.IsNaN(x0)) return null;
-            var z = back ? x0 - EdgeTuck : x0 + EdgeTuck;
+            var frontSide = side == 'f';
+            var edgeZ = map.EdgeZ(s, frontSide);
+            if (float.IsNaN(edgeZ)) return null;
+            var z = frontSide ? edgeZ - EdgeTuck : edgeZ + EdgeTuck;
             // Across the ends, a position over a wheel's tyre and within reach of its arch is
             // skipped.
             if (wheels)
             {
-                var axle = back ? front : rear;
-                var under = s < left + TyreClear || s > right - TyreClear;
+                var axle = frontSide ? front : rear;
+                var overTyre = s < left + TyreClear || s > right - TyreClear;
                 // Ends of the car over a tyre within reach of its arch are left out so no light
                 // sits in the wheel well.
-                if (under && Mathf.Abs(z - axle) < radius + ArchGap) return null;
+                if (overTyre && Mathf.Abs(z - axle) < radius + ArchGap) return null;
             }
-            var y = map.Lowest(s - Bend, s + Bend, x0, back ? x0 - EdgeBand : x0 + EdgeBand);
+            var y = map.Lowest(s - Bend, s + Bend, edgeZ, frontSide ? edgeZ - EdgeBand : edgeZ + EdgeBand);
             return float.IsNaN(y) ? (Vector3?)null : new Vector3(s, y, z);
         }
     }
