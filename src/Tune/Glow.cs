@@ -475,8 +475,7 @@ internal static class Glow
         var any = false;
         // Every slot of the body counts - see Paint.TargetsOf - so a car whose body is a second
         // mesh still measures its own body rather than falling through to the fallback.
-        var skinned = Paint.TargetsOf(v, out _);
-        foreach (var t in skinned)
+        foreach (var t in Paint.TargetsOf(v, out _))
         {
             var mf = t.Renderer.GetComponent<MeshFilter>();
             if (mf == null || mf.sharedMesh == null) continue;
