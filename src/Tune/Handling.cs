@@ -200,8 +200,7 @@ static class Handling
         s.Sound = lv.GetComponentInChildren<VehicleSound>(true);
         if (s.Sound != null) s.Pitch = s.Sound.EnginePitchMultiplier;
 
-        var diag = Core.Log;
-        diag.Msg($"[Tuning] stock driving of {Chassis.Vehicles.Registry.Name(lv)}: torque {Tune.Apply.F(Peak(t))} peak over {s.Torque.Length} key(s), brake x{Tune.Apply.F(s.Brake)}, handbrake {Tune.Apply.F(s.HandBrake)}, downforce {Tune.Apply.F(s.Downforce)}, steer {Tune.Apply.F(s.Steer)}, mass {Tune.Apply.F(s.Mass)}, {s.Wheels.Count} wheel(s){(s.Sound == null ? ", no engine sound" : "")}.");
+        Core.Log.Msg($"[Tuning] stock driving of {Chassis.Vehicles.Registry.Name(lv)}: torque {Tune.Apply.F(Peak(t))} peak over {s.Torque.Length} key(s), brake x{Tune.Apply.F(s.Brake)}, handbrake {Tune.Apply.F(s.HandBrake)}, downforce {Tune.Apply.F(s.Downforce)}, steer {Tune.Apply.F(s.Steer)}, mass {Tune.Apply.F(s.Mass)}, {s.Wheels.Count} wheel(s){(s.Sound == null ? ", no engine sound" : "")}.");
         return s;
     }
 
