@@ -175,8 +175,8 @@ namespace Chassis.Tune
             // Only a null value removes the paint. An empty string, not null, goes on to be
             // painted as a value.
             if (value == null) { Restore(c); c.PaintKey = v; return; }
-            bool generic;
-            List<PaintTarget> targets = Of(TargetsOf(c.V, out generic), false);
+            bool own;
+            List<PaintTarget> targets = Of(TargetsOf(c.V, out own), false);
             if (targets.Count == 0)
             { c.PaintKey = v; Core.Log.Warning("[Tuning] " + Registry.Name(c.V) + " has no paintable body - paint ignored."); return; }
             Color col; string fin;
@@ -184,7 +184,7 @@ namespace Chassis.Tune
             PaintSlots(c, c.PaintSlots, targets, col, fin);
             c.PaintKey = v;
             Core.Log.Msg("[Tuning] " + Registry.Name(c.V) + " painted " + Values.Hex(col) + " " + fin + " on "
-                + c.PaintSlots.Count + " slot(s)" + (generic ? ", targets of a mod." : "."));
+                + c.PaintSlots.Count + " slot(s)" + (own ? ", targets of a mod." : "."));
         }
 
         // The second paint fills its OWN slots - the targets marked secondary.
@@ -203,8 +203,7 @@ namespace Chassis.Tune
                 Core.Log.Msg("[Tuning] " + Registry.Name(c.V) + ": second paint removed.");
                 return;
             }
-            bool generic;
-            List<PaintTarget> targets = Of(TargetsOf(c.V, out generic), true);
+            List<PaintTarget> targets = Of(TargetsOf(c.V, out _), true);
             if (targets.Count == 0)
             { Core.Log.Msg("[Tuning] " + Registry.Name(c.V) + " has no second paint area - the second paint shows on parts only."); return; }
             Color col; string fin;
@@ -368,8 +367,7 @@ namespace Chassis.Tune
             Color c;
             string fin;
             if (sent != null && Values.Paint(sent, out c, out fin)) { Values.Finish(fin, out metallic, out smooth); return c; }
-            bool generic;
-            foreach (PaintTarget t in Of(TargetsOf(v, out generic), false))
+            foreach (PaintTarget t in Of(TargetsOf(v, out _), false))
             {
                 Il2CppReferenceArray<Material> mats = t.Renderer.sharedMaterials;
                 if (t.MaterialIndex >= 0 && t.MaterialIndex < mats.Length && mats[t.MaterialIndex] != null)
