@@ -318,11 +318,11 @@ namespace Chassis.Tune
             // Back to the vehicle's owned vanilla colour.
             foreach (Slot s in c.PaintSlots) Release(s);
             c.PaintSlots.Clear();
-            EVehicleColor owner = c.V.OwnedColor;
+            EVehicleColor owned = c.V.OwnedColor;
             // ApplyColor is patched: its postfix calls AfterVanilla. The slots were cleared just
             // before, so nothing custom is put back.
-            c.V.Color.ApplyColor(owner);
-            Core.Log.Msg("[Tuning] " + Registry.Name(c.V) + ": custom paint removed, back to vanilla " + owner + ".");
+            c.V.Color.ApplyColor(owned);
+            Core.Log.Msg("[Tuning] " + Registry.Name(c.V) + ": custom paint removed, back to vanilla " + owned + ".");
         }
 
         // True while the vehicle mod menu is open on this very vehicle - its preview owns the colour then.
