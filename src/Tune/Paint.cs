@@ -363,10 +363,10 @@ namespace Chassis.Tune
             // The fallback metal and gloss, used when no custom paint value can be read.
             metallic = 0.1f;
             smooth = 0.6f;
-            string sent = State.GetShown(v, "paint");
+            string shown = State.GetShown(v, "paint");
             Color c;
             string fin;
-            if (sent != null && Values.Paint(sent, out c, out fin)) { Values.Finish(fin, out metallic, out smooth); return c; }
+            if (shown != null && Values.Paint(shown, out c, out fin)) { Values.Finish(fin, out metallic, out smooth); return c; }
             foreach (PaintTarget t in Of(TargetsOf(v, out _), false))
             {
                 Il2CppReferenceArray<Material> mats = t.Renderer.sharedMaterials;
