@@ -565,10 +565,10 @@ namespace Chassis.Tune
             // enumerated.
             foreach (int id in _gone) _probes.Remove(id);
             if (due == null || busy) return;
-            Vector3 now3 = due.V.transform.position;
+            Vector3 position = due.V.transform.position;
             // Moving means more than 0.1 m since the last render (0.01 is the squared distance).
-            bool moving = (now3 - due.Last).sqrMagnitude > 0.01f;
-            due.Last = now3;
+            bool moving = (position - due.Last).sqrMagnitude > 0.01f;
+            due.Last = position;
             due.Next = now + (moving ? MovingEvery : StandingEvery);
             try
             {
