@@ -89,15 +89,15 @@ namespace Chassis.Tune
 
         internal static Dictionary<string, string> Shown(int id)
         {
-            var stock = Of(id);
+            var own = Of(id);
             if (id < 0 || !_preview.TryGetValue(id, out var p) || p.Count == 0)
-                return stock;
+                return own;
             // "*" in a preview means: start from the stock car, and lay only
             // the other keys of the preview over it. An empty value removes
             // the key.
             var shown = p.ContainsKey("*")
                 ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-                : new Dictionary<string, string>(stock, StringComparer.OrdinalIgnoreCase);
+                : new Dictionary<string, string>(own, StringComparer.OrdinalIgnoreCase);
             foreach (var kv in p)
             {
                 if (kv.Key == "*") continue;
