@@ -122,7 +122,7 @@ namespace Chassis.Tune
             // Sign is ignored, so downward and upward facing polygons both count. WallUp 0.30
             // means tilted up to about 72.5 degrees from horizontal.
             bool floor = Mathf.Abs(n.y) >= WallUp * area2;
-            float top = Mathf.Min(a.y, Mathf.Min(b.y, c.y));
+            float bottom = Mathf.Min(a.y, Mathf.Min(b.y, c.y));
 
             if (floor)
             {
@@ -146,9 +146,9 @@ namespace Chassis.Tune
                     }
             }
             // The edges are traced too: a floor's at their own height, a wall's at the wall's lowest point.
-            Edge(a, b, floor ? float.NaN : top);
-            Edge(b, c, floor ? float.NaN : top);
-            Edge(c, a, floor ? float.NaN : top);
+            Edge(a, b, floor ? float.NaN : bottom);
+            Edge(b, c, floor ? float.NaN : bottom);
+            Edge(c, a, floor ? float.NaN : bottom);
         }
 
         private void Edge(Vector3 a, Vector3 b, float y)
