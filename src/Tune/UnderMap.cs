@@ -44,7 +44,7 @@ namespace Chassis.Tune
             area.Expand(new Vector3(0.2f, 0f, 0.2f));
             var map = new UnderMap(area);
             // The body's centre height is the cut-off between underside and everything above it.
-            float floor = body.center.y;
+            float cutOff = body.center.y;
             Transform t = v.transform;
 
             // The wheels move on their own, so nothing parented under them belongs to the map.
@@ -95,7 +95,7 @@ namespace Chassis.Tune
                 {
                     Vector3 a = tris[i], b = tris[i + 1], c = tris[i + 2];
                     // A polygon lying wholly above the body's centre is not part of the underside.
-                    if (a.y > floor && b.y > floor && c.y > floor) continue;
+                    if (a.y > cutOff && b.y > cutOff && c.y > cutOff) continue;
                     map.Add(a, b, c);
                     triangles++;
                 }
