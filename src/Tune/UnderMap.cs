@@ -55,7 +55,7 @@ namespace Chassis.Tune
 
             // When the vehicle has a LODGroup, only its LOD0 renderers are drawn up close.
             HashSet<int> lod0 = BaseInterior.Lod0(v.GetComponentInChildren<LODGroup>(true));
-            var undecidable = new List<string>();
+            var unreadable = new List<string>();
             int meshes = 0, triangles = 0;
             foreach (var r in v.GetComponentsInChildren<MeshRenderer>(true))
             {
@@ -85,7 +85,7 @@ namespace Chassis.Tune
                 List<Vector3> tris = ShellCut.Triangles(mesh, vehicleFromMesh, null, null, out string reason);
                 if (tris == null)
                 {
-                    undecidable.Add(mesh.name + " (" + reason + ")");
+                    unreadable.Add(mesh.name + " (" + reason + ")");
                     continue;
                 }
                 meshes++;
@@ -100,9 +100,9 @@ namespace Chassis.Tune
                     triangles++;
                 }
             }
-            if (undecidable.Count > 0)
+            if (unreadable.Count > 0)
                 Core.Log.Warning("[Tuning] " + Vehicles.Registry.Name(v) + ": the underside map skips "
-                                 + string.Join(", ", undecidable) + ".");
+                                 + string.Join(", ", unreadable) + ".");
 
             int cells = 0;
             foreach (float h in map._low) if (!float.IsNaN(h)) cells++;
