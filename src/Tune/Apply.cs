@@ -234,15 +234,15 @@ internal static class Apply
     {
         int id = Ids.Of(v);
         Dictionary<string, string> all = State.Of(id);
-        var sb = new List<string> { Registry.Name(v) + ": " + (all.Count > 0 ? all.Count + " tuning key(s)" : "stock") };
-        foreach (KeyValuePair<string, string> kv in all) sb.Add("  " + kv.Key + " = " + kv.Value);
+        var lines = new List<string> { Registry.Name(v) + ": " + (all.Count > 0 ? all.Count + " tuning key(s)" : "stock") };
+        foreach (KeyValuePair<string, string> kv in all) lines.Add("  " + kv.Key + " = " + kv.Value);
         // Lists only preview values that differ from or are missing in the vehicle's own state.
         if (State.HasPreview(v))
             foreach (KeyValuePair<string, string> kv in State.Shown(id))
-                if (!all.TryGetValue(kv.Key, out string own) || own != kv.Value) sb.Add("  preview: " + kv.Key + " = " + kv.Value);
+                if (!all.TryGetValue(kv.Key, out string own) || own != kv.Value) lines.Add("  preview: " + kv.Key + " = " + kv.Value);
         Car c = Find(v);
-        sb.Add("  driving: " + (c?.Stats != null ? c.Stats.ToString() : "stock"));
-        return string.Join("\n", sb);
+        lines.Add("  driving: " + (c?.Stats != null ? c.Stats.ToString() : "stock"));
+        return string.Join("\n", lines);
     }
 
     /// <summary>Scene unload - every vehicle object is about to die.</summary>
