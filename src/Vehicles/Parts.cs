@@ -356,10 +356,10 @@ namespace Chassis.Vehicles
             if (rig.Lids.Count == 0) return;
             int id = Ids.Of(rig.V);
             _open.TryGetValue(id, out HashSet<string> open);
-            bool cockpit = false;
+            bool storageOpen = false;
             // Storage is read through the interop wrapper and may throw; then the storage counts
             // as closed for this frame.
-            try { cockpit = rig.V.Storage != null && rig.V.Storage.IsOpened; }
+            try { storageOpen = rig.V.Storage != null && rig.V.Storage.IsOpened; }
             catch (Exception e) { Core.Log.Warning($"[Parts] could not read the storage of {Registry.Name(rig.V)}: {e.Message}"); }
             // Which end of the storage it is opened at, as the host has said.
             _storageFront.TryGetValue(id, out bool front);
@@ -368,7 +368,7 @@ namespace Chassis.Vehicles
             {
                 // Wipers move with the rain, not with this.
                 bool want = (open != null && open.Contains(p.P.Name.ToLowerInvariant())) ||
-                            (cockpit && ((p.P.Storage == "front" && front) || (p.P.Storage == "rear" && !front)));
+                            (storageOpen && ((p.P.Storage == "front" && front) || (p.P.Storage == "rear" && !front)));
                 if (want != p.Logged)
                 {
                     p.Logged = want;
