@@ -308,8 +308,8 @@ namespace Chassis.Vehicles {
                     lamps.Lit = lit;
                     lamps.Shown = side;
                     // Hazard lights both sides on the same phase.
-                    Paint(lamps.Left, lit && (side < 0 || side == 2));
-                    Paint(lamps.Right, lit && (side == 1 || side == 2));
+                    Paint(lamps.Left, lit && (side < 0 || side == Hazard));
+                    Paint(lamps.Right, lit && (side == 1 || side == Hazard));
                 }
             }
 

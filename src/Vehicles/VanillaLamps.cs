@@ -96,8 +96,8 @@ namespace Chassis.Vehicles
 
                 // Side 2 lights both halves; any negative side lights the left, but only exactly 1
                 // lights the right.
-                Show(set.Left,  lit && (side < 0 || side == 2));
-                Show(set.Right, lit && (side == 1 || side == 2));
+                Show(set.Left,  lit && (side < 0 || side == Indicators.Hazard));
+                Show(set.Right, lit && (side == 1 || side == Indicators.Hazard));
             }
 
             // Removal waits until the loop ends, because changing a dictionary while iterating it
