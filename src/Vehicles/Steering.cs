@@ -56,7 +56,7 @@ internal static class Steering
         /// Harmony runs higher-priority postfixes first, so this one runs ahead of default-priority
         /// ones.
         /// </summary>
-        [HarmonyLib.HarmonyPriority(600)]
+        [HarmonyLib.HarmonyPriority(Priority.High)]
         private static void Postfix(Il2CppScheduleOne.Vehicles.LandVehicle __instance, float __state)
         {
             if (!Enabled || !__instance.LocalPlayerIsDriver) return;
