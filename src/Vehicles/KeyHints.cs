@@ -705,9 +705,7 @@ namespace Chassis.Vehicles
                     Core.Log.Msg($"[KeyHints] the hint strip has no picture for {path} - '{e.Label}' shows it as a wide key labelled '{name}'.");
                 }
 
-                // The action is cast to the interop `InputAction` type that
-                // `InputActionReference.Create` takes.
-                into.Add(InputActionReference.Create(action.Cast<InputAction>()));
+                into.Add(InputActionReference.Create(action));
             }
 
             return shorts;
