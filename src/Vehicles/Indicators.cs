@@ -406,9 +406,8 @@ namespace Chassis.Vehicles {
             // A cached copy that Unity has destroyed reads as null and is built again.
             if (_glow.TryGetValue(key, out found) && found != null) return found;
 
-            found = new Material(baseMat);
-            found.name = baseMat.name + "_ChassisIndicator";
-            Material lamp = found;
+            Material lamp = new Material(baseMat);
+            lamp.name = baseMat.name + "_ChassisIndicator";
             // Keeps the copy from being unloaded while it is not on any renderer, i.e. while the
             // lamp is off.
             lamp.hideFlags |= HideFlags.DontUnloadUnusedAsset;
@@ -430,8 +429,8 @@ namespace Chassis.Vehicles {
             lamp.SetColor("_EmissionColor", profile.Color * 4.0f);
 
             lamp.globalIlluminationFlags = MaterialGlobalIlluminationFlags.None;
-            _glow[key] = found;
-            return found;
+            _glow[key] = lamp;
+            return lamp;
         }
 
         /// <summary>One line on the current signals for the log.</summary>
