@@ -156,25 +156,25 @@ namespace Chassis
             {
                 // A repeat within 5 s is only counted; the count is reported
                 // with the next line that gets through.
-                float now;
-                int ignored;
+                float last;
+                int muted;
                 // The window is per module name: one module failing every frame does not mute
                 // another's first error.
-                if (_lastError.TryGetValue(what, out now) && Time.time - now < 5f)
+                if (_lastError.TryGetValue(what, out last) && Time.time - last < 5f)
                 {
                     // A missing entry reads as zero, so the first muted repeat becomes 1;
                     // TryGetValue leaves the default when the key is absent.
-                    _muted.TryGetValue(what, out ignored);
-                    _muted[what] = ignored + 1;
+                    _muted.TryGetValue(what, out muted);
+                    _muted[what] = muted + 1;
                     return;
                 }
                 _lastError[what] = Time.time;
                 // Read the muted count before zeroing it, so this line can report it: e.g. 12
                 // repeats in the last 5 s print as "(and 12 more time(s) ...)".
-                _muted.TryGetValue(what, out ignored);
+                _muted.TryGetValue(what, out muted);
                 _muted[what] = 0;
                 Log.Error("[Core] " + what + " failed this frame"
-                           + (ignored > 0 ? " (and " + ignored + " more time(s) in the last 5 s)" : "") + ": " + e);
+                           + (muted > 0 ? " (and " + muted + " more time(s) in the last 5 s)" : "") + ": " + e);
             }
         }
     }
