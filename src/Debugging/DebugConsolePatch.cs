@@ -15,7 +15,7 @@ using HarmonyLib;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
-using CComp = Il2CppScheduleOne.Console;
+using GameConsole = Il2CppScheduleOne.Console;
 
 // In-game diagnostics: "chassis <command>" in the game console.
 //
@@ -181,7 +181,7 @@ internal static class DebugConsolePatch
         for (int i = 0; i < _pending.Count; i++) {
             // Each line is echoed in its own try, so one failure does not hold back the rest. The
             // queue is cleared afterwards anyway, so failed lines are not retried.
-            try { CComp.Log(_pending[i], null); }
+            try { GameConsole.Log(_pending[i], null); }
             catch (Exception e) { Core.Log.Warning($"[Console] could not echo into the game console: {e.Message}"); }
         }
         _pending.Clear();
@@ -190,7 +190,7 @@ internal static class DebugConsolePatch
 
 // The two SubmitCommand paths. Returning true = not a "chassis" command, the game's
 // original handler runs unchanged.
-[HarmonyPatch(typeof(CComp), nameof(CComp.SubmitCommand), new Type[] { typeof(string) })]
+[HarmonyPatch(typeof(GameConsole), nameof(GameConsole.SubmitCommand), new Type[] { typeof(string) })]
 internal static class Chassis_Console_SubmitCommand_String_Patch
 {
     // Harmony skips the game's SubmitCommand when a prefix returns false. An exception returns
@@ -202,7 +202,7 @@ internal static class Chassis_Console_SubmitCommand_String_Patch
     }
 }
 
-[HarmonyPatch(typeof(CComp), nameof(CComp.SubmitCommand), new Type[] { typeof(Il2CppSystem.Collections.Generic.List<string>) })]
+[HarmonyPatch(typeof(GameConsole), nameof(GameConsole.SubmitCommand), new Type[] { typeof(Il2CppSystem.Collections.Generic.List<string>) })]
 internal static class Chassis_Console_SubmitCommand_List_Patch
 {
     // Same contract as the string prefix, for the list overload.
