@@ -139,7 +139,7 @@ namespace Chassis.Vehicles {
             try {
                 // 'horn' is the chosen sound; without a choice the profile's clip plays.
                 string chosen = Chassis.Tune.State.Get(lv, "horn");
-                AudioClip clip = Sounds.Get(!string.IsNullOrEmpty(chosen) ? chosen : h?.Clip, "chassis.horn");
+                AudioClip clip = Sounds.Get(!string.IsNullOrEmpty(chosen) ? chosen : h?.Clip, Sounds.Horn);
                 // Without a horn profile the sound sits 0.6 above and 1.8 ahead of the vehicle's
                 // origin, in its local space.
                 Vector3 pos = h != null ? h.Position : new Vector3(0, 0.6f, 1.8f);
@@ -210,7 +210,7 @@ namespace Chassis.Vehicles {
         private static bool PlayChirp(LandVehicle lv) {
             HornProfile h = ChassisApi.For(lv)?.Horn;
             try {
-                AudioClip clip = Sounds.Get(h?.Chirp, "chassis.chirp");
+                AudioClip clip = Sounds.Get(h?.Chirp, Sounds.Chirp);
                 Sounds.On(lv, "ChassisHorn", h != null ? h.Position : new Vector3(0, 0.6f, 1.8f))
                     .PlayOneShot(clip, 0.7f * Sounds.Volume());
                 return true;

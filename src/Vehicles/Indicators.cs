@@ -191,7 +191,7 @@ namespace Chassis.Vehicles {
             try {
                 // Placed 0.5 ahead of and 0.2 below the camera, along the vehicle's own axes.
                 Sounds.InCabin(lv, camera.transform.position + lv.transform.forward * 0.5f - lv.transform.up * 0.2f,
-                    phase ? "chassis.tick" : "chassis.tock",
+                    phase ? Sounds.Tick : Sounds.Tock,
                     0.45f);
                 // Logs the first click ever played, and the first after a run of failures.
                 if (_relayFailed || !_relayLogged)

@@ -108,7 +108,7 @@ namespace Chassis.Vehicles
             {
                 Id = "chassis.horn",
                 Label = L10n.N("Horn"),
-                Keys = () => new[] { KeyCode.G },
+                Keys = () => new[] { Horn.Key },
                 Show = (KeyHintContext c) => c.Driver,
             },
             new Entry

@@ -38,9 +38,9 @@ namespace Chassis.Vehicles
                 else
                 {
                     // Checked first so repeated saves do not list a name twice.
-                    if (!paths.Contains("Chassis.vehicles")) paths.Add("Chassis.vehicles");
-                    if (!paths.Contains("Chassis.instruments")) paths.Add("Chassis.instruments");
-                    if (!paths.Contains("Chassis.tuning")) paths.Add("Chassis.tuning");
+                    if (!paths.Contains(Fleet.FileName)) paths.Add(Fleet.FileName);
+                    if (!paths.Contains(Instruments.Store.FileName)) paths.Add(Instruments.Store.FileName);
+                    if (!paths.Contains(Tune.State.FileName)) paths.Add(Tune.State.FileName);
                 }
             }
             catch (System.Exception e) { Core.Log.Error($"[Save] could not mark Chassis' files as kept: {e}"); }
