@@ -23,7 +23,7 @@ internal static class BuiltInProfiles
         return new ChassisProfile
         {
             Code = WheelchairType.Code,
-            Frame = "ChassisModel",
+            Frame = WheelchairType.FrameName,
             Seats =
             {
                 new SeatProfile

@@ -308,7 +308,7 @@ internal static class PropSwap
         var v = Ids.Find<LandVehicle>(_pendingEnter);
         // The "ChassisModel" child has to exist here before entering. Being spawned and
         // player-owned is not enough.
-        if (v != null && v.IsSpawned && v.IsPlayerOwned && v.transform.Find("ChassisModel") != null)
+        if (v != null && v.IsSpawned && v.IsPlayerOwned && v.transform.Find(WheelchairType.FrameName) != null)
         {
             Core.Log.Msg("[Swap] entering vehicle net " + _pendingEnter + ".");
             _pendingEnter = -1;

@@ -100,7 +100,7 @@ namespace Chassis.Rideables
 
         internal static void AddHandles(LandVehicle lv)
         {
-            Transform frame = lv.transform.Find("ChassisModel");
+            Transform frame = lv.transform.Find(WheelchairType.FrameName);
             if (frame == null) { Core.Log.Warning("[Push] " + lv.name + " has no frame, no handles to push."); return; }
             // Start can run again on the same chair. A second trigger would offer two prompts.
             if (frame.Find(TriggerName) != null) return;
@@ -333,7 +333,7 @@ namespace Chassis.Rideables
             // it if the chair goes.
             if (lv == null || me == null || !PlayerSingleton<PlayerMovement>.InstanceExists) return;
 
-            Transform model = lv.transform.Find("ChassisModel") ?? lv.transform;
+            Transform model = lv.transform.Find(WheelchairType.FrameName) ?? lv.transform;
             // The chair's own push pose: where the pusher stands behind the handles.
             PushProfile push = Api.ChassisApi.For(lv)?.Push;
             // A chair without a push profile leaves the pusher where they are.

@@ -15,7 +15,7 @@ namespace Chassis.Rideables
         {
             Transform hull = lv.transform;
             // The look is built once per hull. A repeated Start finds ChassisModel and stops here.
-            if (hull.Find("ChassisModel") != null) return;
+            if (hull.Find(WheelchairType.FrameName) != null) return;
 
             Transform template = FindTemplate();
             if (template == null)
@@ -24,7 +24,7 @@ namespace Chassis.Rideables
                 return;
             }
 
-            Transform model = new GameObject("ChassisModel").transform;
+            Transform model = new GameObject(WheelchairType.FrameName).transform;
             model.SetParent(hull, false);
 
             // The copy is placed at the model's origin with no rotation and unit scale, whatever
@@ -58,8 +58,8 @@ namespace Chassis.Rideables
             int wheels = 0;
             // The template's wheel names are matched to the hull's pivots. Each call returns 1
             // when the wheel is hung and 0 when it is not.
-            wheels += Hang(lv, model, copy.transform, "Wheel", "RimPivot_R");
-            wheels += Hang(lv, model, copy.transform, "Wheel (1)", "RimPivot_L");
+            wheels += Hang(lv, model, copy.transform, "Wheel", WheelchairType.RimRight);
+            wheels += Hang(lv, model, copy.transform, "Wheel (1)", WheelchairType.RimLeft);
             wheels += Hang(lv, model, copy.transform, "SmallWheel", "CasterPivot_R");
             wheels += Hang(lv, model, copy.transform, "SmallWheel (1)", "CasterPivot_L");
 
