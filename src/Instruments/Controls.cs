@@ -68,7 +68,7 @@ namespace Chassis.Instruments
             internal bool OutlineMade;
             internal readonly List<GameObject> Outline = new List<GameObject>();
             internal readonly List<Bounds> OutlineBounds = new List<Bounds>();
-            internal GameObject Zone;                   // the collider the look ray meets
+            internal GameObject Zone;                   // the drawn box the look ray must meet
         }
 
         // ------------------------------------------------------------------
