@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -187,7 +188,7 @@ namespace Chassis.Rideables
         {
             if (!_pushers.ContainsKey(vehicle)) return;
             ChassisNet.ToAll("pushin", new[] { vehicle.ToString(),
-                ((int)input.x).ToString(System.Globalization.CultureInfo.InvariantCulture), ((int)input.y).ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                ((int)input.x).ToString(CultureInfo.InvariantCulture), ((int)input.y).ToString(CultureInfo.InvariantCulture) });
         }
 
         // A pusher whose chair is gone or empty, or who left the game, is released.
@@ -247,8 +248,6 @@ namespace Chassis.Rideables
         // On every client, the input the host relayed for a chair.
         internal static void OnInput(int vehicle, Vector2 input)
         {
-            // Input that arrives after its pusher let go would outlive the release.
-            if (!_pushers.ContainsKey(vehicle)) return;
             // prev is zero when there is no entry, so a first input of zero is not logged.
             _input.TryGetValue(vehicle, out Vector2 prev);
             _input[vehicle] = input;
@@ -316,7 +315,7 @@ namespace Chassis.Rideables
             {
                 _sentInput = input;
                 ChassisNet.ToHost("req.pushin", new[] { _localVehicle.ToString(),
-                    ((int)input.x).ToString(System.Globalization.CultureInfo.InvariantCulture), ((int)input.y).ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    ((int)input.x).ToString(CultureInfo.InvariantCulture), ((int)input.y).ToString(CultureInfo.InvariantCulture) });
             }
         }
 
